@@ -1,0 +1,398 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Concurrent;
+using System.Globalization;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text.Json;
+using System.Threading.Tasks;
+using Microsoft.UI;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
+using Windows.Storage;
+using RenteMex.Jmap;
+using RenteMex.Model;
+using RenteMex.Mls;
+using RenteMex.Reader;
+using RenteMex.Session;
+using QRCoder;
+using Windows.ApplicationModel.DataTransfer;
+using RenteMex.Vault;
+
+namespace RenteMex.App;
+
+public sealed partial class MainWindow
+{
+    private async Task EditEventAsync(MailSession session, CalendarEvent? existing, DateTime startLocal)
+    {
+        // When editing, the stored start wins; a new event (or one with no start) begins at the
+        // clicked local time.
+        long startMs = existing is { StartMs: > 0 }
+            ? existing.StartMs
+            : new DateTimeOffset(startLocal).ToUnixTimeMilliseconds();
+        // An end at or before the start is treated as missing, so the event gets a default length
+        // of one hour (3,600,000 ms).
+        long endMs = existing is not null && existing.EndMs > startMs ? existing.EndMs : startMs + 3_600_000L;
+        DateTime startD = DateTimeOffset.FromUnixTimeMilliseconds(startMs).LocalDateTime;
+        DateTime endD = DateTimeOffset.FromUnixTimeMilliseconds(endMs).LocalDateTime;
+        var meeting = existing?.Meeting;
+        var meetSetting = meeting?.Settings ?? new CalendarMeetingSettings();
+        var title = new TextBox { Header = "Title", Text = existing?.Title ?? "", PlaceholderText = "Event title", MaxLength = 180 };
+        var dPicker = new CalendarDatePicker { Header = "Start date", Date = new DateTimeOffset(startD.Date) };
+        var startTime = new TimePicker { Header = "Start time", ClockIdentifier = "24HourClock", Time = startD.TimeOfDay };
+        var edPicker = new CalendarDatePicker { Header = "End date", Date = new DateTimeOffset(endD.Date) };
+        var endTime = new TimePicker { Header = "End time", ClockIdentifier = "24HourClock", Time = endD.TimeOfDay };
+        var allDay = new CheckBox { Content = "All day", IsChecked = existing?.AllDay == true };
+        var rec = new CheckBox { Content = "Make recurring", IsChecked = (existing?.Recurrence is { Length: > 0 } recRaw) && recRaw != "none" };
+        var recOnce = new ComboBox { Header = "Repeats", IsEnabled = false };
+        foreach (var (val, label) in new[] {
+            ("none", "Does not repeat"),
+            ("daily", "Daily"),
+            ("weekly", "Weekly"),
+            ("monthly", "Monthly"),
+            ("yearly", "Yearly")
+        })
+        {
+            recOnce.Items.Add(new ComboBoxItem { Content = label, Tag = val });
+        }
+        recOnce.SelectedIndex = existing?.Recurrence switch
+        {
+            "daily" => 1,
+            "weekly" => 2,
+            "monthly" => 3,
+            "yearly" => 4,
+            _ => 0
+        };
+        var recUntil = new CalendarDatePicker { Header = "Until", Date = null };
+        if (existing?.RecurrenceUntil is { } rUntil && DateTimeOffset.TryParse(rUntil, out var rUntilOffset))
+            recUntil.Date = new DateTimeOffset(rUntilOffset.LocalDateTime.Date);
+        var timezoneCombo = new ComboBox { Header = "Time zone", IsEnabled = true };
+        string localTzId = TimeZoneInfo.Local.Id;
+        foreach (var tz in TimeZoneInfo.GetSystemTimeZones()
+                     .Select(t => t.Id)
+                     .OrderBy(id => id))
+        {
+            timezoneCombo.Items.Add(new ComboBoxItem { Content = tz.Replace('_', ' '), Tag = tz });
+        }
+        timezoneCombo.SelectedIndex = 0;
+        for (int ti = 0; ti < timezoneCombo.Items.Count; ti++)
+        {
+            if (((ComboBoxItem)timezoneCombo.Items[ti]).Tag?.ToString() == (existing?.Timezone ?? localTzId))
+            {
+                timezoneCombo.SelectedIndex = ti;
+                break;
+            }
+        }
+        var loc = new TextBox { Header = "Location", Text = existing?.Location ?? "", PlaceholderText = "Add a location", MaxLength = 300 };
+        var provisionMeeting = new CheckBox { Content = "Add SELTANIA meeting", IsChecked = meeting is not null };
+        var meetingExtra = new StackPanel { Spacing = 6, Margin = new Thickness(28, 6, 0, 0) };
+        var meetLobby = new CheckBox { Content = "Waiting room", IsChecked = meetSetting.Lobby };
+        var meetAutoAdmit = new CheckBox { Content = "Auto-admit verified guests", IsChecked = meetSetting.AutoAdmitVerified };
+        var meetScreen = new CheckBox { Content = "Guests can share screens", IsChecked = meetSetting.AllowGuestScreenShare };
+        meetingExtra.Children.Add(meetLobby);
+        meetingExtra.Children.Add(meetAutoAdmit);
+        meetingExtra.Children.Add(meetScreen);
+        meetingExtra.Visibility = meeting is null ? Visibility.Collapsed : Visibility.Visible;
+        provisionMeeting.Checked += (_, _) => meetingExtra.Visibility = Visibility.Visible;
+        provisionMeeting.Unchecked += (_, _) => meetingExtra.Visibility = Visibility.Collapsed;
+        // A hosted meeting owns its own join link, so this field stays empty then and only carries
+        // a link for events without one.
+        var meet = new TextBox { Header = "Other meeting link", Text = meeting is not null ? "" : existing?.MeetingUrl ?? "", PlaceholderText = "Optional Zoom, Teams, or other link", MaxLength = 2048 };
+        var reminder = new ComboBox { Header = "Reminder" };
+        foreach (var (minutes, label) in new[] { (0, "None"), (5, "5 minutes"), (15, "15 minutes"), (30, "30 minutes"), (60, "1 hour"), (1440, "1 day") })
+        {
+            reminder.Items.Add(new ComboBoxItem { Content = label, Tag = minutes });
+        }
+        reminder.SelectedIndex = existing?.ReminderMinutes switch
+        {
+            5 => 1,
+            15 => 2,
+            30 => 3,
+            60 => 4,
+            1440 => 5,
+            _ => 0
+        };
+        var notes = new TextBox { Header = "Notes", Text = existing?.Notes ?? "", AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Height = 90, PlaceholderText = "Agenda, preparation, or notes", MaxLength = 12000 };
+        var colorRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, VerticalAlignment = VerticalAlignment.Center };
+        string[] palette = ["#087a55", "#1a73e8", "#ea4335", "#f9ab00", "#9334e6", "#d93025", "#188038", "#202124"];
+        string chosenColor = existing?.Color ?? "#087a55";
+        foreach (var c in palette)
+        {
+            var color = c;
+            var btn = new Button { Width = 24, Height = 24, Padding = new Thickness(0), Background = new SolidColorBrush(ColorFromHex(color)), CornerRadius = new CornerRadius(12), Tag = color };
+            btn.Click += (_, _) => { chosenColor = (string)btn.Tag; };
+            colorRow.Children.Add(btn);
+        }
+        // A working copy: the add and remove handlers change this list, and it replaces the
+        // event's list only when the user saves.
+        var attendees = new List<CalendarAttendee>(existing?.Attendees ?? new List<CalendarAttendee>());
+        var attendeeList = new ListView { Height = 90, SelectionMode = ListViewSelectionMode.None };
+        attendeeList.ItemsSource = attendees.Select(FormatAttendee).ToList();
+        var attendeeAdd = new TextBox { PlaceholderText = "name@example.com" };
+        var attendeeAddButton = new Button { Content = "Add" };
+        attendeeAddButton.Click += (_, _) => AddAttendees(attendeeAdd.Text);
+        var attendeeRemoveButton = new Button { Content = "Remove selected" };
+        attendeeRemoveButton.Click += (_, _) => RemoveSelectedAttendees();
+        var attendeeStack = new StackPanel { Spacing = 6 };
+        attendeeStack.Children.Add(attendeeList);
+        var attendeeAddRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
+        attendeeAddRow.Children.Add(attendeeAdd);
+        attendeeAddRow.Children.Add(attendeeAddButton);
+        attendeeStack.Children.Add(attendeeAddRow);
+        attendeeStack.Children.Add(attendeeRemoveButton);
+        // RSVP: only an invitation someone else organised that lists you as an attendee. An event you
+        // organised yourself has you in the list too, but there is nothing to answer there.
+        bool canRespondRsvp = existing is not null
+            && !string.Equals(existing.Organizer, session.Address, StringComparison.OrdinalIgnoreCase)
+            && existing.Attendees.Any(a => string.Equals(a.Address, session.Address, StringComparison.OrdinalIgnoreCase));
+        StackPanel? rsvpPanel = null;
+        TextBlock? rsvpCurrent = null;
+        if (canRespondRsvp)
+        {
+            rsvpPanel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+            rsvpPanel.Children.Add(CalendarActionButton("accepted", "Accept"));
+            rsvpPanel.Children.Add(CalendarActionButton("tentative", "Tentative"));
+            rsvpPanel.Children.Add(CalendarActionButton("declined", "Decline"));
+            rsvpCurrent = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Foreground = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 74, 87, 82)) };
+            string rsvpState = existing!.RsvpStatus switch
+            {
+                "accepted" => "Accepted",
+                "declined" => "Declined",
+                "tentative" => "Tentative",
+                _ => "Needs response"
+            };
+            rsvpCurrent.Text = "Your response: " + rsvpState;
+            rsvpPanel.Children.Add(rsvpCurrent);
+        }
+        var panelScroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        var panel = new StackPanel { Spacing = 10, Padding = new Thickness(4) };
+        panel.Children.Add(title);
+        var timeBox = new StackPanel { Spacing = 6 };
+        timeBox.Children.Add(MainWindow.RowOf(dPicker, startTime, allDay));
+        timeBox.Children.Add(MainWindow.RowOf(edPicker, endTime, rec));
+        var recurPanel = new StackPanel { Spacing = 6 };
+        recurPanel.Children.Add(recOnce);
+        recurPanel.Children.Add(recUntil);
+        recurPanel.Visibility = rec.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
+        timeBox.Children.Add(recurPanel);
+        timeBox.Children.Add(timezoneCombo);
+        panel.Children.Add(timeBox);
+        panel.Children.Add(loc);
+        panel.Children.Add(provisionMeeting);
+        panel.Children.Add(meetingExtra);
+        panel.Children.Add(meet);
+        panel.Children.Add(new TextBlock { Text = "Attendees", FontWeight = Microsoft.UI.Text.FontWeights.SemiBold });
+        panel.Children.Add(attendeeStack);
+        if (rsvpPanel is not null)
+        {
+            panel.Children.Add(new TextBlock { Text = "Respond to invitation", FontWeight = Microsoft.UI.Text.FontWeights.SemiBold });
+            panel.Children.Add(rsvpPanel);
+        }
+        panel.Children.Add(reminder);
+        panel.Children.Add(colorRow);
+        panel.Children.Add(notes);
+        if (meeting is not null && !string.IsNullOrEmpty(meeting.JoinUrl))
+        {
+            var join = new Button { Content = "Join meeting", HorizontalAlignment = HorizontalAlignment.Left, Padding = new Thickness(14, 6, 14, 6) };
+            join.Click += async (_, _) => await JoinCalendarMeetingAsync(meeting);
+            panel.Children.Add(join);
+        }
+
+        panelScroll.Content = panel;
+
+        rec.Checked += (_, _) => recurPanel.Visibility = Visibility.Visible;
+        rec.Unchecked += (_, _) => recurPanel.Visibility = Visibility.Collapsed;
+        recOnce.IsEnabled = rec.IsChecked == true;
+        allDay.Checked += (_, _) => { startTime.IsEnabled = false; endTime.IsEnabled = false; };
+        allDay.Unchecked += (_, _) => { startTime.IsEnabled = true; endTime.IsEnabled = true; };
+        startTime.IsEnabled = allDay.IsChecked != true;
+        endTime.IsEnabled = allDay.IsChecked != true;
+
+        // Set only for an existing recurring event; null means a single event or a new one, and
+        // the delete and save paths treat null like the whole series.
+        string? seriesScope = null; // "this" | "following" | "series"
+        CalendarEvent? seriesOriginal = null;
+        if (existing is { Recurrence: { Length: > 0 } r } && r != "none")
+        {
+            // Snapshot taken before any edits, because on save "ev" is the same object as
+            // "existing" and its fields get overwritten.
+            seriesOriginal = CloneCalendarEvent(existing);
+            var choice = new ContentDialog
+            {
+                Title = "Recurring event",
+                Content = "What do you want to change?",
+                PrimaryButtonText = "This event",
+                SecondaryButtonText = "This and following",
+                CloseButtonText = "Entire series",
+                XamlRoot = Content.XamlRoot,
+                DefaultButton = ContentDialogButton.Primary
+            };
+            var r2 = await choice.ShowAsync();
+            seriesScope = r2 switch
+            {
+                ContentDialogResult.Primary => "this",
+                ContentDialogResult.Secondary => "following",
+                _ => "series"
+            };
+        }
+
+        var dlg = new ContentDialog
+        {
+            Title = existing is not null ? "Edit event" : "New event",
+            Content = panelScroll,
+            PrimaryButtonText = existing is not null ? "Save" : "Create",
+            CloseButtonText = "Cancel",
+            SecondaryButtonText = existing is not null ? "Delete" : null,
+            XamlRoot = Content.XamlRoot,
+            DefaultButton = ContentDialogButton.Primary
+        };
+        var result = await dlg.ShowAsync();
+        if (result == ContentDialogResult.Secondary)
+        {
+            // Whole series: no date needed. One occurrence or the rest: pass the occurrence being edited.
+            if (seriesScope is null or "series")
+            {
+                // The hosted meeting is cancelled first, while the event record that references it
+                // still exists.
+                await session.CancelCalendarMeetingAsync(existing!);
+                session.DeleteCalendar(existing!.Id);
+            }
+            else
+                await DeleteSeriesScopeAsync(session, existing!, startD, seriesScope, true);
+            _calendarSelected = startD.Date;
+            RebuildCalendar();
+        }
+        else if (result == ContentDialogResult.Primary && !string.IsNullOrWhiteSpace(title.Text))
+        {
+            bool isAllDay = allDay.IsChecked == true;
+            string eventTzId = (timezoneCombo.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? localTzId;
+            // A cleared date picker falls back to the date the dialog opened with, not to today.
+            DateTimeOffset evDate = dPicker.Date ?? (DateTimeOffset)startD.Date;
+            DateTimeOffset edDate = edPicker.Date ?? (DateTimeOffset)endD.Date;
+            // Dates and times are wall-clock values in the chosen time zone, not in the machine's
+            // zone; they are turned into UTC only below.
+            DateTime startWallInEvent = !isAllDay
+                ? evDate.Date.Add(startTime.Time)
+                : evDate.Date;
+            DateTime endWallEvent = !isAllDay
+                ? edDate.Date.Add(endTime.Time)
+                : edDate.Date.AddDays(1);
+            long sMs = RenteMex.Calendar.CalendarMath.WallTimeToUtcMs(startWallInEvent, eventTzId);
+            long eMs = RenteMex.Calendar.CalendarMath.WallTimeToUtcMs(endWallEvent, eventTzId);
+            // Guards an end before the start, or a span that collapses across a DST change; the
+            // event then gets one hour from its start.
+            if (eMs <= sMs)
+                eMs = sMs + 3_600_000L;
+            bool provisionOn = provisionMeeting.IsChecked == true;
+            bool recurringOn = rec.IsChecked == true;
+            // Unchecking "Make recurring" clears the repeat even when a pattern is still selected
+            // in the list.
+            string recTag = recurringOn && recOnce.SelectedItem is ComboBoxItem recCb && recCb.Tag?.ToString() is { Length: > 0 } rt && rt != "none"
+                ? rt
+                : "";
+            // The Until date counts as local midnight of that day, so occurrences later on that
+            // day fall outside it.
+            long recUntilMs = recUntil.Date is { } ru ? new DateTimeOffset(ru.Date).ToUnixTimeMilliseconds() : 0;
+
+            // An edit writes over the existing object, which is why the series branches below
+            // restore fields from seriesOriginal.
+            var ev = existing ?? new CalendarEvent();
+            ev.CalendarId = existing?.CalendarId ?? "personal";
+            ev.Title = title.Text.Trim();
+            ev.StartMs = sMs;
+            ev.EndMs = eMs;
+            ev.AllDay = isAllDay;
+            ev.Recurrence = recTag.Length > 0 ? recTag : "none";
+            ev.RecurrenceUntil = recUntilMs > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(recUntilMs).ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'") : "";
+            ev.Location = loc.Text.Trim();
+            ev.Notes = notes.Text.Trim();
+            ev.ReminderMinutes = reminder.SelectedItem is ComboBoxItem rs && rs.Tag is int m ? m : 0;
+            ev.Color = chosenColor;
+            ev.Timezone = eventTzId;
+            ev.Attendees = attendees;
+            ev.IdentityAddress = session.Address;
+            if (string.IsNullOrEmpty(ev.Organizer))
+                ev.Organizer = session.Address;
+            // A new event's source id comes from its local id, so it stays the same across later
+            // edits.
+            ev.SourceEventId = existing?.SourceEventId ?? (ev.Id + "@seltania.com");
+            ev.CreatedAt = existing?.CreatedAt ?? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            ev.UpdatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            // Every save raises the sequence by one, so invitees can tell a newer version from an
+            // older one.
+            ev.Sequence = (existing?.Sequence ?? 0) + 1;
+            // "sending" and "updated" mark that a hosted meeting is being created or changed;
+            // without one, an event with attendees counts as sent.
+            ev.InvitationState = !provisionOn
+                ? (attendees.Count > 0 ? "sent" : "draft")
+                : ((existing?.Meeting) is not null ? "updated" : "sending");
+            ev.Status = "confirmed";
+
+            // Only the last branch stores the event directly; each of the other three branches is
+            // left to save the event itself.
+            if (provisionOn && ev.Meeting is null)
+                await session.ProvisionCalendarMeetingAsync(ev, false);
+            else if (provisionOn && ev.Meeting is not null)
+                await session.ProvisionCalendarMeetingAsync(ev, true);
+            else if (!provisionOn && ev.Meeting is not null)
+                await session.CancelCalendarMeetingAsync(ev);
+            else
+                session.UpsertCalendar(ev);
+
+            if (seriesScope == "this" && existing is not null && seriesOriginal is not null)
+            {
+                // Cut the running series at this occurrence, then add a one-time event for this one.
+                existing.StartMs = seriesOriginal.StartMs;
+                existing.EndMs = seriesOriginal.EndMs;
+                existing.Recurrence = seriesOriginal.Recurrence;
+                // The series is ended one minute (60,000 ms) before the edited occurrence so that
+                // occurrence is not shown twice. If the edit moved it to or before the series
+                // start, the old end date is kept.
+                existing.RecurrenceUntil = sMs <= seriesOriginal.StartMs
+                    ? seriesOriginal.RecurrenceUntil
+                    : DateTimeOffset.FromUnixTimeMilliseconds(sMs - 60_000).ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
+                session.UpsertCalendar(existing);
+
+                var one = CloneCalendarEvent(existing);
+                // The new one-off event gets a fresh id, 16 hex digits from a GUID, so saving it
+                // does not overwrite the series.
+                one.Id = "evt_" + Guid.NewGuid().ToString("N")[..16];
+                one.StartMs = sMs;
+                one.EndMs = eMs;
+                one.Recurrence = "none";
+                one.RecurrenceUntil = "";
+                // The copy was taken from the restored series record, so it keeps that record's
+                // title, attendees and meeting, while the one-off gets the edited times.
+                one.Sequence = existing.Sequence + 1;
+                one.CreatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                one.UpdatedAt = one.CreatedAt;
+                session.UpsertCalendar(one);
+            }
+            else if (seriesScope == "following" && existing is not null)
+            {
+                // Math.Max keeps the value at the epoch or later when sMs is below one minute.
+                // Here the old series is cut before the edit and is not restored first, so it also
+                // keeps the edits made in the dialog.
+                existing.RecurrenceUntil = DateTimeOffset.FromUnixTimeMilliseconds(Math.Max(0, sMs - 60_000)).ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
+                session.UpsertCalendar(existing);
+                // Start a new series at the selected occurrence with the edits.
+                var tail = CloneCalendarEvent(ev);
+                tail.Id = "evt_" + Guid.NewGuid().ToString("N")[..16];
+                // The "-tail" suffix gives the new series its own source id, separate from the
+                // part that ended.
+                tail.SourceEventId = ev.SourceEventId + "-tail";
+                tail.Sequence = ev.Sequence + 1;
+                tail.CreatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                session.UpsertCalendar(tail);
+            }
+
+            // Jumps the calendar view to the saved start date as seen in the event's own time
+            // zone.
+            _calendarSelected = RenteMex.Calendar.CalendarMath.UtcToWall(sMs, eventTzId).Date;
+            RebuildCalendar();
+        }
+    }
+}
