@@ -4,8 +4,8 @@ using System.Text;
 namespace RenteMex.Accounts;
 
 /// <summary>
-/// Hosted-cloud session tokens, DPAPI-protected per account under LocalAppData
-/// for the current user.
+/// Hosted-cloud session tokens, DPAPI-protected (FileProtection off Windows) per account under
+/// LocalAppData for the current user.
 /// </summary>
 public static class CredentialStore
 {
@@ -14,8 +14,11 @@ public static class CredentialStore
         var path = PathFor(accountId);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         // The account id is the entropy, so a blob copied into another account's folder fails to
-        // decrypt. CurrentUser scope ties the blob to this Windows user.
-        var cipher = ProtectedData.Protect(Encoding.UTF8.GetBytes(token), Encoding.UTF8.GetBytes("seltania-hosted-token:" + accountId), DataProtectionScope.CurrentUser);
+        // decrypt. CurrentUser scope ties the blob to this Windows user; elsewhere FileProtection keeps it.
+        var entropy = Encoding.UTF8.GetBytes("seltania-hosted-token:" + accountId);
+        var cipher = OperatingSystem.IsWindows()
+            ? ProtectedData.Protect(Encoding.UTF8.GetBytes(token), entropy, DataProtectionScope.CurrentUser)
+            : Platform.FileProtection.Protect(Encoding.UTF8.GetBytes(token), entropy);
         File.WriteAllBytes(path, cipher);
     }
 
@@ -27,7 +30,10 @@ public static class CredentialStore
         {
             // Any failure, including a different user, a different id or a corrupt file, returns
             // null, the same as having no token.
-            var plain = ProtectedData.Unprotect(File.ReadAllBytes(path), Encoding.UTF8.GetBytes("seltania-hosted-token:" + accountId), DataProtectionScope.CurrentUser);
+            var entropy = Encoding.UTF8.GetBytes("seltania-hosted-token:" + accountId);
+            var plain = OperatingSystem.IsWindows()
+                ? ProtectedData.Unprotect(File.ReadAllBytes(path), entropy, DataProtectionScope.CurrentUser)
+                : Platform.FileProtection.Unprotect(File.ReadAllBytes(path), entropy);
             return Encoding.UTF8.GetString(plain);
         }
         catch { return null; }

@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 using RenteMex.Crypto;
-using RenteMex.Meshes;
 using RenteMex.Session;
 using RenteMex.Vault;
 
@@ -8,7 +7,7 @@ namespace RenteMex.Protocol;
 
 public sealed class HostedClient {
     public string ApiBase { get; }
-    public HostedClient(string? apiBase = null) => ApiBase = string.IsNullOrWhiteSpace(apiBase) ? "https://mail.seltania.example" : apiBase.TrimEnd('/');
+    public HostedClient(string? apiBase = null) => ApiBase = string.IsNullOrWhiteSpace(apiBase) ? Endpoints.HostedApi : apiBase.TrimEnd('/');
 
     /// <summary>
     /// The address is trimmed and lowercased before sending. A success status without ok=true and a

@@ -7,7 +7,7 @@ public sealed class MeetingClient
 {
     public string ControlUrl { get; }
     public MeetingClient(string? controlUrl = null) =>
-        ControlUrl = string.IsNullOrWhiteSpace(controlUrl) ? "https://node2.mesh.example" : controlUrl.TrimEnd('/');
+        ControlUrl = string.IsNullOrWhiteSpace(controlUrl) ? RenteMex.Vault.Endpoints.ControlUrl : controlUrl.TrimEnd('/');
 
     /// <summary>
     /// Throws if the profile has no crypto object; the nonce and millisecond timestamp make each

@@ -6,7 +6,7 @@ public sealed class MeshClient
 {
     public string ControlUrl { get; }
     public MeshClient(string? controlUrl = null) =>
-        ControlUrl = string.IsNullOrWhiteSpace(controlUrl) ? "https://node2.mesh.example" : controlUrl.TrimEnd('/');
+        ControlUrl = string.IsNullOrWhiteSpace(controlUrl) ? RenteMex.Vault.Endpoints.ControlUrl : controlUrl.TrimEnd('/');
 
     public Task<JsonObject> NameStatusAsync(string localPart, CancellationToken ct = default) =>
         HttpJson.GetAsync(ControlUrl, "/mail/v1/name-status?localPart=" + Uri.EscapeDataString(localPart), ct: ct);

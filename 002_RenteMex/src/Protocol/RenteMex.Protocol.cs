@@ -2,7 +2,6 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json.Nodes;
 using RenteMex.Crypto;
-using RenteMex.Meshes;
 using RenteMex.Vault;
 
 namespace RenteMex.Protocol;
@@ -23,7 +22,7 @@ public static class HttpJson {
     }
 
     private static bool IsControlNode(string baseUrl)
-        => string.Equals(baseUrl.TrimEnd('/'), "https://node2.elvito.example".TrimEnd('/'), StringComparison.OrdinalIgnoreCase);
+        => string.Equals(baseUrl.TrimEnd('/'), Endpoints.ControlUrl.TrimEnd('/'), StringComparison.OrdinalIgnoreCase);
 
     public static Task<JsonObject> GetAsync(string baseUrl, string path, string? bearer = null, CancellationToken ct = default, TimeSpan? timeout = null)
         => SendWithFailoverAsync(HttpMethod.Get, baseUrl, path, null, bearer, ct, timeout ?? DefaultTimeout);
@@ -98,7 +97,7 @@ public static class HttpJson {
 
 public sealed class AliasClient {
     public string ControlUrl { get; }
-    public AliasClient(string? controlUrl = null) => ControlUrl = string.IsNullOrWhiteSpace(controlUrl) ? "https://node2.elvito.example" : controlUrl.TrimEnd('/');
+    public AliasClient(string? controlUrl = null) => ControlUrl = string.IsNullOrWhiteSpace(controlUrl) ? Endpoints.ControlUrl : controlUrl.TrimEnd('/');
 
     public async Task<(List<MailAlias> Aliases, int Max)> ListAsync(JsonObject profile, CancellationToken ct = default) {
         var proof = SeltaniaCrypto.CreateAliasAuthPacket(profile, "list");

@@ -462,7 +462,7 @@ public sealed partial class MailSession
         }
     }
 
-    private static bool IsReservedFolderName(string name)
+    public static bool IsReservedFolderName(string name)
     {
         var trimmed = (name ?? "").Trim();
         return ReservedFolderNames.Contains(trimmed);

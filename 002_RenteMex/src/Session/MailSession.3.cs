@@ -5,8 +5,6 @@ using System.Text.Json.Nodes;
 using RenteMex.Accounts;
 using RenteMex.Crypto;
 using RenteMex.Protocol;
-using RenteMex.Storage;
-using RenteMex.Sync;
 using RenteMex.Vault;
 
 namespace RenteMex.Session;
@@ -411,9 +409,9 @@ public sealed partial class MailSession
         void Add(string address, string name)
         {
             address = address.Trim().ToLowerInvariant();
-            // Addresses are trimmed and lowercased. Empty addresses and duplicates of existing
-            // contacts are not added.
-            if (address.Length == 0 || Store.Contacts.Any(c => c.Address == address)) return;
+            // Addresses are trimmed and lowercased. Empty addresses, the account's own address and
+            // duplicates of existing contacts are not added.
+            if (address.Length == 0 || address == Address.ToLowerInvariant() || Store.Contacts.Any(c => c.Address == address)) return;
             Store.Contacts.Add(new MailContact { Id = "contact_" + address, Address = address, DisplayName = SeltaniaCrypto.Clean(name, 160) });
             added++;
         }

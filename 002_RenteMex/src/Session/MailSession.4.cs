@@ -102,8 +102,8 @@ private void ImportChat(JsonObject payload,JsonObject packet){
  var selfNote=SeltaniaCrypto.Flag(threadJson?["selfNote"],false)||incomingId=="chat_self"||string.Equals(threadJson?["peerAddress"]?.ToString(),"self",StringComparison.OrdinalIgnoreCase);
  var peerAddress=threadJson?["peerAddress"]?.ToString()??msg["peerAddress"]?.ToString()??"";
  // For outgoing messages the peer is the thread's other party, not the sender, who is this
- // account.
- var peer=outgoing?peerAddress:sender;
+ // account. A group message has no peer, so it never lands in the sender's direct thread.
+ var peer=!string.IsNullOrEmpty(groupId)?"":outgoing?peerAddress:sender;
  var canonical=selfNote?"chat_self":string.IsNullOrEmpty(peer)?incomingId:SeltaniaCrypto.ChatThreadIdForPeer(peer);
  // Threads are looked up in this order: exact incoming id, then group id (as id or GroupId), then
  // the canonical per-peer id, then the peer address ignoring case.

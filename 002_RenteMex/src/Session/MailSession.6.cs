@@ -392,7 +392,7 @@ public sealed partial class MailSession
         item["lastError"] = message;
     }
 
-    async Task<JsonObject> ResolvePeerAsync(string address, bool refresh, CancellationToken ct)
+    async Task<JsonObject> ResolvePeerAsync(string address, bool refresh, CancellationToken ct = default)
     {
         var normalized = SeltaniaCrypto.NormalizeMailAddress(address);
         if (string.IsNullOrEmpty(normalized))

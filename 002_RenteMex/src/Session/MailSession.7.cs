@@ -55,7 +55,7 @@ public sealed partial class MailSession
         }, "live");
     }
 
-    private void QueueSync(string kind, System.Text.Json.Nodes.JsonObject content, string lane,
+    private void QueueSync(string kind, System.Text.Json.Nodes.JsonObject content, string lane = "live",
         IEnumerable<string>? extraMailboxes = null)
     {
         var route = SeltaniaCrypto.PublicMailProfile(Profile);
@@ -65,11 +65,15 @@ public sealed partial class MailSession
             mailboxes.Add(mailbox);
         route["mailboxId"] = mailboxes[0]?.DeepClone();
         route["mailboxIds"] = mailboxes;
+        // The route holds this device's own mailbox, so the packet comes back here too: the
+        // operation is marked seen at once, and the echo cannot replace newer local state.
+        var operationId = "mailsync_" + SeltaniaCrypto.RandomId(18);
+        Store.SeenOperations.Add(operationId);
         var body = new System.Text.Json.Nodes.JsonObject
         {
             ["v"] = 1,
             ["protocol"] = 2,
-            ["operationId"] = "mailsync_" + SeltaniaCrypto.RandomId(18),
+            ["operationId"] = operationId,
             ["sourceDeviceId"] = Store.DeviceId,
             ["sentAt"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
             ["lane"] = lane,
@@ -502,6 +506,16 @@ public sealed partial class MailSession
         var copy = message.DeepClone().AsObject();
         copy["bcc"] = new System.Text.Json.Nodes.JsonArray();
         copy["visibleTo"] = recipient;
+        return copy;
+    }
+
+    // The gateway's copy: it delivers to the internet recipients listed in "recipients" (Bcc ones
+    // included), and like every outbound copy it carries no Bcc list.
+    private static JsonObject ExternalMessage(JsonObject message, List<string> external)
+    {
+        var copy = message.DeepClone().AsObject();
+        copy["bcc"] = new System.Text.Json.Nodes.JsonArray();
+        copy["recipients"] = ToArray(external);
         return copy;
     }
 }

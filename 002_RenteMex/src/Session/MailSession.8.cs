@@ -84,7 +84,7 @@ private async Task AttachGotConfirmAsync(JsonObject payload, MailMessage message
             Folder = folder,
             CreatedAt = Crypto.SeltaniaCrypto.Long(remote["createdAt"], DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()),
             PlacementAt = Crypto.SeltaniaCrypto.Long(remote["placementAt"]),
-            ReceivedAs = remote["receivedAs"]?.ToString() ?? remote["visibleTo"]?.ToString() ?? "",
+            ReceivedAs = remote["receivedAs"]?.ToString() is { Length: > 0 } receivedAs ? receivedAs : remote["visibleTo"]?.ToString() ?? "",
             Status = remote["status"]?.ToString() ?? "sent",
             Attachments = ParseAttachments(remote["attachments"]),
             ListUnsubscribe = ExtractUnsubscribe(remote),
@@ -281,7 +281,7 @@ private static readonly HashSet<string> ReservedFolderNames = new(StringComparer
 };
 
 // Returns true if this is a NEW push id (not a replay).
-private bool MarkPushSeen(string id)
+private bool TryMarkPushSeen(string id)
 {
     lock (_pushSeenLock)
     {

@@ -2,7 +2,6 @@ using RenteMex.Calendar;
 using RenteMex.Calls;
 using RenteMex.Crypto;
 using RenteMex.Mesh;
-using RenteMex.Portability;
 using RenteMex.Protocol;
 using RenteMex.Vault;
 using System;
@@ -366,7 +365,7 @@ public sealed partial class MailSession
         {
             EnsureMeshOverlay();
             await WaitForMeshPresenceAsync(ct);
-            var peer = await ResolvePeerAsync(address, allowSmtpFallback: true, ct);
+            var peer = await ResolvePeerAsync(address, refresh: true, ct);
             await SendCallSignalAsync(peer, address, "mail-call-invite", InvitePayload(call, now), ct);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
@@ -493,7 +492,7 @@ public sealed partial class MailSession
     {
         try
         {
-            var peer = await ResolvePeerAsync(address, allowSmtpFallback: !SeltaniaCrypto.IsNativeAddress(address));
+            var peer = await ResolvePeerAsync(address, refresh: !SeltaniaCrypto.IsNativeAddress(address));
             await SendCallSignalAsync(peer, address, kind, payload);
         }
         catch { /* peer may be offline */ }
@@ -530,7 +529,7 @@ public sealed partial class MailSession
         {
             try
             {
-                var peer = await ResolvePeerAsync(member, allowSmtpFallback: !SeltaniaCrypto.IsNativeAddress(member), ct);
+                var peer = await ResolvePeerAsync(member, refresh: !SeltaniaCrypto.IsNativeAddress(member), ct);
                 await SendCallSignalAsync(peer, member, "mail-call-invite", InvitePayload(call, now), ct);
             }
             catch { /* member may be offline */ }

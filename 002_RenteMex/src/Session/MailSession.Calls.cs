@@ -324,7 +324,7 @@ public sealed partial class MailSession
     private Task SendActiveCallKindAsync(string kind, JsonObject extra, CancellationToken ct) =>
         SendCallKindToAsync(ActiveCall?.Peer, kind, extra, ct);
 
-    private async Task SendCallSignalAsync(JsonObject peer, string address, string kind, JsonObject payload, CancellationToken ct)
+    private async Task SendCallSignalAsync(JsonObject peer, string address, string kind, JsonObject payload, CancellationToken ct = default)
     {
         var packet = SeltaniaCrypto.CreateMailPacket(Profile, peer, SeltaniaCrypto.ChatThreadIdForPeer(address), kind, payload);
         Store.EnqueueOutbox(new JsonObject

@@ -21,7 +21,7 @@ public sealed partial class MailSession
         var messages = Store.Messages
             .OrderByDescending(m => m.CreatedAt)
             .Take(2500)
-            .Select(m => MessageJson(m, includeLocalBody: !m.FromAddress.Equals(Address, StringComparison.OrdinalIgnoreCase)))
+            .Select(m => MessageJson(m, sentAsAlias: !m.FromAddress.Equals(Address, StringComparison.OrdinalIgnoreCase)))
             .ToList();
         var threadIds = Store.Messages.Select(m => m.ThreadKey).Where(s => s.Length > 0).ToHashSet(StringComparer.Ordinal);
         var flags = new JsonObject();

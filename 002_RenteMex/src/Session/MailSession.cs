@@ -353,7 +353,7 @@ public sealed partial class MailSession
         try { await mesh.PublishRecoveryAsync(SeltaniaCrypto.CreateRecoveryCapsule(profile), ct); }
         catch { /* registration stands even if the capsule can't be stored */ }
 
-        var session = Activate(profile, AccountKind.Mesh, mesh.ControlUrl, "", "https://mail.seltania.com");
+        var session = Activate(profile, AccountKind.Mesh, mesh.ControlUrl, "", Endpoints.HostedApi);
         // The caller gets back the words in normalized form.
         return (session, SeltaniaCrypto.NormalizeRecoveryWords(words));
     }
@@ -376,7 +376,7 @@ public sealed partial class MailSession
                 // The profile is registered and stored without discardBefore.
                 opened.Remove("discardBefore");
                 await mesh.RegisterAsync(SeltaniaCrypto.CreateRegistrationPacket(opened), "", ct);
-                return Activate(opened, AccountKind.Mesh, mesh.ControlUrl, "", "https://mail.seltania.com");
+                return Activate(opened, AccountKind.Mesh, mesh.ControlUrl, "", Endpoints.HostedApi);
             }
             catch (Exception ex)
             {
@@ -451,7 +451,7 @@ public sealed partial class MailSession
         catch (SeltaniaException ex) when (ex.Message.Contains("already linked", StringComparison.OrdinalIgnoreCase)
                                         || ex.Message.Contains("409", StringComparison.OrdinalIgnoreCase)) { }
 
-        var session = Activate(profile, AccountKind.Hosted, controlUrl ?? "https://node2.mesh.example", host, hosted.ApiBase);
+        var session = Activate(profile, AccountKind.Hosted, controlUrl ?? Endpoints.ControlUrl, host, hosted.ApiBase);
         // The inbox and sent folders are fetched once at open. Best-effort: a failed
         // fetch must not abort opening the account, which already succeeded.
         try

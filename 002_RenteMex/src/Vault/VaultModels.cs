@@ -8,11 +8,13 @@ public enum AccountKind
     Hosted = 1,
 }
 
-/// <summary>Canonical endpoints.</summary>
+/// <summary>Canonical endpoints. RENTEMEX_CONTROL_URL and RENTEMEX_HOSTED_API override them, read on every access.</summary>
 public static class Endpoints
 {
-    public const string ControlUrl = "https://node2.elvito.com";
-    public const string HostedApi = "https://mail.seltania.com";
+    public static string ControlUrl => FromEnv("RENTEMEX_CONTROL_URL", "https://node2.elvito.com");
+    public static string HostedApi => FromEnv("RENTEMEX_HOSTED_API", "https://mail.seltania.com");
+    private static string FromEnv(string name, string fallback)
+        => Environment.GetEnvironmentVariable(name) is { } v && !string.IsNullOrWhiteSpace(v) ? v.Trim().TrimEnd('/') : fallback;
     /// <summary>
     /// This version also appears in UserAgent, so the two should be changed together.
     /// </summary>
