@@ -27,7 +27,7 @@ public sealed partial class ComposeWindow : Window
     {
         InitializeComponent();
         _session = session;
-        _threadId = source?.ThreadId ?? "";
+        _threadId = source?.ThreadKey ?? draft?.ThreadId ?? "";
         _draftId = draft?.Id ?? ""; // re-editing a draft continues it
         // Every constructor path ends in PaintTitle, and setting SubjectBox.Text also triggers it,
         // so this mode title is replaced by the subject-based one before the constructor returns.
@@ -142,7 +142,7 @@ public sealed partial class ComposeWindow : Window
     }
 
     private void OnDraft(object sender, RoutedEventArgs e)
-    { _session.SaveDraft(new MailDraft { Id = _draftId, From = From(), To = ToBox.Text, Cc = CcBox.Text, Bcc = BccBox.Text, Subject = SubjectBox.Text, Html = RichHtml.From(BodyBox), Attachments = [.. _attachments] }); Close(); }
+    { _session.SaveDraft(new MailDraft { Id = _draftId, ThreadId = _threadId, From = From(), To = ToBox.Text, Cc = CcBox.Text, Bcc = BccBox.Text, Subject = SubjectBox.Text, Html = RichHtml.From(BodyBox), Attachments = [.. _attachments] }); Close(); }
 
     private async void OnSchedule(object sender, RoutedEventArgs e)
     {
@@ -272,7 +272,7 @@ public sealed partial class ComposeWindow : Window
         return open >= 0 && close > open ? value[(open + 1)..close].Trim() : value.Trim();
     }
 
-    private static IEnumerable<string> Split(string text)
+    internal static IEnumerable<string> Split(string text)
         => string.IsNullOrWhiteSpace(text) ? [] : text.Split([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
     private void SelectFrom(string address)

@@ -248,6 +248,29 @@ public sealed partial class MainWindow : Window
         {
             ExtendsContentIntoTitleBar = true;
             SetTitleBar(AppTitleBar);
+            AppTitleBar.SizeChanged += (_, _) => SetTitleBarPassthrough();
+        }
+        catch
+        {
+        }
+    }
+
+    // The title bar is a drag region: its buttons and search box get clicks only where they are
+    // marked passthrough.
+    private void SetTitleBarPassthrough()
+    {
+        try
+        {
+            if (_appWindow is null || AppTitleBar.XamlRoot is null) return;
+            var scale = AppTitleBar.XamlRoot.RasterizationScale;
+            var controls = AppTitleBar.Children.OfType<StackPanel>().First().Children.OfType<Button>().Cast<FrameworkElement>().Append(SearchBox);
+            var rects = controls.Select(c =>
+            {
+                var r = c.TransformToVisual(null).TransformBounds(new Windows.Foundation.Rect(0, 0, c.ActualWidth, c.ActualHeight));
+                return new Windows.Graphics.RectInt32((int)(r.X * scale), (int)(r.Y * scale), (int)(r.Width * scale), (int)(r.Height * scale));
+            }).ToArray();
+            Microsoft.UI.Input.InputNonClientPointerSource.GetForWindowId(_appWindow.Id)
+                .SetRegionRects(Microsoft.UI.Input.NonClientRegionKind.Passthrough, rects);
         }
         catch
         {
@@ -313,6 +336,7 @@ public sealed partial class MainWindow : Window
         var err = Session?.Error;
         StatusFooter.Text = string.IsNullOrEmpty(err) ? _hub.FooterStatus : err;
         UndoButton.Visibility = Session?.CanUndoSend == true ? Visibility.Visible : Visibility.Collapsed;
+        UndoToastText.Text = Session?.Status ?? "";
         UndoToast.Visibility = Session?.CanUndoSend == true
             ? Visibility.Visible
             : (UndoToast.Visibility == Visibility.Visible && Session?.CanUndoSend != true ? Visibility.Collapsed : UndoToast.Visibility);
@@ -452,7 +476,7 @@ public sealed partial class MainWindow : Window
                 var n = counts.GetValueOrDefault(folder);
                 tree.Add(new FolderItem { Title = OutlookLabel(folder), AccountId = account.AccountId, Folder = folder, Indent = 2, CountText = n > 0 ? n.ToString() : "", IsSelected = isActive && folder == keepFolder });
             }
-            foreach (var userFolder in session.Store.Folders.Where(f => !IsReservedFolderName(f.Name)))
+            foreach (var userFolder in session.Store.Folders.Where(f => !MailSession.IsReservedFolderName(f.Name)))
             {
                 var key = "custom:" + userFolder.Id;
                 var n = counts.GetValueOrDefault(key);

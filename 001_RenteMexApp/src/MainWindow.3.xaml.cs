@@ -20,24 +20,16 @@ using System.Threading.Tasks;
 using System.Text.Json;
 using System.Windows.Input;
 using Microsoft.UI.Xaml.Media.Animation;
-using OpenPgp;
 using Windows.Storage.Pickers;
 using Windows.System;
 using Windows.System.Threading;
 using Windows.UI.Core;
 using WinRT.Interop;
-using RenteMex.Hosting;
 using Windows.Graphics;
 using Microsoft.Web.WebView2.Core;
 using QRCoder;
 using RenteMex.Calendar;
-using RenteMex.Chat;
-using RenteMex.Messaging;
-using RenteMex.Observability;
-using RenteMex.Protocols;
-using RenteMex.Sending;
 using RenteMex.Session;
-using RenteMex.Syncing;
 using RenteMex.Updates;
 using RenteMex.Vault;
 
@@ -263,7 +255,7 @@ public sealed partial class MainWindow : Window
         ErrorToastText.Text = message;
         ErrorToast.Visibility = Visibility.Visible;
         var storyboard = (Storyboard)Application.Current.Resources["ToastIn"];
-        Storyboard.SetTargetName(storyboard, "ErrorToast");
+        Storyboard.SetTarget(storyboard, ErrorToast);
         storyboard.Begin();
         // Each new toast cancels the previous timer, so an older timer cannot hide a newer message
         // early.
@@ -297,7 +289,7 @@ public sealed partial class MainWindow : Window
             var check = await _updates.CheckAsync("windows", DesktopReleaseChannel.CurrentVersionName());
             // Only an available update with an offer shows the banner; every other result is
             // ignored silently.
-            if (check.Result != DesktopUpdateCheckResult.UpdateAvailable || check.Offer == null)
+            if (check.Result != DesktopUpdateCheckResult.Offer || check.Offer == null)
                 return;
             // The check may finish off the UI thread, so the banner is shown through the
             // dispatcher.

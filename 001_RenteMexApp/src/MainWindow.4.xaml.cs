@@ -13,7 +13,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using RenteMex.Calendar;
-using RenteMex.Core;
 using RenteMex.Vault;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Graphics.Imaging;
@@ -80,7 +79,7 @@ public sealed partial class MainWindow : Window
         FileAccountKind.Text = Session == null ? "Add a SELTANIA mailbox to start."
             : Session.Record.Kind == AccountKind.Hosted ? "SELTANIA hosted mailbox" : "SELTANIA mesh mailbox";
         FileVacationStatus.Text = Session == null ? "Add an account to configure automatic replies."
-            : $"Automatic replies are {Session.Store.Settings.Vacation.StatusLine.ToLowerInvariant()}. One active linked device sends the reply.";
+            : $"Automatic replies are {VacationState(Session.Store.Settings.Vacation)}. One active linked device sends the reply.";
         if (Session != null)
         {
             // Rough fill only: one message per percent, at least 1 and capped at 100, so 0
@@ -117,25 +116,26 @@ public sealed partial class MainWindow : Window
             Title = "Arrange By",
             PrimaryButtonText = "Apply",
             CloseButtonText = "Cancel",
-            XamlRoot = RootGrid.XamlRoot
+            XamlRoot = Content.XamlRoot
         };
         var panel = new StackPanel { Spacing = 10 };
-        foreach (var option in new[] { ("received", "Date"), ("fromName", "From"), ("subject", "Subject"), ("importance", "Importance"), ("flag", "Flag") })
+        foreach (var option in new[] { ("date", "Date"), ("from", "From"), ("subject", "Subject") })
         {
             var item = new RadioButton { Content = option.Item2, GroupName = "ArrangeBy",
-                IsChecked = _sortField == option.Item1,
+                IsChecked = _arrange == option.Item1,
                 Tag = option.Item1 };
             panel.Children.Add(item);
         }
-        var reverse = new CheckBox { Content = "Most recent first", IsChecked = _reverseSort };
+        var reverse = new CheckBox { Content = "Reverse sort order", IsChecked = _reverseSort };
         panel.Children.Add(reverse);
         dialog.Content = panel;
         if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
-        // Exactly one radio is checked because the current sort field preselects one; if the
-        // stored field matches none of the five options, First throws here.
-        _sortField = panel.Children.OfType<RadioButton>().First(r => r.IsChecked == true).Tag?.ToString() ?? "received";
+        // Exactly one radio is checked because the current arrangement (always one of the three)
+        // preselects one.
+        _arrange = panel.Children.OfType<RadioButton>().First(r => r.IsChecked == true).Tag?.ToString() ?? "date";
         _reverseSort = reverse.IsChecked == true;
         RebuildThreads();
+        PaintRibbon();
         PersistPrefs(false);
     }
 
@@ -162,7 +162,8 @@ public sealed partial class MainWindow : Window
     {
         ReadingToggle.IsChecked = true;
         ReadingColumn.Width = new GridLength(1, GridUnitType.Star);
-        FolderTree.Visibility = Visibility.Collapsed;
+        // A second press brings the folders back.
+        FolderTree.Visibility = FolderTree.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
     }
 
     private async void OnHelpTopic(object? sender, RoutedEventArgs e)
@@ -183,48 +184,39 @@ public sealed partial class MainWindow : Window
             Title = "Automatic Replies",
             PrimaryButtonText = "Save",
             CloseButtonText = "Cancel",
-            XamlRoot = RootGrid.XamlRoot
+            XamlRoot = Content.XamlRoot
         };
         var panel = new StackPanel { Spacing = 10 };
         var on = new CheckBox { Content = "Send automatic replies", IsChecked = v.Enabled };
-        var onlyDates = new CheckBox { Content = "Only send during this time period", IsChecked = v.OnlyDuringPeriod };
+        // The library treats a zero start and end as "no period".
+        var onlyDates = new CheckBox { Content = "Only send during this time period", IsChecked = v.StartAt > 0 || v.EndAt > 0 };
         var start = new DatePicker { Header = "Start" };
         var end = new DatePicker { Header = "End" };
-        // Unparseable or empty stored dates leave the picker on its default date, which is then
-        // saved on Apply.
-        if (DateTime.TryParse(v.StartUtc, out var startValue)) start.Date = new DateTimeOffset(startValue);
-        if (DateTime.TryParse(v.EndUtc, out var endValue)) end.Date = new DateTimeOffset(endValue);
-        var internalText = new TextBox { Header = "Inside your organization", Text = v.Subject, Height = 90, TextWrapping = TextWrapping.Wrap, AcceptsReturn = true };
-        var externalOn = new CheckBox { Content = "Reply to people outside your organization", IsChecked = v.ReplyExternally };
-        var external = new TextBox { Header = "Outside your organization", Text = v.ExternalSubject, Height = 70, TextWrapping = TextWrapping.Wrap, AcceptsReturn = true };
-        external.IsEnabled = externalOn.IsChecked == true;
-        var note = new TextBlock { Text = "Only your own verified domains count as inside. Official marketing lists stay protected by Smart Shield.", Opacity = .68, TextWrapping = TextWrapping.Wrap };
-        externalOn.Checked += (_, _) => external.IsEnabled = true;
-        externalOn.Unchecked += (_, _) => external.IsEnabled = false;
+        // With no stored period the pickers stay on today, which is then saved on Apply.
+        if (v.StartAt > 0) start.Date = DateTimeOffset.FromUnixTimeMilliseconds(v.StartAt).ToLocalTime();
+        if (v.EndAt > 0) end.Date = DateTimeOffset.FromUnixTimeMilliseconds(v.EndAt).ToLocalTime().AddDays(-1);
+        var subject = new TextBox { Header = "Subject", Text = v.Subject };
+        var message = new TextBox { Header = "Reply", Text = HtmlText.Strip(v.Html), Height = 90, TextWrapping = TextWrapping.Wrap, AcceptsReturn = true };
         panel.Children.Add(on); panel.Children.Add(onlyDates);
         panel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Children = { start, end } });
-        panel.Children.Add(internalText); panel.Children.Add(externalOn); panel.Children.Add(external); panel.Children.Add(note);
+        panel.Children.Add(subject); panel.Children.Add(message);
         dialog.Content = panel;
         if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
-        // Empty reply texts keep the previous text rather than saving blanks; known senders and
-        // sent-to lists carry over so people already answered are not answered again.
-        Session.Store.Settings.Vacation = new Vacation
-        {
-            Enabled = on.IsChecked == true,
-            OnlyDuringPeriod = onlyDates.IsChecked == true,
-            StartUtc = start.Date.DateTime.ToUniversalTime().ToString("O"),
-            EndUtc = end.Date.DateTime.ToUniversalTime().ToString("O"),
-            Subject = string.IsNullOrWhiteSpace(internalText.Text) ? v.Subject : internalText.Text,
-            ExternalSubject = string.IsNullOrWhiteSpace(external.Text) ? v.ExternalSubject : external.Text,
-            ReplyExternally = externalOn.IsChecked == true,
-            KnownSenders = v.KnownSenders, SentTo = v.SentTo
-        };
-        // Saved locally before the push, so the setting survives if the push to linked devices
-        // throws.
-        Session.Store.Persist();
-        await Session.PushPreferencesAsync();
+        // The period runs from the start day's midnight to the end of the end day. SetVacation
+        // keeps who was already answered, saves and syncs the setting to linked devices.
+        var period = onlyDates.IsChecked == true;
+        Session.SetVacation(on.IsChecked == true,
+            period ? new DateTimeOffset(start.Date.Date) : DateTimeOffset.UnixEpoch,
+            period ? new DateTimeOffset(end.Date.Date.AddDays(1)) : DateTimeOffset.UnixEpoch,
+            subject.Text, HtmlText.AsHtml(message.Text));
         RequestRefresh();
     }
+
+    private static string VacationState(Vacation v) =>
+        !v.Enabled ? "off"
+        : v.EndAt > 0 && v.EndAt < DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() ? "off (the period has ended)"
+        : v.StartAt > DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() ? $"scheduled from {DateTimeOffset.FromUnixTimeMilliseconds(v.StartAt).LocalDateTime:d}"
+        : "on";
 
     private void OnMailboxTools(object? sender, RoutedEventArgs e)
     {
@@ -599,7 +591,7 @@ public sealed partial class MainWindow : Window
 
     private void PaintFilterChips()
     {
-        var on = new SolidColorBrush(Colors.White);
+        var on = new SolidColorBrush(Microsoft.UI.Colors.White);
         var off = new SolidColorBrush(Color.FromArgb(255, 246, 249, 247));
         var onEdge = new SolidColorBrush(Color.FromArgb(255, 10, 111, 80));
         var offEdge = new SolidColorBrush(Color.FromArgb(255, 213, 224, 218));

@@ -90,7 +90,7 @@ public sealed partial class MainWindow : Window
         }
 
         // System folders are left out, so they can't be renamed or deleted from this dialog.
-        var labels = Session.Store.Folders.Where(f => !IsReservedFolderName(f.Name)).ToList();
+        var labels = Session.Store.Folders.Where(f => !MailSession.IsReservedFolderName(f.Name)).ToList();
         if (labels.Count == 0)
         {
             await new ContentDialog { Title = "Labels", Content = "No labels on this mailbox yet. Use New label.", CloseButtonText = "OK", XamlRoot = Content.XamlRoot }.ShowAsync();
@@ -158,7 +158,7 @@ public sealed partial class MainWindow : Window
 
         // Reserved names are rejected before the lookup, so a system folder is never used as a
         // label target.
-        if (IsReservedFolderName(name))
+        if (MailSession.IsReservedFolderName(name))
         {
             await new ContentDialog { Title = "Label", Content = "That name is already a system folder. Pick something else.", CloseButtonText = "OK", XamlRoot = Content.XamlRoot }.ShowAsync();
             return;

@@ -59,7 +59,7 @@ public sealed partial class MainWindow : Window
             // the dialog is not reopened.
             var thread = await s.CreateGroupAsync(nameBox.Text, SplitAddresses(membersBox.Text));
             Refresh();
-            var first = _chats.FirstOrDefault(r => r.Key == thread.ThreadId);
+            var first = _chats.FirstOrDefault(r => r.Key == thread.Id);
             if (first is not null) ChatThreads.SelectedItem = first;
         }
         catch (Exception ex) { ChatError.Text = ex.Message; ChatError.Visibility = Visibility.Visible; ShowErrorToast(ex.Message); }

@@ -5,7 +5,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Windows.UI;
-using RenteMex.Core;
 using RenteMex.Session;
 using RenteMex.Vault;
 using QRCoder;

@@ -13,10 +13,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Windows.Storage;
-using RenteMex.Jmap;
-using RenteMex.Model;
-using RenteMex.Mls;
-using RenteMex.Reader;
+using RenteMex.Crypto;
 using RenteMex.Session;
 using QRCoder;
 using Windows.ApplicationModel.DataTransfer;
@@ -129,7 +126,7 @@ public sealed partial class MainWindow
         // A working copy: the add and remove handlers change this list, and it replaces the
         // event's list only when the user saves.
         var attendees = new List<CalendarAttendee>(existing?.Attendees ?? new List<CalendarAttendee>());
-        var attendeeList = new ListView { Height = 90, SelectionMode = ListViewSelectionMode.None };
+        var attendeeList = new ListView { Height = 90, SelectionMode = ListViewSelectionMode.Multiple };
         attendeeList.ItemsSource = attendees.Select(FormatAttendee).ToList();
         var attendeeAdd = new TextBox { PlaceholderText = "name@example.com" };
         var attendeeAddButton = new Button { Content = "Add" };
@@ -147,7 +144,7 @@ public sealed partial class MainWindow
         // organised yourself has you in the list too, but there is nothing to answer there.
         bool canRespondRsvp = existing is not null
             && !string.Equals(existing.Organizer, session.Address, StringComparison.OrdinalIgnoreCase)
-            && existing.Attendees.Any(a => string.Equals(a.Address, session.Address, StringComparison.OrdinalIgnoreCase));
+            && existing.Attendees.Any(a => string.Equals(a.Email, session.Address, StringComparison.OrdinalIgnoreCase));
         StackPanel? rsvpPanel = null;
         TextBlock? rsvpCurrent = null;
         if (canRespondRsvp)
@@ -203,8 +200,8 @@ public sealed partial class MainWindow
 
         panelScroll.Content = panel;
 
-        rec.Checked += (_, _) => recurPanel.Visibility = Visibility.Visible;
-        rec.Unchecked += (_, _) => recurPanel.Visibility = Visibility.Collapsed;
+        rec.Checked += (_, _) => { recurPanel.Visibility = Visibility.Visible; recOnce.IsEnabled = true; };
+        rec.Unchecked += (_, _) => { recurPanel.Visibility = Visibility.Collapsed; recOnce.IsEnabled = false; };
         recOnce.IsEnabled = rec.IsChecked == true;
         allDay.Checked += (_, _) => { startTime.IsEnabled = false; endTime.IsEnabled = false; };
         allDay.Unchecked += (_, _) => { startTime.IsEnabled = true; endTime.IsEnabled = true; };
@@ -331,16 +328,27 @@ public sealed partial class MainWindow
                 : ((existing?.Meeting) is not null ? "updated" : "sending");
             ev.Status = "confirmed";
 
-            // Only the last branch stores the event directly; each of the other three branches is
-            // left to save the event itself.
-            if (provisionOn && ev.Meeting is null)
-                await session.ProvisionCalendarMeetingAsync(ev, false);
-            else if (provisionOn && ev.Meeting is not null)
-                await session.ProvisionCalendarMeetingAsync(ev, true);
-            else if (!provisionOn && ev.Meeting is not null)
-                await session.CancelCalendarMeetingAsync(ev);
+            // Provisioning and cancelling save the event themselves. A new room is made with the
+            // default settings, so settings ticked otherwise here go to it as an update.
+            if (provisionOn)
+            {
+                bool hadMeeting = ev.Meeting is not null;
+                if (!hadMeeting) await session.ProvisionCalendarMeetingAsync(ev, false);
+                var ms = ev.Meeting!.Settings;
+                bool changed = ms.Lobby != (meetLobby.IsChecked == true) || ms.AutoAdmitVerified != (meetAutoAdmit.IsChecked == true)
+                    || ms.AllowGuestScreenShare != (meetScreen.IsChecked == true);
+                ms.Lobby = meetLobby.IsChecked == true;
+                ms.AutoAdmitVerified = meetAutoAdmit.IsChecked == true;
+                ms.AllowGuestScreenShare = meetScreen.IsChecked == true;
+                if (hadMeeting || changed) await session.ProvisionCalendarMeetingAsync(ev, true);
+            }
             else
+            {
+                if (ev.Meeting is not null) await session.CancelCalendarMeetingAsync(ev);
+                // Without a SELTANIA meeting the other meeting link is the event's link.
+                ev.MeetingUrl = meet.Text.Trim();
                 session.UpsertCalendar(ev);
+            }
 
             if (seriesScope == "this" && existing is not null && seriesOriginal is not null)
             {
@@ -394,5 +402,104 @@ public sealed partial class MainWindow
             _calendarSelected = RenteMex.Calendar.CalendarMath.UtcToWall(sMs, eventTzId).Date;
             RebuildCalendar();
         }
+
+        void AddAttendees(string text)
+        {
+            // Entries that are not addresses, and addresses already listed, are skipped.
+            foreach (var address in SplitAddresses(text).Select(SeltaniaCrypto.AnyMailAddress))
+                if (address.Length > 0 && !attendees.Any(a => a.Email.Equals(address, StringComparison.OrdinalIgnoreCase)))
+                    attendees.Add(new CalendarAttendee { Email = address });
+            attendeeList.ItemsSource = attendees.Select(FormatAttendee).ToList();
+            attendeeAdd.Text = "";
+        }
+
+        void RemoveSelectedAttendees()
+        {
+            var chosen = attendeeList.SelectedItems.Cast<string>().ToHashSet();
+            attendees.RemoveAll(a => chosen.Contains(FormatAttendee(a)));
+            attendeeList.ItemsSource = attendees.Select(FormatAttendee).ToList();
+        }
+
+        Button CalendarActionButton(string status, string label)
+        {
+            var button = new Button { Content = label };
+            button.Click += async (_, _) =>
+            {
+                try
+                {
+                    await session.RsvpCalendarAsync(existing!, status);
+                    rsvpCurrent!.Text = "Your response: " + char.ToUpperInvariant(status[0]) + status[1..];
+                }
+                catch (Exception ex) { rsvpCurrent!.Text = ex.Message; }
+            };
+            return button;
+        }
+    }
+
+    /// <summary>"#rrggbb" or "#aarrggbb"; anything else gives the app green.</summary>
+    internal static Windows.UI.Color ColorFromHex(string hex)
+    {
+        var h = (hex ?? "").Trim().TrimStart('#');
+        if (h.Length == 6) h = "ff" + h;
+        return h.Length == 8 && uint.TryParse(h, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var v)
+            ? Windows.UI.Color.FromArgb((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v)
+            : Windows.UI.Color.FromArgb(255, 8, 122, 85);
+    }
+
+    private static string FormatAttendee(CalendarAttendee a) =>
+        (string.IsNullOrWhiteSpace(a.Name) ? a.Email : $"{a.Name} <{a.Email}>")
+        + (a.Status is "" or "needs-action" ? "" : "  · " + a.Status);
+
+    private static StackPanel RowOf(params UIElement[] items)
+    {
+        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        foreach (var item in items) row.Children.Add(item);
+        return row;
+    }
+
+    // The organizer's copy carries the host link; everyone else joins through the guest link.
+    private static async Task JoinCalendarMeetingAsync(CalendarMeeting meeting) =>
+        await Windows.System.Launcher.LaunchUriAsync(new Uri(string.IsNullOrEmpty(meeting.HostUrl) ? meeting.JoinUrl : meeting.HostUrl));
+
+    private static CalendarEvent CloneCalendarEvent(CalendarEvent ev) =>
+        JsonSerializer.Deserialize<CalendarEvent>(JsonSerializer.Serialize(ev))!;
+
+    /// <summary>
+    /// Deletes one occurrence ("this") or it and every later one ("following") of a series. The
+    /// series is ended a minute before the occurrence; for "this" it resumes at the next occurrence
+    /// as a new event. When nothing is left before the occurrence the event is deleted, and its
+    /// hosted meeting cancelled if cancelMeeting is set and no resumed part still uses it.
+    /// </summary>
+    private static async Task DeleteSeriesScopeAsync(MailSession session, CalendarEvent ev, DateTime occurrenceStartLocal, string scope, bool cancelMeeting)
+    {
+        long occMs = new DateTimeOffset(occurrenceStartLocal).ToUnixTimeMilliseconds();
+        CalendarEvent? tail = null;
+        if (scope == "this")
+        {
+            var after = RenteMex.Calendar.CalendarMath.UtcToWall(occMs, ev.Timezone).AddMinutes(1);
+            var next = RenteMex.Calendar.CalendarMath.OccurrencesBetween([ev], after, after.AddYears(2)).FirstOrDefault(o => o.Start >= after);
+            if (next.Event is not null)
+            {
+                tail = CloneCalendarEvent(ev);
+                tail.Id = "evt_" + Guid.NewGuid().ToString("N")[..16];
+                tail.SourceEventId = ev.SourceEventId + "-tail";
+                tail.StartMs = RenteMex.Calendar.CalendarMath.WallTimeToUtcMs(next.Start, ev.Timezone);
+                tail.EndMs = RenteMex.Calendar.CalendarMath.WallTimeToUtcMs(next.End, ev.Timezone);
+                tail.CreatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            }
+        }
+        if (occMs <= ev.StartMs)
+        {
+            if (cancelMeeting && tail is null) await session.CancelCalendarMeetingAsync(ev);
+            session.DeleteCalendar(ev.Id);
+        }
+        else
+        {
+            ev.RecurrenceUntil = DateTimeOffset.FromUnixTimeMilliseconds(occMs - 60_000).ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
+            ev.Sequence++;
+            ev.UpdatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            session.UpsertCalendar(ev);
+        }
+        if (tail is not null) session.UpsertCalendar(tail);
     }
 }

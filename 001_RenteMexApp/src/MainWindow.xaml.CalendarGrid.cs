@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.UI;
@@ -10,6 +11,7 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using RenteMex.Calendar;
+using RenteMex.Session;
 using RenteMex.Vault;
 using Windows.UI;
 
@@ -64,7 +66,7 @@ public sealed partial class MainWindow
                 Text = day.Day.ToString(),
                 FontSize = today ? (double)14 : 13,
                 FontWeight = FontWeights.SemiBold,
-                Foreground = new SolidColorBrush(Colors.White),
+                Foreground = new SolidColorBrush(Microsoft.UI.Colors.White),
                 HorizontalAlignment = HorizontalAlignment.Center,
             };
             if (today)
@@ -357,7 +359,7 @@ public sealed partial class MainWindow
         {
             Text = text,
             FontSize = 11,
-            Foreground = new SolidColorBrush(Colors.White),
+            Foreground = new SolidColorBrush(Microsoft.UI.Colors.White),
             TextTrimming = TextTrimming.CharacterEllipsis,
             TextWrapping = TextWrapping.NoWrap,
             MaxLines = 1,
@@ -368,7 +370,7 @@ public sealed partial class MainWindow
             // event at that spot.
             e.Handled = true;
             var session = CalendarSession;
-            if (session is not null) await ShowEventEditor(session, occ.Event, occ.Start);
+            if (session is not null) await EditEventAsync(session, occ.Event, occ.Start);
         };
         return border;
     }
@@ -423,6 +425,128 @@ public sealed partial class MainWindow
     {
         var session = CalendarSession;
         if (session is null) { await NeedAccount(); return; }
-        await ShowEventEditor(session, null, startLocal);
+        await EditEventAsync(session, null, startLocal);
+    }
+
+    /// <summary>The account picked in the calendar's account box, else the active one.</summary>
+    private MailSession? CalendarSession => SessionFor(CalendarAccountBox);
+
+    private Brush NowLineBrush { get; } = new SolidColorBrush(Color.FromArgb(255, 10, 111, 80));
+
+    private void PaintCalendarAccounts() => PaintAccountBox(CalendarAccountBox);
+
+    private void OnCalendarAccountChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (!_paintingAccounts) RebuildCalendar();
+    }
+
+    // Month view: seven equal columns under the weekday header (weeks start on Sunday, as in
+    // CalendarMath.MonthDays) and equal-height weeks that fill the grid.
+    private void SizeCalendarGrid()
+    {
+        if (MonthWeekdays.Children.Count == 0)
+        {
+            for (int i = 0; i < 7; i++)
+            {
+                var name = new TextBlock
+                {
+                    Text = CultureInfo.CurrentCulture.DateTimeFormat.AbbreviatedDayNames[i],
+                    FontSize = 11,
+                    HorizontalAlignment = HorizontalAlignment.Center,
+                    Margin = new Thickness(0, 4, 0, 4),
+                };
+                Grid.SetColumn(name, i);
+                MonthWeekdays.Children.Add(name);
+            }
+        }
+        if (CalendarGrid.ItemsPanelRoot is not ItemsWrapGrid panel || CalendarGrid.ActualWidth <= 0) return;
+        int weeks = Math.Max(1, (_days.Count + 6) / 7);
+        panel.ItemWidth = Math.Floor((CalendarGrid.ActualWidth - 1) / 7);
+        panel.ItemHeight = Math.Max(40, Math.Floor(CalendarGrid.ActualHeight / weeks));
+    }
+
+    private void OnCalendarGridSizeChanged(object sender, SizeChangedEventArgs e)
+    {
+        if (_calendarView == "month") SizeCalendarGrid();
+    }
+
+    // Day columns follow the scroller's width, so a new width redraws the hour grid.
+    private void OnHourScrollerSizeChanged(object sender, SizeChangedEventArgs e)
+    {
+        if (e.NewSize.Width != e.PreviousSize.Width) PaintHourGrid(CalendarSession?.Store.CalendarEvents ?? []);
+    }
+
+    // A new event on the selected day, at the next full hour.
+    private async void OnAddEvent(object sender, RoutedEventArgs e) =>
+        await QuickAddEvent(_calendarSelected.Date.AddHours(Math.Min(23, DateTime.Now.Hour + 1)));
+
+    private async void OnEventSelected(object sender, ItemClickEventArgs e)
+    {
+        if (e.ClickedItem is SimpleRow { Tag: CalendarEvent ev } && CalendarSession is { } session)
+            await EditEventAsync(session, ev, _calendarSelected);
+    }
+
+    // Right-click on an event row: open it, or delete it (a series goes whole; the editor offers
+    // the narrower scopes).
+    private void OnEventMenu(object sender, RightTappedRoutedEventArgs e)
+    {
+        if (e.OriginalSource is not FrameworkElement { DataContext: SimpleRow { Tag: CalendarEvent ev } } target
+            || CalendarSession is not { } session) return;
+        var open = new MenuFlyoutItem { Text = "Open" };
+        open.Click += async (_, _) => await EditEventAsync(session, ev, _calendarSelected);
+        var delete = new MenuFlyoutItem { Text = "Delete" };
+        delete.Click += async (_, _) =>
+        {
+            if (!await Confirm("Delete event", $"Delete “{ev.Title}”?", "Delete")) return;
+            try
+            {
+                // The hosted meeting is cancelled while the event that references it still exists.
+                await session.CancelCalendarMeetingAsync(ev);
+                session.DeleteCalendar(ev.Id);
+            }
+            catch (Exception ex) { ShowErrorToast(ex.Message); }
+        };
+        new MenuFlyout { Items = { open, delete } }.ShowAt(target, e.GetPosition(target));
+        e.Handled = true;
+    }
+}
+
+/// <summary>One day of the month grid; the template shows ToString(): the day, up to three events and "+n more".</summary>
+public sealed class CalendarCell
+{
+    public DateTime Date { get; set; }
+    public string Day { get; set; } = "";
+    public string Key { get; set; } = "";
+    public bool InMonth { get; set; }
+    public bool IsToday { get; set; }
+    public bool IsSelected { get; set; }
+    public int EventCount { get; set; }
+    public string Event1 { get; set; } = "";
+    public string Event2 { get; set; } = "";
+    public string Event3 { get; set; } = "";
+    public string MoreText { get; set; } = "";
+    public Brush? EventBrush1 { get; set; }
+    public Brush? EventBrush2 { get; set; }
+    public Brush? EventBrush3 { get; set; }
+
+    /// <summary>An event's chip colour: its "#rrggbb", the names "green" and "teal", else the app green.</summary>
+    public static Brush BrushForEvent(string? color) =>
+        new SolidColorBrush(MainWindow.ColorFromHex(color switch { "green" => "#188038", "teal" => "#00796b", _ => color ?? "" }));
+
+    public override string ToString() =>
+        string.Join("\n", new[] { (IsToday ? "● " : "") + (IsSelected ? $"[{Day}]" : Day), Event1, Event2, Event3, MoreText }.Where(t => t.Length > 0));
+}
+
+/// <summary>Places elements on the hour grid's Canvas.</summary>
+internal static class TimedGridLayout
+{
+    /// <summary>Sets Canvas.Left/Top, Width and Height (NaN sizes to content); returns the element.</summary>
+    public static T At<T>(T el, double left, double top, double width, double height) where T : FrameworkElement
+    {
+        Canvas.SetLeft(el, left);
+        Canvas.SetTop(el, top);
+        el.Width = width;
+        el.Height = height;
+        return el;
     }
 }

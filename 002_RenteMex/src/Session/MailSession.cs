@@ -599,17 +599,22 @@ public sealed partial class MailSession
     {
         var receivedAt = PacketRelayReceivedAt(packet);
         var seen = Store.SeenOperations;
+        MailMessage? arrived = null;
         // Import, cursor update and save happen as one step with respect to other code that locks
         // the store.
         lock (Store)
         {
+            var before = Store.Messages.Count;
             ImportPacket(packet, seen);
+            if (Store.Messages.Count > before) arrived = Store.Messages[^1];
             // The cursor only ever moves forward.
             if (receivedAt > Store.Cursor) Store.Cursor = receivedAt;
             Store.Save();
         }
-        // Listeners are notified after the lock is released.
+        // Listeners are notified after the lock is released; a pushed arrival is new mail as a
+        // polled one is.
         Raise();
+        if (arrived is { Unread: true, Outgoing: false }) NewMail?.Invoke(this, arrived);
     }
 
     public Mesh.MiniNodeMesh? MiniNode => _miniNode;
