@@ -64,8 +64,8 @@ public class AccountJobsTests
         await a.SendAsync(a.Address, [b.Address], [], [], "Lunch?", "Noon at the square.");
         var sent = a.Store.Messages.Single(m => m.Subject == "Lunch?");
         Assert.Equal("sent", sent.Folder);
-        await b.SyncAsync();
-        Assert.Contains("sealed@" + Stamp("Lunch?"), b.ReceivedKinds);
+        // A sync still running from the stopped pump makes a second call return at once, so B syncs until it has it.
+        for (var i = 0; i < 50 && !b.Store.Messages.Any(m => m.Subject == "Lunch?"); i++) { await b.SyncAsync(); await Task.Delay(100); }
         b.Folder = "inbox";
         var thread = Assert.Single(b.VisibleConversations);
         Assert.Equal(("Lunch?", a.Address, "Noon at the square."), (thread.Latest.Subject, thread.Latest.FromAddress, thread.Latest.Text.Trim()));

@@ -42,6 +42,8 @@ public sealed partial class MailSession
             {
                 var pr = PacketRelayReceivedAt(packet);
                 if (pr > max) max = pr;
+                // A packet the /mesh socket already pushed is not imported a second time.
+                if (packet.Str("id") is { Length: > 0 } packetId && !TryMarkPushSeen(packetId)) continue;
                 // The counts and the flag signature are taken before the import. They are compared
                 // afterwards to decide whether this packet counts as new, because `ImportPacket`
                 // returns nothing.

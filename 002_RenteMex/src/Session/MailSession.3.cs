@@ -282,7 +282,8 @@ public sealed partial class MailSession
         // A failure seen after processing the outbox is reported with the last session error, if
         // one exists.
         if (delivered?.Status == "failed") throw new SeltaniaException(Error ?? "Mail was not accepted.");
-        message.Status = delivered?.Status == "failed" ? "failed" : "sent";
+        // A receipt pushed back while the outbox ran has already moved the status on; it stays.
+        if (message.Status is "queued" or "scheduled") message.Status = delivered?.Status == "failed" ? "failed" : scheduled ? "scheduled" : "sent";
         Store.Save();
         Raise();
     }

@@ -349,6 +349,8 @@ public sealed partial class MailSession
                 else if (!await TryLanFirstSendAsync(packet, ct))
                     await _mesh.SendPacketAsync(packet, ct);
                 Store.RemoveOutbox(id);
+                // A scheduled message leaves Scheduled once its packet has gone out.
+                if (sendAt > 0 && Store.Messages.FirstOrDefault(m => m.Id == item["messageId"]?.ToString()) is { Status: "scheduled" } due) due.Status = "sent";
             }
             catch (Exception ex)
             {

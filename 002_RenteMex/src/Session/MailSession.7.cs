@@ -404,7 +404,7 @@ public sealed partial class MailSession
                 var existing = Store.CalendarEvents[index];
                 // Ignore a stale (lower sequence) update so a late delivery
                 // doesn't roll a meeting back to an earlier version.
-                if (existing.Sequence > incoming.Sequence && existing.UpdatedAt > incoming.UpdatedAt)
+                if (existing.Sequence > incoming.Sequence)
                     continue;
                 var hostExisting = !string.IsNullOrEmpty(existing.Meeting?.HostToken)
                     || !string.IsNullOrEmpty(existing.Meeting?.HostUrl)

@@ -181,13 +181,13 @@ private static List<MailAttachment> PrepareAttachments(IEnumerable<MailAttachmen
             // The size stays unknown when the inline data is not valid base64.
             try { att.Size = Convert.FromBase64String(att.DataB64).Length; } catch { }
         }
-        // Mode and chunk size are reset here whatever the caller set. This includes the 20 KB
-        // chunk size that AttachmentFromFile gives to larger files.
+        // Mode and chunk size are reset here whatever the caller set; the chunk size is the 20 KB
+        // the mail and chat chunk senders use, so the total announced here matches theirs.
         att.Mode = att.HasInline ? "inline" : "chunked";
-        att.ChunkSize = 1024 * 32;
+        att.ChunkSize = 1024 * 20;
         // An unknown size (0) still yields one chunk. Example: 100000 bytes gives ceil(100000 /
-        // 32768) = 4 chunks.
-        att.TotalChunks = Math.Max(1, (int)Math.Ceiling(Math.Max(1L, att.Size) / (double)(1024 * 32)));
+        // 20480) = 5 chunks.
+        att.TotalChunks = Math.Max(1, (int)Math.Ceiling(Math.Max(1L, att.Size) / (double)(1024 * 20)));
     }
     return prepared;
 }
