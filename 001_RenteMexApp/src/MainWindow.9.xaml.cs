@@ -314,7 +314,8 @@ public sealed partial class MainWindow
             if (string.IsNullOrEmpty(ev.Organizer))
                 ev.Organizer = session.Address;
             // A new event's source id comes from its local id, so it stays the same across later
-            // edits.
+            // edits. The id is given here, before the source id is built from it.
+            if (string.IsNullOrEmpty(ev.Id)) ev.Id = "evt_" + Guid.NewGuid().ToString("N")[..16];
             ev.SourceEventId = existing?.SourceEventId ?? (ev.Id + "@seltania.com");
             ev.CreatedAt = existing?.CreatedAt ?? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             ev.UpdatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();

@@ -24,6 +24,7 @@ public sealed class StubFixture : IDisposable
         Url = App.Urls.First();
         Environment.SetEnvironmentVariable("RENTEMEX_CONTROL_URL", Url);
         Environment.SetEnvironmentVariable("RENTEMEX_HOSTED_API", Url);
+        Environment.SetEnvironmentVariable("RENTEMEX_LAN_BROADCAST", "0");
     }
 
     /// <summary>Points LocalApplicationData at a fresh folder (a new, empty device).</summary>

@@ -424,6 +424,8 @@ public sealed class MiniNodeMesh : IAsyncDisposable
 
         private static IEnumerable<string> BroadcastAddresses()
         {
+            // RENTEMEX_LAN_BROADCAST=0 keeps the beacon on this machine (it always goes to 127.0.0.1 too).
+            if (Environment.GetEnvironmentVariable("RENTEMEX_LAN_BROADCAST") == "0") yield break;
             foreach (var ni in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
             {
                 if (ni.OperationalStatus != System.Net.NetworkInformation.OperationalStatus.Up ||
