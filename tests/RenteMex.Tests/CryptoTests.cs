@@ -68,7 +68,7 @@ public class CryptoTests
     }
 
     [Fact]
-    public void RegistrationSignatureFollowsContractAndBreaksOnChange()
+    public void RegistrationSignatureChecksOutForAServer_AndBreaksOnChange()
     {
         var registration = Wire(SeltaniaCrypto.CreateRegistrationPacket(SeltaniaCrypto.CreateHostedProfile("z@x.org", "Zoë")));
         Assert.True(Verify(registration, "seltania-register-v1"));
@@ -76,7 +76,7 @@ public class CryptoTests
         Assert.False(Verify(registration, "seltania-register-v1"));
     }
 
-    // Rebuilds the contract's signed bytes: purpose + "\n" + keys sorted ordinally, signature left out.
+    // Rebuilds the signed bytes a server checks: purpose + "\n" + keys sorted ordinally, signature left out.
     static bool Verify(JsonObject message, string purpose)
     {
         static JsonNode? Sort(JsonNode? n) => n switch
