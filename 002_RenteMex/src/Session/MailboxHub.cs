@@ -90,7 +90,7 @@ public sealed class MailboxHub
             Sessions.Remove(accountId);
         }
         // A locked account has no open session, but the mail stored here goes all the same.
-        else if (new Vault.VaultStore(accountId) is var vault && File.Exists(vault.VaultPath)) vault.Clear();
+        else new Vault.VaultStore(accountId).Clear();
         // The token and registry entry are deleted even when the account is locked and has no open
         // session.
         CredentialStore.DeleteToken(accountId);
