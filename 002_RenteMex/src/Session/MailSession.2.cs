@@ -57,7 +57,8 @@ public sealed partial class MailSession
                     // Kinds are recorded even when the import later throws, so a failed packet
                     // still shows up in `_receivedKinds`.
                     if (kind.Length > 0) _receivedKinds.Add($"{kind}@{pr}");
-                    ImportPacket(packet, seen);
+                    // Locked as a pushed import is, so the two never import into the store at once.
+                    lock (Store) ImportPacket(packet, seen);
                 }
                 catch { /* skip bad packet */ }
                 // When the message count grew, the last stored message is treated as the arrival.
