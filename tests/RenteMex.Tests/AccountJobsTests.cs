@@ -24,9 +24,12 @@ public class AccountJobsTests
     {
         using var fx = new StubFixture();
         var words = StubFixture.NewWords();
-        var original = await fx.CreateMeshAsync(fx.Hub(), "carol", words);
-        original.StopPump();
-        fx.NewDataDir();
+        var first = fx.Hub();
+        var original = await fx.CreateMeshAsync(first, "carol", words);
+        // Removing the account here leaves no vault, token or registry entry, as on a new device;
+        // switching the process-wide data folder instead could race the session's last save.
+        first.Remove(original.AccountId);
+        Assert.False(File.Exists(original.Store.VaultPath));
         var hub = fx.Hub();
         await hub.RecoverMeshAsync(words);
         Assert.Equal((original.AccountId, "carol@seltania.com"), (hub.Active!.AccountId, hub.Active.Address));
