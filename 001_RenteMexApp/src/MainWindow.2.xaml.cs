@@ -74,13 +74,15 @@ public sealed partial class MainWindow : Window
         Activated += OnWindowActivated;
         Closed += (_, _) => { _reminderPump.Stop(); PersistPrefs(flush: true); };
         Refresh();
-        _prefsReady = true;
         _reminderPump.Start();
         CheckForDesktopUpdateAsync();
     }
 
     public void AfterAccountsRestored()
     {
+        // Prefs are written only from here on: an earlier save (the first SizeChanged) would put
+        // the default space over the saved one before it is read below.
+        _prefsReady = true;
         if (!string.IsNullOrEmpty(_prefs.AccountId) && _hub.Sessions.ContainsKey(_prefs.AccountId))
         {
             _hub.Select(_prefs.AccountId);
@@ -404,7 +406,8 @@ public sealed partial class MainWindow : Window
             {
                 RebuildSettings();
             }
-            ApplySpace(space);
+            // While File shows, the hub is mail: applying it would close the backstage.
+            if (FileBackstage.Visibility != Visibility.Visible) ApplySpace(space);
             PaintRibbon();
             if (FileBackstage.Visibility == Visibility.Visible)
             {

@@ -157,6 +157,9 @@ public sealed partial class MainWindow : Window
         // here when no field has focus.
         if (e.Key == VirtualKey.N && !ctrl) { OnCompose(sender, e); e.Handled = true; return; }
         if (ctrl && e.Key == VirtualKey.N) { OnCompose(sender, e); e.Handled = true; return; }       // compose shortcut reachable everywhere
+        // Mail keys act on the mail list, so only while Mail shows.
+        if (MailWorkspace.Visibility != Visibility.Visible && (e.Key is VirtualKey.J or VirtualKey.K or VirtualKey.E or VirtualKey.Delete
+            or VirtualKey.A or VirtualKey.U or VirtualKey.S || ctrl && e.Key == VirtualKey.R)) return;
         if (e.Key == VirtualKey.J) { MoveThreadSelection(1); e.Handled = true; return; }             // next/previous thread
         if (e.Key == VirtualKey.K) { MoveThreadSelection(-1); e.Handled = true; return; }
         if (e.Key == VirtualKey.E) { OnArchive(sender, e); e.Handled = true; return; }                 // archive
@@ -214,6 +217,8 @@ public sealed partial class MainWindow : Window
         // clicks on the same space do no work.
         if (changed && !_refreshing)
         {
+            // Mail is rebuilt by Refresh, which holds back the selection events while it does.
+            if (hub == "mail") Refresh();
             if (hub == "contacts") { PaintContactsAccounts(); RebuildContacts(); }
             if (hub == "messages") RebuildChat();
             if (hub == "calendar") { PaintCalendarAccounts(); RebuildCalendar(); }
@@ -234,7 +239,9 @@ public sealed partial class MainWindow : Window
     {
         SettingsAccount.Text = Session == null ? "No account selected." : $"{Session.Address}  ·  {Session.Record.Kind}";
         // The lists are cleared first so a rebuild never appends duplicates; the account list is
-        // filled even with no session.
+        // filled even with no session. Each keeps its pick: the alias by address, the others by text.
+        var pickedAlias = Session == null ? null : SelectedAlias(Session)?.Address;
+        string? pickedSender = BlockedList.SelectedItem as string, pickedAccount = AccountList.SelectedItem as string;
         AliasList.Items.Clear(); BlockedList.Items.Clear(); RuleList.Items.Clear(); AccountList.Items.Clear();
         if (Session != null)
         {
@@ -244,8 +251,11 @@ public sealed partial class MainWindow : Window
             AutoTrash.IsChecked = Session.Store.Settings.AutoPurgeTrashAfterDays == 30;
             foreach (var sender in Session.Store.Settings.BlockedSenders) BlockedList.Items.Add(sender);
             foreach (var rule in Session.Store.Settings.Rules) RuleList.Items.Add(rule.FromContains + " → " + rule.MoveTo);
+            AliasList.SelectedIndex = Session.Store.Aliases.FindIndex(a => a.Address == pickedAlias);
+            BlockedList.SelectedIndex = Session.Store.Settings.BlockedSenders.IndexOf(pickedSender!);
         }
         foreach (var account in _hub.Accounts) AccountList.Items.Add(account.Address);
+        AccountList.SelectedIndex = _hub.Accounts.Select(a => a.Address).ToList().IndexOf(pickedAccount!);
     }
 
     // ────────── Error / notification toast (pushed from any surface) ──────────

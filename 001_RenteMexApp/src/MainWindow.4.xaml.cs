@@ -259,9 +259,8 @@ public sealed partial class MainWindow : Window
     {
         var row = (sender as FrameworkElement)?.DataContext as ConversationItem;
         var ids = SelectedRows().Where(r => r.Draft is null).Select(r => r.ThreadId).Distinct().ToList();
-        // The row under the pointer is dragged even when it is not part of the selection, and it
-        // goes first; drafts and headers are never added.
-        if (row is not null && !row.IsHeader && row.Draft is null && !ids.Contains(row.ThreadId)) ids.Insert(0, row.ThreadId);
+        // A row outside the selection is dragged alone; drafts and headers are never added.
+        if (row is not null && !row.IsHeader && row.Draft is null && !ids.Contains(row.ThreadId)) ids = [row.ThreadId];
         if (ids.Count == 0) { e.Cancel = true; return; }
         _dragThreadIds = ids;
         // Recorded so CanDropOn can refuse folders of other accounts while this drag is in flight.
@@ -270,6 +269,9 @@ public sealed partial class MainWindow : Window
         e.Data.SetText("rentemex-threads");
         e.AllowedOperations = DataPackageOperation.Move;
     }
+
+    // A drag that ends anywhere (a drop elsewhere, Esc) leaves no ids for the next drop.
+    private void OnThreadRowDropCompleted(UIElement sender, DropCompletedEventArgs e) { _dragThreadIds.Clear(); _dragAccountId = ""; }
 
     private void OnFolderItemDragOver(object sender, DragEventArgs e)
     {
@@ -322,14 +324,12 @@ public sealed partial class MainWindow : Window
         // CanDropOn is checked again here because a drop can arrive without a preceding DragOver
         // on this target; the session lookup also ties the move to the folder's own account.
         if (!CanDropOn(target) || target == null || !_hub.Sessions.TryGetValue(target.AccountId, out var session)) return;
-        // Ids captured at drag start win; the current selection is used only when a drop arrives
-        // with no recorded drag, for example after the list was rebuilt mid-drag.
-        var ids = _dragThreadIds.Count > 0
-            ? _dragThreadIds.ToList()
-            : SelectedRows().Where(r => r.Draft is null).Select(r => r.ThreadId).ToList();
+        // Only the ids captured at drag start move; a drop with no recorded drag (a file from
+        // Explorer) moves nothing.
+        var ids = _dragThreadIds.ToList();
         // Cleared before any early return so a finished or rejected drop never leaks ids into the
         // next one.
-        _dragThreadIds.Clear();
+        _dragThreadIds.Clear(); _dragAccountId = "";
         if (ids.Count == 0) return;
         // The folder's account is made active before moving, so the refresh that follows shows the
         // mailbox the threads landed in.
@@ -350,15 +350,16 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Virtual views (unread, starred, snoozed, scheduled) are filters, not storage folders, so
-    /// they never accept a move. An empty drag account means no drag is in progress and any
-    /// account's folder qualifies; otherwise threads may only move within their own account.
+    /// Virtual views (unread, starred, snoozed, scheduled) are filters, not storage folders, and
+    /// Sent Items and Drafts take no moved threads, so they never accept a move. An empty drag
+    /// account means no drag is in progress and any account's folder qualifies; otherwise threads
+    /// may only move within their own account.
     /// </summary>
     private bool CanDropOn(FolderItem? target) => target != null
         && !target.IsHeader
         && !target.IsAccount
         && !string.IsNullOrEmpty(target.Folder)
-        && target.Folder is not "unread" and not "starred" and not "snoozed" and not "scheduled"
+        && target.Folder is not "unread" and not "starred" and not "snoozed" and not "scheduled" and not "sent" and not "drafts"
         && (_dragAccountId.Length == 0 || _dragAccountId.Equals(target.AccountId, StringComparison.Ordinal));
 
     private FolderItem? FolderAtPoint(Windows.Foundation.Point point)
@@ -393,7 +394,7 @@ public sealed partial class MainWindow : Window
         if (!item.IsAccount) return;
         if (_expandedAccounts.Contains(item.AccountId)) _expandedAccounts.Remove(item.AccountId);
         else _expandedAccounts.Add(item.AccountId);
-        _hub.Select(item.AccountId);
+        // The open mailbox and message stay; a folder row of the other account switches to it.
         RequestRefresh();
     }
 
@@ -499,7 +500,8 @@ public sealed partial class MainWindow : Window
                 // row's cached copy is the fallback.
                 current.Conversation = Session.Conversation(current.ThreadId) ?? current.Conversation;
                 _selected = current.Conversation ?? _selected;
-                PaintStatus();
+                // MarkThreadRead raises no Changed; the refresh repaints the row without its dot.
+                Refresh();
             }
             finally { _markingRead = false; }
         }

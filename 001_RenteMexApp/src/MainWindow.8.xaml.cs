@@ -57,13 +57,14 @@ public sealed partial class MainWindow : Window
             await none.ShowAsync();
             return;
         }
-        // A mail link opens a new message instead of the browser; only the address before '?' is
-        // used, so any subject or body in the link is dropped.
+        // A mail link opens a new message instead of the browser, with the link's subject and body
+        // (lists match on them, e.g. subject=unsubscribe-<token>).
         if (url.StartsWith("mailto:", StringComparison.OrdinalIgnoreCase))
         {
-            var rest = url["mailto:".Length..];
-            var to = rest.Split('?')[0];
-            new ComposeWindow(Session, "new", null, null, to).Activate();
+            var parts = url["mailto:".Length..].Split('?', 2);
+            string Field(string name) => Uri.UnescapeDataString(parts.Length < 2 ? "" : parts[1].Split('&').Select(p => p.Split('=', 2))
+                .FirstOrDefault(p => p.Length == 2 && p[0].Equals(name, StringComparison.OrdinalIgnoreCase))?[1] ?? "");
+            new ComposeWindow(Session, "new", null, new MailDraft { To = Uri.UnescapeDataString(parts[0]), Subject = Field("subject"), Html = HtmlText.AsHtml(Field("body")) }).Activate();
             return;
         }
         bool failed = false;

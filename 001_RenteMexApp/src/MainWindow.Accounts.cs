@@ -60,6 +60,8 @@ public sealed partial class MainWindow
             {
                 await (mode.SelectedIndex switch
                 {
+                    // Blank words would make an account that anyone can recover.
+                    not 2 when string.IsNullOrWhiteSpace(words.Text) => throw new SeltaniaException("Enter the recovery words."),
                     0 => _hub.CreateMeshAsync(words.Text.Trim(), user.Text.Trim(), name.Text.Trim(),
                         string.IsNullOrWhiteSpace(premium.Text) ? null : premium.Text.Trim()),
                     1 => _hub.RecoverMeshAsync(words.Text.Trim()),
@@ -74,8 +76,11 @@ public sealed partial class MainWindow
             }
             deferral.Complete();
         };
-        // The hub selects the new account and raises Changed, which refreshes the window.
-        if (await dlg.ShowAsync() == ContentDialogResult.Primary) ApplySpace("mail");
+        // The hub selects the new account; the other account's open message closes.
+        if (await dlg.ShowAsync() != ContentDialogResult.Primary) return;
+        _selected = null; _selectedDraft = null; _selectedThreadId = "";
+        ApplySpace("mail");
+        RequestRefresh();
     }
 
     // Removes the account picked in the Settings list (same order as _hub.Accounts), else the

@@ -111,6 +111,9 @@ public sealed partial class MainWindow : Window
 
     private void OpenDock(string mode, MailMessage? source, MailDraft? draft = null)
     {
+        // What is being written in the dock is kept as a draft before the dock is filled again.
+        DockBody.Document.GetText(TextGetOptions.None, out var typed);
+        if (ComposeHost.Visibility == Visibility.Visible && !string.IsNullOrWhiteSpace(DockTo.Text + DockCc.Text + DockSubject.Text + typed)) OnDockDraft(this, new RoutedEventArgs());
         _dockMode = mode;
         _dockThreadId = source?.ThreadKey ?? draft?.ThreadId ?? "";
         _dockDraftId = draft?.Id ?? "";
@@ -145,13 +148,16 @@ public sealed partial class MainWindow : Window
 
     private string DockHtml() => RichHtml.From(DockBody) + _pendingHtml;
 
-    // A forward sends the original's files along.
+    // The draft the dock continues, as saved: its Bcc, From and files, which the dock does not show.
+    private MailDraft? DockSaved() => Session?.Store.Drafts.FirstOrDefault(d => d.Id == _dockDraftId);
+
+    // A forward sends the original's files along; a continued draft keeps its own.
     private List<MailAttachment> DockAttachments() =>
-        _dockMode == "forward" ? Session?.Conversation(_dockThreadId)?.Latest.Attachments.ToList() ?? [] : [];
+        _dockMode == "forward" ? Session?.Conversation(_dockThreadId)?.Latest.Attachments.ToList() ?? [] : DockSaved()?.Attachments.ToList() ?? [];
 
     private MailDraft DockDraft() => new()
     {
-        Id = _dockDraftId, ThreadId = _dockThreadId, From = Session!.Address,
+        Id = _dockDraftId, ThreadId = _dockThreadId, From = DockSaved()?.From is { Length: > 0 } savedFrom ? savedFrom : Session!.Address, Bcc = DockSaved()?.Bcc ?? "",
         To = DockTo.Text, Cc = DockCc.Text, Subject = DockSubject.Text, Html = DockHtml(), Attachments = DockAttachments()
     };
 
@@ -160,8 +166,9 @@ public sealed partial class MainWindow : Window
         if (Session is null) return;
         try
         {
-            Session.QueueSend(Session.Address, ComposeWindow.Split(DockTo.Text), ComposeWindow.Split(DockCc.Text), [],
-                DockSubject.Text, DockHtml(), _dockThreadId, _dockDraftId, 0, DockAttachments());
+            var d = DockDraft();
+            Session.QueueSend(d.From, ComposeWindow.Split(d.To), ComposeWindow.Split(d.Cc), ComposeWindow.Split(d.Bcc),
+                d.Subject, d.Html, d.ThreadId, d.Id, 0, d.Attachments);
             CloseDock();
         }
         catch (Exception ex)

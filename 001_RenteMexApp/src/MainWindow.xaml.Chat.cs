@@ -77,6 +77,8 @@ public sealed partial class MainWindow
     {
         PaintAccountBox(ChatAccountBox);
         var rows = (ChatSession?.Store.ChatThreads ?? [])
+            .Where(t => _chatQuery.Length == 0
+                || $"{ChatTitle(t)} {t.PeerAddress} {t.LastPreview}".Contains(_chatQuery, StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(t => t.UpdatedAt)
             .Select(t => new SimpleRow
             {
