@@ -11,7 +11,7 @@ LOCAL = "using:RenteMex.App"
 EVENTS = {"Click", "Checked", "Unchecked", "Toggled", "Loaded", "Unloaded", "SelectionChanged",
           "TextChanged", "QuerySubmitted", "SuggestionChosen", "ItemClick", "Tapped", "DoubleTapped",
           "RightTapped", "KeyDown", "KeyUp", "SizeChanged", "DragOver", "DragEnter", "DragLeave",
-          "Drop", "DragStarting", "ContainerContentChanging", "PointerPressed", "PointerEntered",
+          "Drop", "DropCompleted", "DragStarting", "ContainerContentChanging", "PointerPressed", "PointerEntered",
           "PointerExited", "ValueChanged", "DateChanged", "TimeChanged", "Activated", "Closed",
           "GotFocus", "LostFocus", "Opened", "ItemInvoked"}
 TEMPLATES = ("DataTemplate", "ControlTemplate", "ItemsPanelTemplate")
