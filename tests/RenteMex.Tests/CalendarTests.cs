@@ -1,3 +1,4 @@
+using System.Text;
 using RenteMex.Calendar;
 using RenteMex.Vault;
 using Xunit;
@@ -9,14 +10,20 @@ public class CalendarTests
     static long Ms(string iso) => DateTimeOffset.Parse(iso).ToUnixTimeMilliseconds();
 
     [Fact]
-    public void Recurrence_StopsAtUntil_AndMonthlyClampCarriesForward()
+    public void Recurrence_StopsAtUntilInTheEventsZone_MonthEndReturns_OldSeriesReachTheRange()
     {
         var weekly = new CalendarEvent { Id = "w", Timezone = "UTC", StartMs = Ms("2024-01-01T10:00:00Z"), EndMs = Ms("2024-01-01T11:00:00Z"),
             Recurrence = "weekly", RecurrenceUntil = "2024-01-15T10:00:00.000Z" };
         var monthly = new CalendarEvent { Id = "m", Timezone = "UTC", StartMs = Ms("2024-01-31T09:00:00Z"), Recurrence = "monthly" };
         var all = CalendarMath.OccurrencesBetween([weekly, monthly], new DateTime(2024, 1, 1), new DateTime(2024, 4, 1));
         Assert.Equal([1, 8, 15], all.Where(o => o.Event.Id == "w").Select(o => o.Start.Day));
-        Assert.Equal(["01-31", "02-29", "03-29"], all.Where(o => o.Event.Id == "m").Select(o => o.Start.ToString("MM-dd")));
+        Assert.Equal(["01-31", "02-29", "03-31"], all.Where(o => o.Event.Id == "m").Select(o => o.Start.ToString("MM-dd")));
+        // A New York series split on Jan 21 ends a minute before that occurrence, whatever the machine's zone.
+        var split = new CalendarEvent { Id = "ny", Timezone = "America/New_York", StartMs = Ms("2030-01-07T14:00:00Z"), Recurrence = "weekly", RecurrenceUntil = "2030-01-21T13:59:00.000Z" };
+        Assert.Equal([7, 14], CalendarMath.OccurrencesBetween([split], new DateTime(2030, 1, 1), new DateTime(2030, 2, 1)).Select(o => o.Start.Day));
+        var daily = new CalendarEvent { Id = "d", Timezone = "UTC", StartMs = Ms("2028-06-01T08:00:00Z"), Recurrence = "daily" };
+        var since2018 = new CalendarEvent { Id = "s", Timezone = "UTC", StartMs = Ms("2018-01-01T10:00:00Z"), Recurrence = "weekly" };
+        Assert.Equal(["d", "s"], CalendarMath.EventsOnDay([daily, since2018], new DateTime(2030, 1, 7)).Select(o => o.Event.Id));
     }
 
     [Fact]
@@ -37,5 +44,34 @@ public class CalendarTests
         Assert.All(built.Split("\r\n"), line => Assert.True(line.Length <= 75));
         var back = Assert.Single(Ics.Parse(built));
         Assert.Equal((ev.Title, ev.StartMs, ev.EndMs, "weekly"), (back.Title, back.StartMs, back.EndMs, back.Recurrence));
+    }
+
+    [Fact]
+    public void Ics_HonoursTzidAndCount_KeepsAllDayDates_AndText()
+    {
+        var text = "BEGIN:VCALENDAR\r\nBEGIN:VEVENT\r\nUID:z@x\r\nDTSTART;TZID=Europe/Berlin:20250110T090000\r\nDTEND;TZID=Europe/Berlin:20250110T100000\r\n" +
+                   "RRULE:FREQ=WEEKLY;COUNT=3\r\nSUMMARY:C:\\\\new\\\\notes\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n";
+        var ev = Assert.Single(Ics.Parse(text));
+        Assert.Equal((Ms("2025-01-10T08:00:00Z"), "Europe/Berlin", "2025-01-24T08:00:00.000Z", @"C:\new\notes"), (ev.StartMs, ev.Timezone, ev.RecurrenceUntil, ev.Title));
+        Assert.Contains("RRULE:FREQ=WEEKLY;UNTIL=20250124T080000Z", Ics.Build([ev]));
+
+        // A Berlin all-day day as the editor stores it, titled so an emoji meets the fold, through a UTF-8 file.
+        var day = new CalendarEvent { Title = new string('x', 66) + "😀", AllDay = true, Timezone = "Europe/Berlin",
+            StartMs = CalendarMath.WallTimeToUtcMs(new DateTime(2030, 3, 10), "Europe/Berlin"), EndMs = CalendarMath.WallTimeToUtcMs(new DateTime(2030, 3, 11), "Europe/Berlin") };
+        var file = Encoding.UTF8.GetString(Encoding.UTF8.GetBytes(Ics.Build([day])));
+        Assert.Contains("DTSTART;VALUE=DATE:20300310", file);
+        var back = Assert.Single(Ics.Parse(file));
+        Assert.Equal((day.Title, new DateTime(2030, 3, 10), new DateTime(2030, 3, 11)),
+            (back.Title, CalendarMath.UtcToWall(back.StartMs, back.Timezone), CalendarMath.UtcToWall(back.EndMs, back.Timezone)));
+    }
+
+    [Fact]
+    public void Reminders_FindLongLeads_AndEventsInOtherZones()
+    {
+        var now = DateTimeOffset.Parse("2030-01-10T12:00:00Z");
+        CalendarEvent Soon(string id, string zone, double minutes, int reminder) =>
+            new() { Id = id, Timezone = zone, StartMs = now.AddMinutes(minutes).ToUnixTimeMilliseconds(), ReminderMinutes = reminder };
+        var due = CalendarReminders.Due([Soon("twodays", "UTC", 2879, 2880), Soon("tokyo", "Asia/Tokyo", 10, 15), Soon("la", "America/Los_Angeles", 10, 15)], now);
+        Assert.Equal(["la", "tokyo", "twodays"], due.Select(d => d.Occurrence.Event.Id).Order());
     }
 }

@@ -149,25 +149,24 @@ public static class CalendarMath
 
             // Bounded expansion: at most 400 steps, stopping at the event's UNTIL.
             var until = RecurrenceUntilMs(ev);
-            var occStart = eventStart;
-            var occEnd = eventEnd;
+            // Each occurrence is computed from the first one and its step number, so a monthly
+            // event on Jan 31 returns to the 31st after February. Steps begin just before the
+            // range start, so a series begun years ago still reaches it.
+            var step = StepsBefore(eventEnd, start, ev.Recurrence);
+            var occStart = AddRecurrence(eventStart, ev.Recurrence, step);
+            var occEnd = AddRecurrence(eventEnd, ev.Recurrence, step);
             var guard = 0;
-            // Steps count from the event's first occurrence, not from the range start. A series
-            // whose 400th step falls before the range start therefore shows nothing in it: a daily
-            // event begun 500 days ago produces no occurrences today.
             while (occStart < end && guard++ < 400)
             {
                 // An occurrence starting exactly at UNTIL is still shown; only later ones end the
                 // series.
-                if (until is long limit && new DateTimeOffset(occStart).ToUnixTimeMilliseconds() > limit)
+                if (until is long limit && WallTimeToUtcMs(occStart, ev.Timezone) > limit)
                     break;
                 if (occEnd > start && occStart < end)
                     occurrences.Add(new CalendarOccurrence(ev, occStart, occEnd));
-                // Start and end advance separately. AddMonths clamps to the month's last day, and
-                // the clamp carries forward: a monthly event on Jan 31 goes to Feb 28, Mar 28, Apr
-                // 28.
-                occStart = AddRecurrence(occStart, ev.Recurrence);
-                occEnd = AddRecurrence(occEnd, ev.Recurrence);
+                step++;
+                occStart = AddRecurrence(eventStart, ev.Recurrence, step);
+                occEnd = AddRecurrence(eventEnd, ev.Recurrence, step);
             }
         }
 
@@ -233,13 +232,24 @@ public static class CalendarMath
     public static IReadOnlyList<CalendarOccurrence> EventsOnDay(IEnumerable<CalendarEvent> events, DateTime day) =>
         OccurrencesBetween(events, day.Date, day.Date.AddDays(1));
 
-    private static DateTime AddRecurrence(DateTime value, string? recurrence) =>
+    internal static DateTime AddRecurrence(DateTime value, string? recurrence, int steps) =>
         recurrence switch
         {
-            "daily" => value.AddDays(1),
-            "weekly" => value.AddDays(7),
-            "monthly" => value.AddMonths(1),
-            "yearly" => value.AddYears(1),
+            "daily" => value.AddDays(steps),
+            "weekly" => value.AddDays(7.0 * steps),
+            "monthly" => value.AddMonths(steps),
+            "yearly" => value.AddYears(steps),
             _ => value,
         };
+
+    /// <summary>A step number whose occurrence ends before <paramref name="to"/> (0 when none does).</summary>
+    private static int StepsBefore(DateTime from, DateTime to, string? recurrence) =>
+        Math.Max(0, recurrence switch
+        {
+            "daily" => (int)(to - from).TotalDays,
+            "weekly" => (int)(to - from).TotalDays / 7,
+            "monthly" => (to.Year - from.Year) * 12 + to.Month - from.Month,
+            "yearly" => to.Year - from.Year,
+            _ => 0,
+        } - 1);
 }

@@ -27,16 +27,17 @@ public static class CalendarReminders
         // The window is never shorter than one minute.
         var window = Math.Max(60_000, windowMs);
         var rangeStart = now.AddMilliseconds(-window);
-        // Only occurrences within a day of now are examined, so a reminder set more than a day
-        // before its start is never found.
-        var rangeEnd = now.AddDays(1);
+        // Occurrences up to the longest reminder ahead of now are examined, each event's range
+        // read in its own zone like its occurrences.
+        var rangeEnd = now.AddMinutes(events.Max(ev => (int?)ev.ReminderMinutes) ?? 0);
         var due = new List<DueReminder>();
-        foreach (var occ in CalendarMath.OccurrencesBetween(events, rangeStart.LocalDateTime, rangeEnd.LocalDateTime))
+        foreach (var occ in events.SelectMany(ev => CalendarMath.OccurrencesBetween([ev],
+            CalendarMath.UtcToWall(rangeStart.ToUnixTimeMilliseconds(), ev.Timezone), CalendarMath.UtcToWall(rangeEnd.ToUnixTimeMilliseconds(), ev.Timezone))))
         {
             var minutes = occ.Event.ReminderMinutes;
             if (minutes <= 0)
                 continue;
-            var remindAtMs = new DateTimeOffset(occ.Start.AddMinutes(-minutes)).ToUnixTimeMilliseconds();
+            var remindAtMs = CalendarMath.WallTimeToUtcMs(occ.Start.AddMinutes(-minutes), occ.Event.Timezone);
             var nowMs = now.ToUnixTimeMilliseconds();
             // With a 30-minute window at 10:00, a 10:15 start with a 15-minute reminder is due;
             // one whose reminder fell at 9:29 is skipped as too old.
