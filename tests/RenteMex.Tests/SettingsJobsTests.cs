@@ -224,6 +224,7 @@ public class SettingsJobsTests
 
         Assert.Equal(DesktopUpdateCheckResult.Offer, (await new DesktopReleaseChannel(new Serve(Release(key, "0.9.0")), () => pem).CheckAsync("linux", "0.8.1")).Result);
         Assert.Equal(DesktopUpdateCheckResult.Current, (await new DesktopReleaseChannel(new Serve(Release(key, "0.7.0")), () => pem).CheckAsync("linux", "0.8.1")).Result);
+        Assert.Equal(DesktopUpdateCheckResult.Offer, (await new DesktopReleaseChannel(new Serve(Release(key, "1.2.0")), () => pem).CheckAsync("linux", "1.2.0-beta")).Result);
         // As the app builds it: no key passed and none embedded, so even a well-formed offer is refused.
         Assert.Equal(DesktopUpdateCheckResult.BadSignature, (await new DesktopReleaseChannel(new Serve(Release(key, "0.9.0"))).CheckAsync("linux", "0.8.1")).Result);
         Assert.Equal(DesktopUpdateCheckResult.Untrusted, (await channel.CheckAsync("linux", "0.8.1", "http://127.0.0.1:9/release")).Result);

@@ -298,7 +298,8 @@ public sealed class DesktopReleaseChannel
             var b = i < rightParts.Length ? rightParts[i] : 0;
             if (a != b) return a.CompareTo(b);
         }
-        return 0;
+        // With equal numbers a pre-release is older than its release: "1.2.0-beta" < "1.2.0".
+        return (right ?? "").Contains('-').CompareTo((left ?? "").Contains('-'));
     }
 
     /// <summary>Installed version. The applied-version marker wins over the assembly.</summary>
@@ -535,8 +536,8 @@ public sealed class DesktopReleaseChannel
         // Null or blank versions parse as [0], so any remote version with a positive part is newer
         // than an unknown current one.
         if (string.IsNullOrWhiteSpace(value)) return [0];
-        // Everything from the first '-' on is dropped, so "1.2.0-beta" compares equal to "1.2.0"
-        // and a pre-release is never newer than its release.
+        // Everything from the first '-' on is dropped here; CompareVersionName orders a
+        // pre-release before its release.
         return value.Split('-', 2)[0]
             .Split('.')
             .Select(x => int.TryParse(x, out var n) ? n : 0)
