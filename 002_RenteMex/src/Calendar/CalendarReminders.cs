@@ -27,9 +27,9 @@ public static class CalendarReminders
         // The window is never shorter than one minute.
         var window = Math.Max(60_000, windowMs);
         var rangeStart = now.AddMilliseconds(-window);
-        // Occurrences up to the longest reminder ahead of now are examined, each event's range
-        // read in its own zone like its occurrences.
-        var rangeEnd = now.AddMinutes(events.Max(ev => (int?)ev.ReminderMinutes) ?? 0);
+        // Occurrences starting up to the longest reminder ahead of now (that moment included) are
+        // examined, each event's range read in its own zone like its occurrences.
+        var rangeEnd = now.AddMinutes((events.Max(ev => (int?)ev.ReminderMinutes) ?? 0) + 1);
         var due = new List<DueReminder>();
         foreach (var occ in events.SelectMany(ev => CalendarMath.OccurrencesBetween([ev],
             CalendarMath.UtcToWall(rangeStart.ToUnixTimeMilliseconds(), ev.Timezone), CalendarMath.UtcToWall(rangeEnd.ToUnixTimeMilliseconds(), ev.Timezone))))
