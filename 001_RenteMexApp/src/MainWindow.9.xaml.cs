@@ -25,22 +25,55 @@ public sealed partial class MainWindow
 {
     private async Task EditEventAsync(MailSession session, CalendarEvent? existing, DateTime startLocal)
     {
-        // When editing, the stored start wins; a new event (or one with no start) begins at the
-        // clicked local time.
+        // Set only for an existing recurring event; null means a single event or a new one, and
+        // the delete and save paths treat null like the whole series.
+        string? seriesScope = null; // "this" | "following" | "series"
+        CalendarEvent? seriesOriginal = null;
+        if (existing is { Recurrence: { Length: > 0 } r } && r != "none")
+        {
+            // Snapshot taken before any edits, because on save "ev" is the same object as
+            // "existing" and its fields get overwritten.
+            seriesOriginal = CloneCalendarEvent(existing);
+            var choice = new ContentDialog
+            {
+                Title = "Recurring event",
+                Content = "What do you want to change?",
+                PrimaryButtonText = "This event",
+                SecondaryButtonText = "This and following",
+                CloseButtonText = "Entire series",
+                XamlRoot = Content.XamlRoot,
+                DefaultButton = ContentDialogButton.Primary
+            };
+            var r2 = await choice.ShowAsync();
+            seriesScope = r2 switch
+            {
+                ContentDialogResult.Primary => "this",
+                ContentDialogResult.Secondary => "following",
+                _ => "series"
+            };
+        }
+        // A whole series (or a single event) opens at its stored start, and a new event (or one
+        // with no start) at the clicked local time; "This event" and "This and following" open at
+        // the occurrence the caller passes, with the series' length.
         long startMs = existing is { StartMs: > 0 }
             ? existing.StartMs
             : new DateTimeOffset(startLocal).ToUnixTimeMilliseconds();
         // An end at or before the start is treated as missing, so the event gets a default length
         // of one hour (3,600,000 ms).
         long endMs = existing is not null && existing.EndMs > startMs ? existing.EndMs : startMs + 3_600_000L;
-        DateTime startD = DateTimeOffset.FromUnixTimeMilliseconds(startMs).LocalDateTime;
-        DateTime endD = DateTimeOffset.FromUnixTimeMilliseconds(endMs).LocalDateTime;
+        // The times show in the event's own zone (the machine's when it has none), the zone that
+        // save reads them in.
+        DateTime startD = RenteMex.Calendar.CalendarMath.UtcToWall(startMs, existing?.Timezone);
+        DateTime endD = RenteMex.Calendar.CalendarMath.UtcToWall(endMs, existing?.Timezone);
+        if (seriesScope is "this" or "following") (startD, endD) = (startLocal, startLocal + (endD - startD));
+        // An all-day end is stored as the midnight after its last day; the End picker shows that day.
+        DateTime endDay = (existing?.AllDay == true ? endD.AddMinutes(-1) : endD).Date;
         var meeting = existing?.Meeting;
         var meetSetting = meeting?.Settings ?? new CalendarMeetingSettings();
         var title = new TextBox { Header = "Title", Text = existing?.Title ?? "", PlaceholderText = "Event title", MaxLength = 180 };
         var dPicker = new CalendarDatePicker { Header = "Start date", Date = new DateTimeOffset(startD.Date) };
         var startTime = new TimePicker { Header = "Start time", ClockIdentifier = "24HourClock", Time = startD.TimeOfDay };
-        var edPicker = new CalendarDatePicker { Header = "End date", Date = new DateTimeOffset(endD.Date) };
+        var edPicker = new CalendarDatePicker { Header = "End date", Date = new DateTimeOffset(endDay) };
         var endTime = new TimePicker { Header = "End time", ClockIdentifier = "24HourClock", Time = endD.TimeOfDay };
         var allDay = new CheckBox { Content = "All day", IsChecked = existing?.AllDay == true };
         var rec = new CheckBox { Content = "Make recurring", IsChecked = (existing?.Recurrence is { Length: > 0 } recRaw) && recRaw != "none" };
@@ -64,12 +97,18 @@ public sealed partial class MainWindow
             _ => 0
         };
         var recUntil = new CalendarDatePicker { Header = "Until", Date = null };
+        // It shows the last day the series has an occurrence on: UNTIL in the event's zone, less
+        // the occurrences' time of day.
         if (existing?.RecurrenceUntil is { } rUntil && DateTimeOffset.TryParse(rUntil, out var rUntilOffset))
-            recUntil.Date = new DateTimeOffset(rUntilOffset.LocalDateTime.Date);
+            recUntil.Date = new DateTimeOffset((RenteMex.Calendar.CalendarMath.UtcToWall(rUntilOffset.ToUnixTimeMilliseconds(), existing.Timezone) - startD.TimeOfDay).Date);
         var timezoneCombo = new ComboBox { Header = "Time zone", IsEnabled = true };
         string localTzId = TimeZoneInfo.Local.Id;
+        // The event's own zone is selected, and listed when the system list lacks it; an event with
+        // none (an imported or invited one) is in the machine's zone.
+        string shownTzId = existing?.Timezone is { Length: > 0 } evTz ? evTz : localTzId;
         foreach (var tz in TimeZoneInfo.GetSystemTimeZones()
                      .Select(t => t.Id)
+                     .Append(shownTzId).Distinct()
                      .OrderBy(id => id))
         {
             timezoneCombo.Items.Add(new ComboBoxItem { Content = tz.Replace('_', ' '), Tag = tz });
@@ -77,7 +116,7 @@ public sealed partial class MainWindow
         timezoneCombo.SelectedIndex = 0;
         for (int ti = 0; ti < timezoneCombo.Items.Count; ti++)
         {
-            if (((ComboBoxItem)timezoneCombo.Items[ti]).Tag?.ToString() == (existing?.Timezone ?? localTzId))
+            if (((ComboBoxItem)timezoneCombo.Items[ti]).Tag?.ToString() == shownTzId)
             {
                 timezoneCombo.SelectedIndex = ti;
                 break;
@@ -208,34 +247,6 @@ public sealed partial class MainWindow
         startTime.IsEnabled = allDay.IsChecked != true;
         endTime.IsEnabled = allDay.IsChecked != true;
 
-        // Set only for an existing recurring event; null means a single event or a new one, and
-        // the delete and save paths treat null like the whole series.
-        string? seriesScope = null; // "this" | "following" | "series"
-        CalendarEvent? seriesOriginal = null;
-        if (existing is { Recurrence: { Length: > 0 } r } && r != "none")
-        {
-            // Snapshot taken before any edits, because on save "ev" is the same object as
-            // "existing" and its fields get overwritten.
-            seriesOriginal = CloneCalendarEvent(existing);
-            var choice = new ContentDialog
-            {
-                Title = "Recurring event",
-                Content = "What do you want to change?",
-                PrimaryButtonText = "This event",
-                SecondaryButtonText = "This and following",
-                CloseButtonText = "Entire series",
-                XamlRoot = Content.XamlRoot,
-                DefaultButton = ContentDialogButton.Primary
-            };
-            var r2 = await choice.ShowAsync();
-            seriesScope = r2 switch
-            {
-                ContentDialogResult.Primary => "this",
-                ContentDialogResult.Secondary => "following",
-                _ => "series"
-            };
-        }
-
         var dlg = new ContentDialog
         {
             Title = existing is not null ? "Edit event" : "New event",
@@ -250,15 +261,20 @@ public sealed partial class MainWindow
         if (result == ContentDialogResult.Secondary)
         {
             // Whole series: no date needed. One occurrence or the rest: pass the occurrence being edited.
-            if (seriesScope is null or "series")
+            // A meeting that cannot be cancelled (offline) keeps the event and shows the error.
+            try
             {
-                // The hosted meeting is cancelled first, while the event record that references it
-                // still exists.
-                await session.CancelCalendarMeetingAsync(existing!);
-                session.DeleteCalendar(existing!.Id);
+                if (seriesScope is null or "series")
+                {
+                    // The hosted meeting is cancelled first, while the event record that references it
+                    // still exists.
+                    await session.CancelCalendarMeetingAsync(existing!);
+                    session.DeleteCalendar(existing!.Id);
+                }
+                else
+                    await DeleteSeriesScopeAsync(session, existing!, startD, seriesScope, true);
             }
-            else
-                await DeleteSeriesScopeAsync(session, existing!, startD, seriesScope, true);
+            catch (Exception ex) { ShowErrorToast(ex.Message); }
             _calendarSelected = startD.Date;
             RebuildCalendar();
         }
@@ -268,7 +284,7 @@ public sealed partial class MainWindow
             string eventTzId = (timezoneCombo.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? localTzId;
             // A cleared date picker falls back to the date the dialog opened with, not to today.
             DateTimeOffset evDate = dPicker.Date ?? (DateTimeOffset)startD.Date;
-            DateTimeOffset edDate = edPicker.Date ?? (DateTimeOffset)endD.Date;
+            DateTimeOffset edDate = edPicker.Date ?? (DateTimeOffset)endDay;
             // Dates and times are wall-clock values in the chosen time zone, not in the machine's
             // zone; they are turned into UTC only below.
             DateTime startWallInEvent = !isAllDay
@@ -290,9 +306,9 @@ public sealed partial class MainWindow
             string recTag = recurringOn && recOnce.SelectedItem is ComboBoxItem recCb && recCb.Tag?.ToString() is { Length: > 0 } rt && rt != "none"
                 ? rt
                 : "";
-            // The Until date counts as local midnight of that day, so occurrences later on that
-            // day fall outside it.
-            long recUntilMs = recUntil.Date is { } ru ? new DateTimeOffset(ru.Date).ToUnixTimeMilliseconds() : 0;
+            // The Until day is included: the series ends at the last moment of that day in the
+            // chosen zone.
+            long recUntilMs = recUntil.Date is { } ru ? RenteMex.Calendar.CalendarMath.WallTimeToUtcMs(ru.Date.AddDays(1), eventTzId) - 1 : 0;
 
             // An edit writes over the existing object, which is why the series branches below
             // restore fields from seriesOriginal.
@@ -330,41 +346,41 @@ public sealed partial class MainWindow
             ev.Status = "confirmed";
 
             // Provisioning and cancelling save the event themselves. A new room is made with the
-            // default settings, so settings ticked otherwise here go to it as an update.
-            if (provisionOn)
+            // default settings, so settings ticked otherwise here go to it as an update. When the
+            // meeting call fails (offline), the edits are saved without the meeting change and the
+            // error is shown.
+            try
             {
-                bool hadMeeting = ev.Meeting is not null;
-                if (!hadMeeting) await session.ProvisionCalendarMeetingAsync(ev, false);
-                var ms = ev.Meeting!.Settings;
-                bool changed = ms.Lobby != (meetLobby.IsChecked == true) || ms.AutoAdmitVerified != (meetAutoAdmit.IsChecked == true)
-                    || ms.AllowGuestScreenShare != (meetScreen.IsChecked == true);
-                ms.Lobby = meetLobby.IsChecked == true;
-                ms.AutoAdmitVerified = meetAutoAdmit.IsChecked == true;
-                ms.AllowGuestScreenShare = meetScreen.IsChecked == true;
-                if (hadMeeting || changed) await session.ProvisionCalendarMeetingAsync(ev, true);
+                if (provisionOn)
+                {
+                    bool hadMeeting = ev.Meeting is not null;
+                    if (!hadMeeting) await session.ProvisionCalendarMeetingAsync(ev, false);
+                    var ms = ev.Meeting!.Settings;
+                    bool changed = ms.Lobby != (meetLobby.IsChecked == true) || ms.AutoAdmitVerified != (meetAutoAdmit.IsChecked == true)
+                        || ms.AllowGuestScreenShare != (meetScreen.IsChecked == true);
+                    ms.Lobby = meetLobby.IsChecked == true;
+                    ms.AutoAdmitVerified = meetAutoAdmit.IsChecked == true;
+                    ms.AllowGuestScreenShare = meetScreen.IsChecked == true;
+                    if (hadMeeting || changed) await session.ProvisionCalendarMeetingAsync(ev, true);
+                }
+                else
+                {
+                    if (ev.Meeting is not null) await session.CancelCalendarMeetingAsync(ev);
+                    // Without a SELTANIA meeting the other meeting link is the event's link.
+                    ev.MeetingUrl = meet.Text.Trim();
+                    session.UpsertCalendar(ev);
+                }
             }
-            else
+            catch (Exception ex)
             {
-                if (ev.Meeting is not null) await session.CancelCalendarMeetingAsync(ev);
-                // Without a SELTANIA meeting the other meeting link is the event's link.
-                ev.MeetingUrl = meet.Text.Trim();
                 session.UpsertCalendar(ev);
+                ShowErrorToast(ex.Message);
             }
 
             if (seriesScope == "this" && existing is not null && seriesOriginal is not null)
             {
-                // Cut the running series at this occurrence, then add a one-time event for this one.
-                existing.StartMs = seriesOriginal.StartMs;
-                existing.EndMs = seriesOriginal.EndMs;
-                existing.Recurrence = seriesOriginal.Recurrence;
-                // The series is ended one minute (60,000 ms) before the edited occurrence so that
-                // occurrence is not shown twice. If the edit moved it to or before the series
-                // start, the old end date is kept.
-                existing.RecurrenceUntil = sMs <= seriesOriginal.StartMs
-                    ? seriesOriginal.RecurrenceUntil
-                    : DateTimeOffset.FromUnixTimeMilliseconds(sMs - 60_000).ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
-                session.UpsertCalendar(existing);
-
+                // A one-time event for this occurrence, then the series as it was skips the
+                // occurrence and goes on after it.
                 var one = CloneCalendarEvent(existing);
                 // The new one-off event gets a fresh id, 16 hex digits from a GUID, so saving it
                 // does not overwrite the series.
@@ -373,21 +389,16 @@ public sealed partial class MainWindow
                 one.EndMs = eMs;
                 one.Recurrence = "none";
                 one.RecurrenceUntil = "";
-                // The copy was taken from the restored series record, so it keeps that record's
-                // title, attendees and meeting, while the one-off gets the edited times.
+                // The copy is taken from the edited record, so the one-off carries every edit.
                 one.Sequence = existing.Sequence + 1;
                 one.CreatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                 one.UpdatedAt = one.CreatedAt;
                 session.UpsertCalendar(one);
+                await DeleteSeriesScopeAsync(session, seriesOriginal, startD, "this", false);
             }
-            else if (seriesScope == "following" && existing is not null)
+            else if (seriesScope == "following" && existing is not null && seriesOriginal is not null)
             {
-                // Math.Max keeps the value at the epoch or later when sMs is below one minute.
-                // Here the old series is cut before the edit and is not restored first, so it also
-                // keeps the edits made in the dialog.
-                existing.RecurrenceUntil = DateTimeOffset.FromUnixTimeMilliseconds(Math.Max(0, sMs - 60_000)).ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
-                session.UpsertCalendar(existing);
-                // Start a new series at the selected occurrence with the edits.
+                // Start a new series at the selected occurrence with the edits and the dialog's end.
                 var tail = CloneCalendarEvent(ev);
                 tail.Id = "evt_" + Guid.NewGuid().ToString("N")[..16];
                 // The "-tail" suffix gives the new series its own source id, separate from the
@@ -396,11 +407,13 @@ public sealed partial class MainWindow
                 tail.Sequence = ev.Sequence + 1;
                 tail.CreatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                 session.UpsertCalendar(tail);
+                // The series as it was ends before the occurrence, and is deleted when that is its first.
+                await DeleteSeriesScopeAsync(session, seriesOriginal, startD, "following", false);
             }
 
             // Jumps the calendar view to the saved start date as seen in the event's own time
             // zone.
-            _calendarSelected = RenteMex.Calendar.CalendarMath.UtcToWall(sMs, eventTzId).Date;
+            _calendarAnchor = _calendarSelected = RenteMex.Calendar.CalendarMath.UtcToWall(sMs, eventTzId).Date;
             RebuildCalendar();
         }
 
@@ -473,7 +486,7 @@ public sealed partial class MainWindow
     /// </summary>
     private static async Task DeleteSeriesScopeAsync(MailSession session, CalendarEvent ev, DateTime occurrenceStartLocal, string scope, bool cancelMeeting)
     {
-        long occMs = new DateTimeOffset(occurrenceStartLocal).ToUnixTimeMilliseconds();
+        long occMs = RenteMex.Calendar.CalendarMath.WallTimeToUtcMs(occurrenceStartLocal, ev.Timezone);
         CalendarEvent? tail = null;
         if (scope == "this")
         {
