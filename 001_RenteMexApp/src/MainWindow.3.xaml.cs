@@ -120,7 +120,7 @@ public sealed partial class MainWindow : Window
         {
             dayEvents = CalendarMath.EventsOnDay(events, _calendarSelected);
         }
-        var eventRows = dayEvents.Select(ev => new SimpleRow { Title = ev.Event.Title, Subtitle = ev.Event.AllDay ? "All day" : ev.Start.ToString("t") + (string.IsNullOrWhiteSpace(ev.Event.MeetingUrl) ? "" : "  ·  " + ev.Event.MeetingUrl), Id = ev.Event.Id, Tag = ev.Event }).ToList();
+        var eventRows = dayEvents.Select(ev => new SimpleRow { Title = ev.Event.Title, Subtitle = ev.Event.AllDay ? "All day" : ev.Start.ToString("t") + (string.IsNullOrWhiteSpace(ev.Event.MeetingUrl) ? "" : "  ·  " + ev.Event.MeetingUrl), Id = ev.Event.Id, Tag = ev }).ToList();
         // The search filter applies to the built rows, so it also matches the time and meeting
         // link shown in the subtitle.
         if (!string.IsNullOrWhiteSpace(_calendarQuery))

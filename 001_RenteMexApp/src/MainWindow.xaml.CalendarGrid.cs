@@ -23,7 +23,7 @@ public sealed partial class MainWindow
     // visible day, hours down.
     private List<DateTime> TimedGridDays()
     {
-        if (_calendarView == "day") return new List<DateTime> { _calendarSelected.Date };
+        if (_calendarView == "day") return new List<DateTime> { _calendarAnchor.Date };
         var start = CalendarMath.StartOfWeek(_calendarAnchor);
         if (_calendarView == "workweek") start = start.AddDays(1); // Mon-Fri
         return Enumerable.Range(0, _calendarView == "workweek" ? 5 : 7)
@@ -384,13 +384,13 @@ public sealed partial class MainWindow
 
     private void OnCalendarPrev(object sender, RoutedEventArgs e)
     {
-        _calendarAnchor = CalendarMath.ShiftAnchor(_calendarAnchor, _calendarView, -1);
+        _calendarSelected = _calendarAnchor = CalendarMath.ShiftAnchor(_calendarAnchor, _calendarView, -1);
         RebuildCalendar();
     }
 
     private void OnCalendarNext(object sender, RoutedEventArgs e)
     {
-        _calendarAnchor = CalendarMath.ShiftAnchor(_calendarAnchor, _calendarView, 1);
+        _calendarSelected = _calendarAnchor = CalendarMath.ShiftAnchor(_calendarAnchor, _calendarView, 1);
         RebuildCalendar();
     }
 
@@ -482,22 +482,22 @@ public sealed partial class MainWindow
 
     private async void OnEventSelected(object sender, ItemClickEventArgs e)
     {
-        if (e.ClickedItem is SimpleRow { Tag: CalendarEvent ev } && CalendarSession is { } session)
-            await EditEventAsync(session, ev, _calendarSelected);
+        if (e.ClickedItem is SimpleRow { Tag: CalendarOccurrence occ } && CalendarSession is { } session)
+            await EditEventAsync(session, occ.Event, occ.Start);
     }
 
     // Right-click on an event row: open it, or delete it (a series goes whole; the editor offers
     // the narrower scopes).
     private void OnEventMenu(object sender, RightTappedRoutedEventArgs e)
     {
-        if (e.OriginalSource is not FrameworkElement { DataContext: SimpleRow { Tag: CalendarEvent ev } } target
+        if (e.OriginalSource is not FrameworkElement { DataContext: SimpleRow { Tag: CalendarOccurrence { Event: var ev } occ } } target
             || CalendarSession is not { } session) return;
         var open = new MenuFlyoutItem { Text = "Open" };
-        open.Click += async (_, _) => await EditEventAsync(session, ev, _calendarSelected);
+        open.Click += async (_, _) => await EditEventAsync(session, ev, occ.Start);
         var delete = new MenuFlyoutItem { Text = "Delete" };
         delete.Click += async (_, _) =>
         {
-            if (!await Confirm("Delete event", $"Delete “{ev.Title}”?", "Delete")) return;
+            if (!await Confirm("Delete event", ev.Recurrence is { Length: > 0 } and not "none" ? $"Delete “{ev.Title}” and all its occurrences?" : $"Delete “{ev.Title}”?", "Delete")) return;
             try
             {
                 // The hosted meeting is cancelled while the event that references it still exists.
