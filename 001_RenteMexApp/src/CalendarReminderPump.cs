@@ -54,7 +54,7 @@ internal sealed class CalendarReminderPump
         IReadOnlyList<DueReminder> due = events is null
             ? DueFromLiveSessions(moment)
             : CalendarReminders.Due(events, moment, _fired, 1800000L);
-        foreach (var d in due) _show(d.Occurrence.Event, d.RemindAtMs);
+        foreach (var d in due) _show(d.Occurrence.Event, CalendarMath.WallTimeToUtcMs(d.Occurrence.Start, d.Occurrence.Event.Timezone));
         return due.Count;
     }
 
@@ -79,7 +79,7 @@ internal sealed class CalendarReminderPump
     }
 
     /// <summary>A Toast naming the event, time, and location.</summary>
-    private static void ShowToast(CalendarEvent ev, long remindAtMs)
+    private static void ShowToast(CalendarEvent ev, long occurrenceStartMs)
     {
         // Any failure building or showing the toast is swallowed so the timer keeps running.
         try
@@ -87,7 +87,7 @@ internal sealed class CalendarReminderPump
             var xml = new XmlDocument();
             xml.LoadXml(CalendarReminders.ToastXml(
                 CalendarReminders.ToastTitle(ev),
-                CalendarReminders.ToastBody(ev.StartMs, ev.Timezone, ev.ReminderMinutes)));
+                CalendarReminders.ToastBody(occurrenceStartMs, ev.Timezone, ev.ReminderMinutes)));
             ToastNotificationManager.CreateToastNotifier("SELTANIA.Mail").Show(new ToastNotification(xml));
         }
         catch { /* platform notification denied is benign */ }
