@@ -1,6 +1,9 @@
+using System.IO.Compression;
+using System.Text;
 using System.Text.Json.Nodes;
 using RenteMex;
 using RenteMex.Calendar;
+using RenteMex.Crypto;
 using RenteMex.Session;
 using RenteMex.Vault;
 using Xunit;
@@ -39,16 +42,23 @@ public class LiveJobsTests
         await a.SendChatAsync(group.Id, "Hello both");
         foreach (var s in new[] { b, c })
             await StubFixture.Until(() => s.Store.ChatThreads.Any(t => t.Id == group.Id && t.IsGroup && t.LastPreview == "Hello both"), "the group message at " + s.Address);
+        await c.SendChatAsync(group.Id, "Hi all");
+        foreach (var s in new[] { a, b })
+            await StubFixture.Until(() => s.Store.ChatMessages.Any(m => m.ThreadId == group.Id && m.Text == "Hi all" && !m.Outgoing), "C's group reply at " + s.Address);
 
-        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "photo.bin");
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var path = Path.Combine(dir, "photo.bin");
         var bytes = new byte[50_000];
         Random.Shared.NextBytes(bytes);
         File.WriteAllBytes(path, bytes);
+        File.WriteAllBytes(Path.Combine(dir, "note.txt"), new byte[3000]);
         var file = MailSession.AttachmentFromFile(path);
-        await a.SendChatAsync(c.Address, "", [file]);
+        await a.SendChatAsync(c.Address, "two files", [MailSession.AttachmentFromFile(Path.Combine(dir, "note.txt")), file]);
         await StubFixture.Until(() => c.Store.ChatMessages.Any(m => m.Attachments.Any(x => x.Name == "photo.bin" && x.State == "received")), "the chat file at C");
-        var got = c.Store.ChatMessages.SelectMany(m => m.Attachments).Single(x => x.Name == "photo.bin");
+        var twoFiles = c.Store.ChatMessages.Single(m => m.Attachments.Any(x => x.Name == "photo.bin"));
+        var got = twoFiles.Attachments.Single(x => x.Name == "photo.bin");
         Assert.Equal((file.Hash, bytes.Length), (got.Hash, Convert.FromBase64String(got.DataB64).Length));
+        Assert.Equal(("two files", 3000), (twoFiles.Text, Convert.FromBase64String(twoFiles.Attachments.Single(x => x.Name == "note.txt").DataB64).Length));
     }
 
     /// <summary>Every status line the session raises, as the app's footer shows them.</summary>
@@ -185,9 +195,10 @@ public class LiveJobsTests
         await b.SendAsync(b.Address, [a1.Address], [], [], "Minutes", "See attached notes.");
         await b.SendChatAsync(a1.Address, "Ping");
         a1.CreateFolder("Projects");
-        a1.UpsertContact(new MailContact { Address = "zoe@example.org", Name = "Zoe" });
+        a1.UpsertContact(new MailContact { Address = "zoe@example.org", Name = "Zoe", Company = "Zed Ltd", Phone = "+1 555 0100", Notes = "Met at the expo" });
         a1.UpsertCalendar(new CalendarEvent { Title = "Dentist", Timezone = "UTC", StartMs = DateTimeOffset.UtcNow.AddDays(3).ToUnixTimeMilliseconds() });
         await StubFixture.Until(() => a1.Store.Messages.Any(m => m.Subject == "Minutes") && a1.Store.ChatMessages.Any(m => m.Text == "Ping"), "B's mail and chat at device 1");
+        a1.MarkChatRead(b.Address);
 
         // The relay no longer holds that history (as after its retention window), so only the pairing blob can bring it.
         lock (fx.State.Gate) fx.State.Packets.Clear();
@@ -205,10 +216,44 @@ public class LiveJobsTests
         await StubFixture.Until(() => a2.Store.Messages.Any(m => m.Subject == "Minutes") && a2.Store.Folders.Any(f => f.Name == "Projects")
             && a2.Store.Contacts.Any(c => c.Name == "Zoe") && a2.Store.CalendarEvents.Any(e => e.Title == "Dentist")
             && a2.Store.ChatMessages.Any(m => m.Text == "Ping" && !m.Outgoing), "the mailbox at device 2");
+        var zoe = a2.Store.Contacts.Single(c => c.Name == "Zoe");
+        Assert.Equal(("Zed Ltd", "+1 555 0100", "Met at the expo", 0), (zoe.Company, zoe.Phone, zoe.Notes, a2.Store.ChatThreads.Single(t => t.PeerAddress == b.Address).Unread));
 
         a1.UpsertContact(new MailContact { Address = "max@example.org", Name = "Max" });
         a2.DeleteCalendar(a2.Store.CalendarEvents.Single(e => e.Title == "Dentist").Id);
         await StubFixture.Until(() => a2.Store.Contacts.Any(c => c.Name == "Max") && a1.Store.CalendarEvents.Count == 0, "the later changes on both devices");
+    }
+
+    [Fact]
+    public async Task PairingRules_OnlyAMaillessDeviceIsPairing_TwoMaillessDevicesExchangeNothing_AndAChunkWaitsForItsHeader()
+    {
+        using var fx = new StubFixture();
+        var a = await fx.CreateMeshAsync(fx.Hub(), "alice");
+        JsonObject Sync(string kind, JsonObject body) => SeltaniaCrypto.CreateMailPacket(a.Profile, SeltaniaCrypto.PublicMailProfile(a.Profile), "device-sync", kind, body);
+        int Sent(MailSession s, string kind) => s.SentKinds.Count(k => k.StartsWith(kind + "@"));
+        // Another device without mail asks for a snapshot: this one has none either, so it neither asks back nor uploads.
+        a.Store.LastJoinedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        var joins = Sent(a, "mail-sync-join");
+        a.DebugImportPacket(Sync("mail-sync-join", new() { ["v"] = 1, ["requestSnapshot"] = true, ["device"] = new JsonObject { ["id"] = "dev_other", ["mailboxId"] = "devbox_other" }, ["state"] = new JsonObject { ["messages"] = 0 } }), []);
+        Assert.Equal((joins, 0), (Sent(a, "mail-sync-join"), Sent(a, "mail-sync-blob-manifest")));
+
+        // With mail but no labels the device is not pairing: a sync 16 s after its last join announces none.
+        a.StopPump();
+        var again = new MailSession(a.Record, a.Store);
+        a.Store.Messages.Add(new MailMessage { Id = "mail_hello", Subject = "Hello" });
+        a.Store.LastJoinedAt -= 16_000;
+        await again.SyncAsync();
+        again.StopPump();
+        Assert.Equal(0, Sent(again, "mail-sync-join"));
+
+        // A transfer chunk that comes before its header waits for it, then opens with the header's encoding.
+        var packed = new MemoryStream();
+        using (var deflate = new DeflateStream(packed, CompressionLevel.Optimal, true)) deflate.Write(Encoding.UTF8.GetBytes(a.BuildPairingMailboxArchive().ToJsonString()));
+        JsonObject Blob(string key, string value) => new() { ["v"] = 1, ["blobId"] = "pblob_early", ["totalChunks"] = 1, ["index"] = 0, [key] = value };
+        a.DebugImportPacket(Sync("mail-sync-blob-chunk", Blob("data", SeltaniaCrypto.Base64UrlEncode(packed.ToArray()))), []);
+        Assert.DoesNotContain("could not open", a.Status);
+        a.DebugImportPacket(Sync("mail-sync-blob-manifest", Blob("encoding", "deflate-raw")), []);
+        Assert.StartsWith("Imported mailbox", a.Status);
     }
 
     [Fact]
@@ -225,6 +270,14 @@ public class LiveJobsTests
         Assert.DoesNotContain(a.Store.ChatThreads, t => t.IsGroup);
         Assert.Equal("nobody@seltania.com is not on SELTANIA. Messages only deliver on the SELTANIA network.",
             (await Assert.ThrowsAsync<SeltaniaException>(() => a.SendChatAsync("nobody@seltania.com", "Hello?"))).Message);
+
+        // A blocked sender's chat is dropped whole, also without "approved contacts only"; B's mail sent after it marks that A has taken it in.
+        a.BlockSender(b.Address);
+        await b.SendChatAsync(a.Address, "Let me in");
+        await b.SendAsync(b.Address, [a.Address], [], [], "After the chat", "Hello.");
+        await StubFixture.Until(() => a.Store.Messages.Any(m => m.Subject == "After the chat"), "B's mail after the chat");
+        Assert.DoesNotContain(a.Store.ChatThreads, t => t.PeerAddress == b.Address);
+        Assert.DoesNotContain(a.Store.ChatMessages, m => m.Text == "Let me in");
     }
 
     [Fact]

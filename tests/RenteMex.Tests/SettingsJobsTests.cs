@@ -153,6 +153,11 @@ public class SettingsJobsTests
         await StubFixture.Until(() => a.Store.Contacts.Any(x => x.Address == b.Address), "the seeded contact");
         Assert.Equal("bruno", a.Store.Contacts.Single(x => x.Address == b.Address).Name);
         Assert.Equal([b.Address], a.Store.Contacts.Select(x => x.Address));
+        // A deleted contact stays deleted: the seeding that adds B's next Cc would bring B back.
+        a.DeleteContact(b.Address);
+        await b.SendAsync(b.Address, [a.Address], ["yan@example.org"], [], "Again", "Still here.");
+        await StubFixture.Until(() => a.Store.Contacts.Any(x => x.Address == "yan@example.org"), "the next seeding");
+        Assert.DoesNotContain(a.Store.Contacts, x => x.Address == b.Address);
 
         a.SaveTemplate(new MailTemplate { Name = "Thanks", Subject = "Thank you", Html = "<p>Thanks!</p>" });
         var template = Assert.Single(a.Store.Settings.Templates);

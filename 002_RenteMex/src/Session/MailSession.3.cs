@@ -328,9 +328,9 @@ public sealed partial class MailSession
     private void MaybeAnnounceJoin()
     {
          long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-         // An empty folder or contact list marks this device as pairing, which relaxes the
-         // throttle and sets the "pairing" flag.
-         bool empty = Store.Folders.Count == 0 || Store.Contacts.Count == 0;
+         // A device without mail is pairing, which relaxes the throttle and sets the "pairing"
+         // flag.
+         bool empty = Store.Messages.Count == 0;
         // A join is never announced twice within 15 seconds, even for an empty mailbox still
         // pairing.
         if (Store.LastJoinedAt > 0 && now - Store.LastJoinedAt < 15000) return;
@@ -410,9 +410,9 @@ public sealed partial class MailSession
         void Add(string address, string name)
         {
             address = address.Trim().ToLowerInvariant();
-            // Addresses are trimmed and lowercased. Empty addresses, the account's own address and
-            // duplicates of existing contacts are not added.
-            if (address.Length == 0 || address == Address.ToLowerInvariant() || Store.Contacts.Any(c => c.Address == address)) return;
+            // Addresses are trimmed and lowercased. Empty addresses, the account's own address,
+            // duplicates of existing contacts and deleted contacts are not added.
+            if (address.Length == 0 || address == Address.ToLowerInvariant() || Store.Contacts.Any(c => c.Address == address) || Store.DeletedContacts.Contains(address)) return;
             Store.Contacts.Add(new MailContact { Id = "contact_" + address, Address = address, DisplayName = SeltaniaCrypto.Clean(name, 160) });
             added++;
         }
@@ -439,6 +439,8 @@ public sealed partial class MailSession
         if (!SeltaniaCrypto.Flag(payload["requestSnapshot"])) return;
          int remoteCount = (int)SeltaniaCrypto.Long((payload["state"] as JsonObject)?["messages"]);
          int localCount = Store.Messages.Count;
+        // Two devices without mail have nothing to exchange.
+        if (localCount == 0 && remoteCount == 0) return;
         // Request the remote's snapshot instead of pushing ours when this mailbox is empty or
         // holds under half the remote's count. Example: remote 100, local 49 announces a join;
         // local 50 sends the blob. Math.Max keeps the threshold at 1 when the remote reports 0 or

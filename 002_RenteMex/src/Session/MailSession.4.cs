@@ -24,7 +24,7 @@ private void ImportPacket(JsonObject packet,HashSet<string> seen){
   return;
  }
  if(kind=="mail-file-chunk"){ImportFileChunk(payload);return;}
- if(kind=="mail-chat-file-chunk"){ImportChatFileChunk(payload);return;}
+ if(kind=="mail-chat-file-chunk"){ImportChatFileChunk(payload,packet);return;}
  if(kind=="mail-recall"){ImportRecall(payload);return;}
  if(kind=="mail-delivered"||kind=="mail-read"){ImportReceipt(kind,payload,packet);return;}
  if(kind=="mail-chat-message"){ImportChat(payload,packet);return;}
@@ -105,6 +105,9 @@ private void ImportChat(JsonObject payload,JsonObject packet){
  // account. A group message has no peer, so it never lands in the sender's direct thread.
  var peer=!string.IsNullOrEmpty(groupId)?"":outgoing?peerAddress:sender;
  var canonical=selfNote?"chat_self":string.IsNullOrEmpty(peer)?incomingId:SeltaniaCrypto.ChatThreadIdForPeer(peer);
+ // A direct chat from a denied sender is dropped before any thread or message is stored.
+ var auth=outgoing||selfNote||!string.IsNullOrEmpty(groupId)?"allow":InboundAuthorization(sender);
+ if(auth=="deny")return;
  // Threads are looked up in this order: exact incoming id, then group id (as id or GroupId), then
  // the canonical per-peer id, then the peer address ignoring case.
  var thread=Store.ChatThreads.FirstOrDefault(t=>!string.IsNullOrEmpty(incomingId)&&t.Id==incomingId)
@@ -127,14 +130,15 @@ private void ImportChat(JsonObject payload,JsonObject packet){
   if(!thread.IsGroup&&!selfNote&&!string.IsNullOrWhiteSpace(msg["senderName"]?.ToString())&&!outgoing)thread.PeerName=msg["senderName"]!.ToString();
   if(selfNote)thread.SelfNote=true;
  }
+ // A group message carries its members, so whoever receives it can reply to all of them.
+ if(thread.IsGroup&&msg["members"] is JsonArray members&&members.Count>0)thread.Members=members.Deserialize<List<ChatMember>>(JsonSerializerOptions.Web)!;
  Store.ChatMessages.Add(new ChatMessage{Id=id,ThreadId=thread.Id,Text=text,Outgoing=outgoing,SenderName=msg["senderName"]?.ToString()??(outgoing?Address:sender),CreatedAt=SeltaniaCrypto.Long(msg["createdAt"],DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()),Status=outgoing?"sent":"received",Attachments=ParseAttachments(msg["attachments"])});
  thread.LastPreview=text;
- if(!outgoing)thread.Unread++;
+ // An archived message from the transfer file is no new arrival: the thread keeps the unread count it carried.
+ if(!outgoing&&payload["archived"]==null)thread.Unread++;
  if(!outgoing&&!thread.IsGroup&&!thread.SelfNote){
-  var auth=InboundAuthorization(sender);
-  // The increment above is undone for requests and denied senders, so they show no unread count.
+  // The increment above is undone for requests, so they show no unread count.
   if(auth=="request"){thread.Request=true;thread.Unread=0;}
-  else if(auth=="deny"){thread.Request=false;thread.Unread=0;}
   else thread.Request=false;
  }
  thread.UpdatedAt=DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
@@ -177,17 +181,19 @@ private async Task SendChatReceiptAsync(ChatThread thread,string kind){
  }catch{}
 }
 /// <summary>
-/// Returns "allow", "deny" or "request". Empty strings and values without '@' are allowed. Approval
-/// is checked before declined or blocked lists, so an approved address wins.
+/// Returns "allow", "deny" or "request". A blocked sender is denied first, whatever the other
+/// settings. Otherwise empty strings and values without '@' are allowed, and approval is checked
+/// before the declined list, so an approved address wins.
 /// </summary>
 private string InboundAuthorization(string address){
- if(!Store.Settings.ApprovedContactsOnly)return "allow";
  var addr=(address??"").Trim().ToLowerInvariant();
+ if(Store.Settings.BlockedSenders.Contains(addr))return "deny";
+ if(!Store.Settings.ApprovedContactsOnly)return "allow";
  if(string.IsNullOrEmpty(addr)||!addr.Contains('@'))return "allow";
  if(addr.Equals(Address,StringComparison.OrdinalIgnoreCase))return "allow";
  if(Store.Settings.ApprovedAddresses.Contains(addr))return "allow";
- // Declined and blocked senders are denied without creating a request.
- if(Store.Settings.DeclinedAddresses.Contains(addr)||Store.Settings.BlockedSenders.Contains(addr))return "deny";
+ // Declined senders are denied without creating a request.
+ if(Store.Settings.DeclinedAddresses.Contains(addr))return "deny";
  return "request";
 }
 private void ApproveAddresses(IEnumerable<string> addresses){

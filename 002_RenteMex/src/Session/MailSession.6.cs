@@ -138,12 +138,14 @@ public sealed partial class MailSession
         }
     }
 
-    void ImportChatFileChunk(JsonObject payload)
+    void ImportChatFileChunk(JsonObject payload, JsonObject packet)
     {
         var messageId = payload["messageId"]?.ToString() ?? "";
         var message = Store.ChatMessages.FirstOrDefault(m => m.Id == messageId);
         if (message is null)
         {
+            // The chunks of a chat dropped for a denied sender are dropped too.
+            if (InboundAuthorization(packet["senderName"]?.ToString() ?? "") == "deny") return;
             message = new ChatMessage { Id = messageId, ThreadId = payload["threadId"]?.ToString() ?? "", CreatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() };
             Store.ChatMessages.Add(message);
         }

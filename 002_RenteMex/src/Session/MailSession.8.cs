@@ -376,7 +376,8 @@ private void HarvestContact(string address, string name, ref ContactTally tally)
 private sealed class PairingBlob
 {
     public string Id { get; set; } = "";
-    public string Encoding { get; set; } = "identity";
+    /// <summary>Null until the header (manifest) has said it.</summary>
+    public string? Encoding { get; set; }
     public int Total { get; set; }
     public Dictionary<int, string> Chunks { get; } = new();
 }

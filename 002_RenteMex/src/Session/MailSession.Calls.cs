@@ -412,6 +412,7 @@ public sealed partial class MailSession
                 ["id"] = message.Id,
                 ["threadId"] = thread.Id,
                 ["groupId"] = thread.GroupId,
+                ["members"] = JsonSerializer.SerializeToNode(thread.Members, JsonSerializerOptions.Web),
                 ["text"] = message.Text,
                 ["senderAddress"] = Address,
                 ["senderName"] = DisplayName,
@@ -419,7 +420,6 @@ public sealed partial class MailSession
                 ["attachments"] = AttachmentArray(files)
             };
             var packet = SeltaniaCrypto.CreateMailPacket(Profile, recipientPeer, thread.Id, "mail-chat-message", new JsonObject { ["message"] = chatBody });
-            EnqueueChatFileChunks(message, address, recipientPeer, thread.Id);
             Store.EnqueueOutbox(new JsonObject
             {
                 ["id"] = packet["id"]!.DeepClone(),
@@ -431,6 +431,7 @@ public sealed partial class MailSession
                 ["sendAt"] = 0,
                 ["attempts"] = 0
             });
+            EnqueueChatFileChunks(message, address, recipientPeer, thread.Id);
         }
         await ProcessOutboxAsync(ct);
         var updated = Store.ChatMessages.FirstOrDefault(m => m.Id == message.Id);

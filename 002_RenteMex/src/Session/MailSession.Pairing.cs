@@ -48,6 +48,10 @@ public sealed partial class MailSession
                 ["displayName"] = contact.Name,
                 ["firstName"] = contact.FirstName,
                 ["lastName"] = contact.LastName,
+                ["nickname"] = contact.Nickname,
+                ["company"] = contact.Company,
+                ["phone"] = contact.Phone,
+                ["notes"] = contact.Notes,
                 ["updatedAt"] = contact.UpdatedAt,
             });
         var events = new JsonArray();
@@ -127,7 +131,7 @@ public sealed partial class MailSession
             _blobs[id] = blob;
         }
         blob.Total = Math.Max(blob.Total, (int)Math.Clamp(SeltaniaCrypto.Long(payload["totalChunks"], 0), 0, int.MaxValue));
-        blob.Encoding = payload["encoding"]?.ToString() ?? blob.Encoding;
+        blob.Encoding = payload["encoding"]?.ToString() ?? "identity";
         TryApplyBlob(blob);
     }
 
@@ -148,7 +152,7 @@ public sealed partial class MailSession
 
     private void TryApplyBlob(PairingBlob blob)
     {
-        if (blob.Total <= 0) return;
+        if (blob.Total <= 0 || blob.Encoding is null) return;
         for (var i = 0; i < blob.Total; i++)
             if (!blob.Chunks.ContainsKey(i)) return;
         try
@@ -207,7 +211,7 @@ public sealed partial class MailSession
                 MergeChatThread(t);
         if (archive["chatMessages"] is JsonArray cMsgs)
             foreach (var c in cMsgs.OfType<JsonObject>())
-                ImportChat(new JsonObject { ["message"] = c.DeepClone() }, new JsonObject());
+                ImportChat(new JsonObject { ["message"] = c.DeepClone(), ["archived"] = true }, new JsonObject());
         Store.Save();
         Raise();
     }
