@@ -36,7 +36,7 @@ public class MailJobsTests
     public async Task OrganiseThreads_PlacementLabelsAndFlags_FolderCountsFollow()
     {
         using var fx = new StubFixture();
-        var (_, b) = await Pair(fx, "Lunch?");
+        var (a, b) = await Pair(fx, "Lunch?");
         var t = Thread(b, "Lunch?");
         Counts(b, "inbox=1 unread=1");
         b.MarkThreadRead(t);
@@ -119,17 +119,21 @@ public class MailJobsTests
         Assert.Empty(a.VisibleDrafts);
         Assert.True(a.Store.DraftTombstones.ContainsKey(draft.Id));
 
-        a.QueueSend(a.Address, [b.Address], [], [], "Oops", "Not yet.");
+        // Undo puts a reply sent from its draft back as that same draft, in its thread.
+        a.SaveDraft(new MailDraft { From = a.Address, To = b.Address, Subject = "Oops", Html = "Not yet.", ThreadId = "thread_oops" });
+        var oops = a.VisibleDrafts[0];
+        a.QueueSend(a.Address, [b.Address], [], [], "Oops", "Not yet.", threadId: oops.ThreadId, replaceDraftId: oops.Id);
         Assert.True(a.CanUndoSend);
         a.UndoSend();
         Assert.False(a.CanUndoSend);
-        Assert.Equal(("Oops", b.Address), (Assert.Single(a.VisibleDrafts).Subject, a.VisibleDrafts[0].To));
+        Assert.Equal(("Oops", b.Address, oops.Id, "thread_oops"), (Assert.Single(a.VisibleDrafts).Subject, a.VisibleDrafts[0].To, a.VisibleDrafts[0].Id, a.VisibleDrafts[0].ThreadId));
         Assert.DoesNotContain(a.Store.Messages, m => m.Subject == "Oops");
 
         var later = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeMilliseconds();
-        a.QueueSend(a.Address, [b.Address], [], [], "Later", "At nine.", replaceDraftId: a.VisibleDrafts[0].Id, sendAt: later);
+        a.QueueSend(a.Address, [b.Address], [], [], "Later", "At nine.", replaceDraftId: oops.Id, sendAt: later);
         await StubFixture.Until(() => a.Status == "Sent", "the scheduled mail queued");
         Assert.Equal((0, 1, 0), (a.VisibleDrafts.Count, a.FolderCounts()["scheduled"], a.FolderCounts()["sent"]));
+        Assert.True(a.Store.DraftTombstones.ContainsKey(oops.Id));
         var due = a.Store.SnapshotOutbox().Where(i => RenteMex.Crypto.SeltaniaCrypto.Long(i["sendAt"]) == later).ToList();
         Assert.NotEmpty(due);
         // The pump drains the outbox; the test drains it at once, before and after moving the due time up to now.
@@ -138,7 +142,16 @@ public class MailJobsTests
         foreach (var item in due) item["sendAt"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - 1;
         await a.DrainOutboxAsync();
         await StubFixture.Until(() => b.Store.Messages.Any(m => m.Subject == "Later"), "the scheduled mail at B, now due");
+        Assert.Equal(later, b.VisibleMessages.Single(m => m.Subject == "Later").CreatedAt);
         await StubFixture.Until(() => a.FolderCounts()["scheduled"] == 0 && a.FolderCounts()["sent"] == 1, "the mail leaving Scheduled");
+
+        // A second send inside the undo window sends the first at once; a send that fails stays a draft.
+        a.QueueSend(a.Address, [b.Address], [], [], "Kayak one", "Paddles.");
+        a.QueueSend(a.Address, [], [], [], "Kayak two", "To whom?");
+        a.QueueSend(a.Address, [b.Address], [], [], "Kayak three", "Undone.");
+        a.UndoSend();
+        await StubFixture.Until(() => b.VisibleMessages.Any(m => m.Subject == "Kayak one"), "the first kayak mail at B");
+        Assert.Equal(["Kayak three", "Kayak two"], a.VisibleDrafts.Select(d => d.Subject).Order());
     }
 
     [Fact]

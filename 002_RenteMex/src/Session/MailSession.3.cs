@@ -98,9 +98,10 @@ public sealed partial class MailSession
         string subject, string body, string threadId = "", string replaceDraftId = "",
         long sendAt = 0, IEnumerable<MailAttachment> attachments = null, bool askConfirm = false)
     {
-        // Only one pending send exists at a time. A new send cancels the previous undo timer, and
-        // the earlier pending message is replaced without being delivered.
+        // Only one pending send exists at a time. A new send cancels the previous undo timer and
+        // delivers the earlier pending message at once.
         _undo?.Cancel();
+        if (_pending != null) _ = DeliverPendingAsync();
         _pending = new PendingSend(from, to.ToList(), cc.ToList(), bcc.ToList(), subject, body, threadId,
             replaceDraftId, sendAt, (attachments ?? Array.Empty<MailAttachment>()).Select(CloneAttachment).ToList(), askConfirm);
         // Only sends more than a minute ahead count as scheduled. They skip the undo delay and go
@@ -127,17 +128,21 @@ public sealed partial class MailSession
         _undo?.Cancel();
         if (_pending is PendingSend p)
         {
-            SaveDraft(new MailDraft
-            {
-                From = p.From, To = string.Join(", ", p.To), Cc = string.Join(", ", p.Cc),
-                Bcc = string.Join(", ", p.Bcc), Subject = p.Subject, Html = p.Body,
-                Attachments = p.Attachments.Select(CloneAttachment).ToList()
-            });
+            RestoreDraft(p);
             Status = "Send cancelled — draft restored";
         }
         _pending = null;
         Raise();
     }
+
+    /// <summary>Puts a pending send back as its draft, under the same draft id and thread.</summary>
+    private void RestoreDraft(PendingSend p) => SaveDraft(new MailDraft
+    {
+        Id = p.ReplaceDraftId, ThreadId = p.ThreadId,
+        From = p.From, To = string.Join(", ", p.To), Cc = string.Join(", ", p.Cc),
+        Bcc = string.Join(", ", p.Bcc), Subject = p.Subject, Html = p.Body,
+        Attachments = p.Attachments.Select(CloneAttachment).ToList()
+    });
 
     public bool CanUndoSend => _pending != null && _undo is { IsCancellationRequested: false };
 
@@ -153,7 +158,8 @@ public sealed partial class MailSession
             await SendAsync(p.From, p.To, p.Cc, p.Bcc, p.Subject, p.Body, p.ThreadId, p.ReplaceDraftId, p.SendAt, attachments: p.Attachments, askConfirm: p.AskConfirm);
             Status = "Sent"; Error = null;
         }
-        catch (Exception x) { Error = x.Message; Status = ""; }
+        // A send that fails is kept as its draft, as UndoSend puts a message back.
+        catch (Exception x) { Error = x.Message; Status = ""; RestoreDraft(p); }
         Raise();
     }
 
@@ -204,11 +210,11 @@ public sealed partial class MailSession
             Id = messageId, ThreadId = actualThread, FromAddress = senderAddress, FromName = sentFromName,
             To = toAddresses, Cc = ccAddresses, Bcc = bccAddresses,
             Subject = SeltaniaCrypto.Clean(subject, 240), Text = text, Html = html, Outgoing = true,
-            Folder = "sent", Status = scheduled ? "scheduled" : "queued", CreatedAt = queuedAt,
+            Folder = "sent", Status = scheduled ? "scheduled" : "queued", CreatedAt = scheduled ? sendAt : queuedAt,
             Attachments = PrepareAttachments(attachments), CalendarInvitation = calendarInvitation
         };
-        if (!string.IsNullOrEmpty(replaceDraftId)) Store.Drafts.RemoveAll(d => d.Id == replaceDraftId);
-        Store.Upsert(message);
+        DeleteDraft(replaceDraftId);
+        lock (Store) Store.Upsert(message);
         // approve all recipients as known correspondents
         ApproveAddresses(toAddresses.Concat(ccAddresses).Concat(bccAddresses));
 
