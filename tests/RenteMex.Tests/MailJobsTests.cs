@@ -45,6 +45,9 @@ public class MailJobsTests
         Counts(b, "unread=1");
         b.ToggleStar(t);
         b.MuteThread(t);
+        // A reply that arrives later takes the thread's flags too.
+        await a.SendAsync(a.Address, [b.Address], [], [], "Re: Lunch?", "Noon.", threadId: t);
+        await StubFixture.Until(() => b.Conversation(t)!.Messages.Count == 2, "the reply at B");
         Counts(b, "starred=1");
         Assert.True(b.Conversation(t)!.Messages.All(m => m.Muted && m.Starred));
 

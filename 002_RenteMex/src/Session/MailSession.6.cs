@@ -505,7 +505,13 @@ public sealed partial class MailSession
         // The newest message in the thread supplies the flags sent for the whole thread.
         var message = rows.OrderByDescending(m => m.CreatedAt).First();
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-        QueueSync("mail-sync-thread", new JsonObject { ["threadId"] = threadId, ["flags"] = BuildThreadFlags(message, rows, now) }, "live", null);
+        var flags = BuildThreadFlags(message, rows, now);
+        // The flags are recorded here as well, since this device's own echo is marked seen: mail
+        // that joins the thread later takes them. Read state stays with each message.
+        var recorded = (JsonObject)flags.DeepClone();
+        recorded.Remove("unread"); recorded.Remove("manualUnread");
+        lock (Store) Store.ThreadFlags[threadId] = recorded;
+        QueueSync("mail-sync-thread", new JsonObject { ["threadId"] = threadId, ["flags"] = flags }, "live", null);
         // Starts a drain without waiting for it; the sync item is already queued.
         ProcessOutboxAsync();
     }
