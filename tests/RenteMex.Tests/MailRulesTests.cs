@@ -44,6 +44,22 @@ public class MailRulesTests
     }
 
     [Fact]
+    public void FolderCounts_JudgeTheWholeThreadAsTheListDoes_AndUnreadCountFollows()
+    {
+        var s = Session(
+            M("started", m => { m.Outgoing = true; m.Status = "sent"; }),
+            new MailMessage { Id = "mail_reply", ThreadId = "started", CreatedAt = 2000, Unread = true },
+            M("junk", m => { m.Junk = true; m.Unread = true; }),
+            M("request", m => { m.Request = true; m.Unread = true; }),
+            M("trashedElsewhere", m => m.Unread = true));
+        s.Store.ThreadFlags["trashedElsewhere"] = new JsonObject { ["trash"] = true, ["placementAt"] = 5000 };
+        var c = s.FolderCounts();
+        Assert.Equal((1, 1, 1, 1, 1), (c["inbox"], c["unread"], c["sent"], c["trash"], s.UnreadCount));
+        s.Folder = "inbox";
+        Assert.Equal("started", Assert.Single(s.VisibleConversations).ThreadId);
+    }
+
+    [Fact]
     public void ThreadFlags_PlaceOnlyWhenNewerThanTheMessage()
     {
         var s = Session(M("t1", m => m.PlacementAt = 1000), M("t2", m => m.PlacementAt = 100_000));

@@ -90,11 +90,8 @@ public sealed partial class MailSession
     public string DisplayName => string.IsNullOrWhiteSpace(SeltaniaCrypto.Str(Profile, "displayName")) ? Address : SeltaniaCrypto.Str(Profile, "displayName");
     public string AccountId => Record.AccountId;
 
-    /// <summary>
-    /// This counts messages, not threads, and reads only each message's own Trash and Archived
-    /// flags, not the thread flags.
-    /// </summary>
-    public int UnreadCount => Store.Messages.Count(m => m.Unread && !m.Trash && !m.Archived);
+    /// <summary>The unread threads, counted as the Unread folder lists them.</summary>
+    public int UnreadCount => FolderCounts()["unread"];
 
     public IReadOnlyList<MailMessage> VisibleMessages
     {
@@ -263,29 +260,14 @@ public sealed partial class MailSession
             ["inbox"] = 0, ["unread"] = 0, ["drafts"] = Store.Drafts.Count, ["sent"] = 0,
             ["scheduled"] = 0, ["starred"] = 0, ["snoozed"] = 0, ["archive"] = 0, ["junk"] = 0, ["trash"] = 0,
         };
-        foreach (var g in Store.Messages.GroupBy(m => m.ThreadKey, StringComparer.Ordinal))
+        // Counted under the store's lock, as the pump imports under it.
+        lock (Store) foreach (var g in Store.Messages.GroupBy(m => m.ThreadKey, StringComparer.Ordinal))
         {
-            // Counts are per thread, judged only by the thread's first message. The else-if order
-            // makes trash, junk, requests, archive, snoozed and inbox exclusive, and requests is
-            // counted in none of them.
-            if (VisibleWithFlags(g.First(), "trash", now)) counts["trash"]++;
-            else if (VisibleWithFlags(g.First(), "junk", now)) counts["junk"]++;
-            else if (VisibleWithFlags(g.First(), "requests", now)) { }
-            else if (VisibleWithFlags(g.First(), "archive", now)) counts["archive"]++;
-            else if (VisibleWithFlags(g.First(), "snoozed", now)) counts["snoozed"]++;
-            else if (VisibleWithFlags(g.First(), "inbox", now))
-            {
-                counts["inbox"]++;
-                // Unread counts inbox threads whose assembled conversation is unread, not single
-                // messages.
-                if (MailConversation.From(g).Unread) counts["unread"]++;
-            }
-
-            // Sent, scheduled and starred are counted apart from the chain, so a thread can add to
-            // one of them as well as to a chain folder.
-            if (VisibleWithFlags(g.First(), "sent", now)) counts["sent"]++;
-            if (VisibleWithFlags(g.First(), "scheduled", now)) counts["scheduled"]++;
-            if (VisibleWithFlags(g.First(), "starred", now)) counts["starred"]++;
+            // Counts are per thread, judged as VisibleConversations lists it: a thread counts in
+            // every folder that shows any of its messages, and requests is counted in none.
+            bool In(string folder) => g.Any(m => VisibleWithFlags(m, folder, now));
+            foreach (var folder in new[] { "trash", "junk", "archive", "snoozed", "inbox", "unread", "sent", "scheduled", "starred" })
+                if (In(folder)) counts[folder]++;
 
             // Custom folders are counted from their stamp too -- a message
             // can carry a local filing it hasn't echoed yet.
@@ -299,7 +281,7 @@ public sealed partial class MailSession
                          .Distinct(StringComparer.Ordinal))
             {
                 var key = "custom:" + fid;
-                if (VisibleWithFlags(g.First(), key, now))
+                if (In(key))
                     counts[key] = counts.GetValueOrDefault(key) + 1;
             }
         }
