@@ -63,6 +63,9 @@ public class SettingsJobsTests
         // As the app saves "no period": both ends at the epoch.
         a.SetVacation(true, DateTimeOffset.UnixEpoch, DateTimeOffset.UnixEpoch, "", "");
         await Delivered("Out of office until Monday");
+        a.BlockSender(b.Address);
+        await Delivered("Blocked");
+        a.UnblockSender(b.Address);
         Assert.DoesNotContain(a.Store.Messages, m => m.Outgoing);
         await Delivered("Plain");
         Assert.Equal("Automatic reply", Assert.Single(a.Store.Messages, m => m.Outgoing).Subject);
@@ -88,8 +91,9 @@ public class SettingsJobsTests
         Assert.True(In(a, "archive", "Ruled") && !In(a, "inbox", "Ruled") && !In(a, "trash", "Ruled"));
         Assert.True(In(a, "trash", "Blocked") && Got(a, "Blocked").Junk);
 
-        // Approved contacts only: whoever A wrote to gets through, a stranger waits in requests.
+        // Approved contacts only: whoever A wrote to gets through (past 500 others), a stranger waits in requests.
         a.Store.Settings.ApprovedContactsOnly = true;
+        a.Store.Settings.ApprovedAddresses.AddRange(Enumerable.Range(0, 500).Select(i => $"old{i}@seltania.com"));
         await Send(a, d.Address, "Hi Dave");
         await Send(d, a.Address, "From Dave");
         await Send(b, a.Address, "Stranger");
@@ -98,13 +102,17 @@ public class SettingsJobsTests
         Assert.True(In(a, "inbox", "From Dave") && !In(a, "requests", "From Dave"));
         Assert.True(In(a, "requests", "Stranger") && !In(a, "archive", "Stranger"));
 
-        // 30-day auto-purge removes trash older than the cutoff and keeps newer trash.
+        // 30-day auto-purge removes trash older than the cutoff and keeps newer trash, such as old
+        // mail a block has just moved there.
+        Got(a, "From Dave").CreatedAt = DateTimeOffset.UtcNow.AddDays(-31).ToUnixTimeMilliseconds();
+        a.BlockSender(d.Address);
         a.MoveThread(Got(a, "Ruled").ThreadKey, "trash");
         Got(a, "Ruled").PlacementAt = DateTimeOffset.UtcNow.AddDays(-31).ToUnixTimeMilliseconds();
         a.SetAutoPurgeTrash(30);
         Assert.Equal(30, a.Store.Settings.AutoPurgeTrashAfterDays);
         Assert.DoesNotContain(a.Store.Messages, m => m.Subject == "Ruled");
         Assert.Contains(a.Store.Messages, m => m.Subject == "Blocked");
+        Assert.Contains(a.Store.Messages, m => m.Subject == "From Dave");
     }
 
     [Fact]

@@ -62,8 +62,8 @@ public sealed partial class MailSession
         // move existing messages from this sender to junk
         foreach (MailMessage m in Store.Messages.Where(m => m.FromAddress.Equals(a, StringComparison.OrdinalIgnoreCase)))
         {
-            // Existing mail from the sender is flagged as both junk and trash.
-            m.Junk = true; m.Trash = true;
+            // Existing mail from the sender is flagged as both junk and trash, placed now.
+            m.Junk = true; m.Trash = true; m.PlacementAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         }
         Store.Save();
         QueueProfileSync();

@@ -199,9 +199,8 @@ private void ApproveAddresses(IEnumerable<string> addresses){
   // Approving an address removes it from the declined list, so a later message is allowed.
   Store.Settings.DeclinedAddresses.RemoveAll(s=>s==addr);
  }
- // The approved list is capped at 500, keeping the earliest entries. Addresses added past that
- // limit are dropped.
- if(Store.Settings.ApprovedAddresses.Count>500)Store.Settings.ApprovedAddresses=Store.Settings.ApprovedAddresses.Take(500).ToList();
+ // The approved list is capped at 500, keeping the newest entries; the earliest are dropped.
+ if(Store.Settings.ApprovedAddresses.Count>500)Store.Settings.ApprovedAddresses=Store.Settings.ApprovedAddresses.TakeLast(500).ToList();
  Store.Settings.UpdatedAt=DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
  // Settings change time is bumped so the profile sync carries the new lists to other devices.
  QueueProfileSync();

@@ -185,7 +185,8 @@ public sealed partial class MailSession
     {
         var vac = Store.Settings.Vacation;
         long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-        if (!vac.Enabled || incoming.Outgoing || string.IsNullOrEmpty(incoming.FromAddress))
+        // Mail that lands in junk or trash (a blocked sender's, say) gets no automatic reply.
+        if (!vac.Enabled || incoming.Outgoing || incoming.Junk || incoming.Trash || string.IsNullOrEmpty(incoming.FromAddress))
             return;
         if (vac.StartAt > 0 && now < vac.StartAt) return;
         if (vac.EndAt > 0 && now > vac.EndAt) return;
