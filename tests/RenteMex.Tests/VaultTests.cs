@@ -35,4 +35,13 @@ public class VaultTests
         File.Copy(store.VaultPath, other);
         Assert.ThrowsAny<CryptographicException>(() => VaultStore.OpenOrCreate("qm-two"));
     }
+
+    [Fact]
+    public void FromRtf_SkipsTheHeader_ReadsUnicodeAndTheCodePage()
+    {
+        // As a rich edit box writes it.
+        var rtf = @"{\rtf1\ansi\ansicpg1252\deff0{\fonttbl{\f0\fnil Segoe UI;}}{\colortbl ;\red0\green0\blue0;}{\*\generator Riched20 10.0.22621}\viewkind4\uc1\pard\f0\fs20 Caf\'e9 \u8220\'93quoted\u8221\'94 \u8364?5\par}";
+        Assert.Equal("<p>Caf&#233; \u201Cquoted\u201D \u20AC5</p>", HtmlText.FromRtf(rtf));
+        Assert.Equal("<p>\u041F\u0440\u0438 <strong>b</strong></p>", HtmlText.FromRtf(@"{\rtf1\ansi\ansicpg1251 \'cf\'f0\'e8 {\b b}\par}"));
+    }
 }

@@ -133,19 +133,36 @@ public static class HtmlText
     }
 
     // Converts an RTF subset to HTML: paragraphs and the b/i/u/ulnone formatting.
-    // Other control words are dropped with their argument; escaped braces and
-    // backslashes are kept as literal text.
+    // Header groups (font, colour and style tables, {\*...}) are skipped, \uN is
+    // taken as that character without its fallback, and \'xx is read in the code
+    // page \ansicpg names. Other control words are dropped with their argument;
+    // escaped braces and backslashes are kept as literal text.
     public static string FromRtf(string rtf)
     {
         var html = new StringBuilder("<p>");
         var bold = false;
         var italic = false;
         var underline = false;
+        var codePage = Encoding.Latin1;
+        var fallback = 1;
 
         var i = 0;
         while (i < rtf.Length)
         {
             var c = rtf[i];
+            if (c == '{' && Regex.IsMatch(rtf.AsSpan(i + 1), @"^\\(\*|fonttbl|colortbl|stylesheet)(?![a-z])"))
+            {
+                for (var depth = 0; i < rtf.Length; i++)
+                {
+                    if (rtf[i] == '\\') i++;
+                    else if (rtf[i] == '{') depth++;
+                    else if (rtf[i] == '}' && --depth == 0) break;
+                }
+
+                i++;
+                continue;
+            }
+
             if (c is '{' or '}')
             {
                 i++;
@@ -171,7 +188,7 @@ public static class HtmlText
                     && int.TryParse(rtf.AsSpan(i + 1, 2), System.Globalization.NumberStyles.HexNumber,
                         null, out var code))
                 {
-                    html.Append(EncodeHtml((char)code)); // hex byte taken as a code point
+                    html.Append(WebUtility.HtmlEncode(codePage.GetString([(byte)code]))); // a byte in the code page
                     i += 3;
                     continue;
                 }
@@ -190,10 +207,13 @@ public static class HtmlText
                     i++;
                 }
 
+                var digits = i;
                 while (i < rtf.Length && char.IsDigit(rtf[i]))
                 {
                     i++;
                 }
+
+                var number = int.TryParse(rtf.AsSpan(digits, i - digits), out var n) ? (negative ? -n : n) : 0;
 
                 if (i < rtf.Length && rtf[i] == ' ')
                 {
@@ -222,6 +242,20 @@ public static class HtmlText
                         break;
                     case "tab":
                         html.Append("&nbsp;&nbsp;&nbsp;&nbsp;");
+                        break;
+                    case "ansicpg":
+                        codePage = CodePagesEncodingProvider.Instance.GetEncoding(number) ?? codePage;
+                        break;
+                    case "uc":
+                        fallback = number;
+                        break;
+                    case "u":
+                        html.Append(EncodeHtml((char)(number < 0 ? number + 65536 : number)));
+                        for (var k = 0; k < fallback && i < rtf.Length && rtf[i] is not ('{' or '}'); k++)
+                        {
+                            i += rtf[i] == '\\' && i + 1 < rtf.Length && rtf[i + 1] == '\'' ? 4 : 1;
+                        }
+
                         break;
                     default:
                         break; // other control words are ignored
@@ -261,6 +295,7 @@ public static class HtmlText
         '<' => "&lt;",
         '>' => "&gt;",
         '&' => "&amp;",
+        _ when char.IsSurrogate(c) => c.ToString(), // half of a pair that \uN gives one at a time
         _ => WebUtility.HtmlEncode(c.ToString()),
     };
 }
