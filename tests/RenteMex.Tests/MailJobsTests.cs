@@ -13,13 +13,9 @@ public class MailJobsTests
         var hub = fx.Hub();
         var a = await fx.CreateMeshAsync(hub, "alice");
         var b = await fx.CreateMeshAsync(hub, "bruno");
-        // B's relay poll is stopped, so that only its /mesh socket (which imports under the store's
-        // lock) changes B's store while the test acts as the app's UI thread.
-        b.StopPump();
-        b.EnsureMeshOverlay();
         await StubFixture.Until(() => b.MiniNode?.CloudReady == true, "B's /mesh socket");
         foreach (var s in subjects) await a.SendAsync(a.Address, [b.Address], [], [], s, "About " + s + ".");
-        await StubFixture.Until(() => subjects.All(s => b.Store.Messages.Any(m => m.Subject == s)), "the mail at B");
+        await StubFixture.Until(() => subjects.All(s => b.VisibleMessages.Any(m => m.Subject == s)), "the mail at B");
         return (a, b);
     }
 

@@ -56,9 +56,7 @@ public sealed class StubFixture : IDisposable
     /// <summary>Bounded polling for what background pumps deliver.</summary>
     public static async Task Until(Func<bool> done, string what, int seconds = 30)
     {
-        // The pumps change the store while this looks, so a look that trips over that simply retries.
-        bool Look() { try { return done(); } catch (InvalidOperationException) { return false; } }
-        for (var end = DateTime.UtcNow.AddSeconds(seconds); !Look(); await Task.Delay(100))
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); !done(); await Task.Delay(100))
             if (DateTime.UtcNow > end) Assert.Fail("Timed out waiting for " + what);
     }
 

@@ -68,7 +68,7 @@ public sealed partial class MailSession
         // The route holds this device's own mailbox, so the packet comes back here too: the
         // operation is marked seen at once, and the echo cannot replace newer local state.
         var operationId = "mailsync_" + SeltaniaCrypto.RandomId(18);
-        Store.SeenOperations.Add(operationId);
+        lock (Store) Store.SeenOperations.Add(operationId);
         var body = new System.Text.Json.Nodes.JsonObject
         {
             ["v"] = 1,

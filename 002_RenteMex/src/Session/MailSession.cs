@@ -102,8 +102,9 @@ public sealed partial class MailSession
                 .Where(m => VisibleWithFlags(m, Folder, now));
             if (!string.IsNullOrWhiteSpace(Search))
                 query = query.Where(MatchesSearch);
-            // The search narrows the folder's messages, and the newest is listed first.
-            return query.OrderByDescending(m => m.CreatedAt).ToList();
+            // The search narrows the folder's messages, and the newest is listed first. The list
+            // is taken under the store's lock, as the pump imports under it.
+            lock (Store) return query.OrderByDescending(m => m.CreatedAt).ToList();
         }
     }
 
@@ -290,7 +291,9 @@ public sealed partial class MailSession
 
     public MailConversation? Conversation(string threadId)
     {
-        var thread = Store.Messages.Where(m => m.ThreadKey == threadId).ToList();
+        // Taken under the store's lock, as the pump imports under it.
+        List<MailMessage> thread;
+        lock (Store) thread = Store.Messages.Where(m => m.ThreadKey == threadId).ToList();
         // Returns null when no message has this thread key.
         return thread.Count == 0 ? null : MailConversation.From(thread);
     }
