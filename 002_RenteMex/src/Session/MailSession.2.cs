@@ -276,7 +276,8 @@ public sealed partial class MailSession
     public void MarkThreadRead(string threadId, bool unread = false)
     {
         var changed = false;
-        foreach (var m in Store.Messages.Where(m => m.ThreadKey == threadId))
+        // Walked under the store's lock, as the pump imports under it.
+        lock (Store) foreach (var m in Store.Messages.Where(m => m.ThreadKey == threadId))
         {
             // Messages already in the requested state are skipped, so receipts and hosted calls
             // happen only for real transitions.
