@@ -232,6 +232,7 @@ public class LiveJobsTests
         JsonObject Sync(string kind, JsonObject body) => SeltaniaCrypto.CreateMailPacket(a.Profile, SeltaniaCrypto.PublicMailProfile(a.Profile), "device-sync", kind, body);
         int Sent(MailSession s, string kind) => s.SentKinds.Count(k => k.StartsWith(kind + "@"));
         // Another device without mail asks for a snapshot: this one has none either, so it neither asks back nor uploads.
+        await StubFixture.Until(() => Sent(a, "mail-sync-join") > 0, "the start's own join");
         a.Store.LastJoinedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         var joins = Sent(a, "mail-sync-join");
         a.DebugImportPacket(Sync("mail-sync-join", new() { ["v"] = 1, ["requestSnapshot"] = true, ["device"] = new JsonObject { ["id"] = "dev_other", ["mailboxId"] = "devbox_other" }, ["state"] = new JsonObject { ["messages"] = 0 } }), []);
