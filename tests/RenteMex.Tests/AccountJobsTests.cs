@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Xunit;
 
 namespace RenteMex.Tests;
@@ -81,6 +82,12 @@ public class AccountJobsTests
         await a.SendAsync(a.Address, [b.Address], [], [], "Pushed", "Straight to the socket.");
         await StubFixture.Until(() => b.Store.Messages.Any(m => m.Subject == "Pushed"), "the pushed mail");
         Assert.DoesNotContain("sealed@" + Stamp("Pushed"), b.ReceivedKinds);
+        // The same packet relayed over the LAN afterwards is not taken in a second time.
+        var pushed = a.Store.Messages.First(m => m.Subject == "Pushed").ThreadId;
+        JsonObject relayed;
+        lock (fx.State.Gate) relayed = (JsonObject)fx.State.Packets.First(p => p.ThreadId == pushed && p.Boxes.Contains(b.AccountId)).Packet.DeepClone();
+        b.MiniNode!.OnLanPacket(relayed);
+        Assert.Equal(0, b.MiniNode!.ReceivedFromLan);
     }
 
     [Fact]

@@ -109,6 +109,7 @@ public sealed class MiniNodeMesh : IAsyncDisposable
             }
             catch (Exception ex)
             {
+                CloudReady = false;
                 Note("mesh error " + ex.GetType().Name + ": " + Truncate(ex.Message));
             }
 
@@ -143,6 +144,8 @@ public sealed class MiniNodeMesh : IAsyncDisposable
             try
             {
                 result = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), linked.Token);
+                // Traffic restarts the ten idle minutes, so only a quiet session times out.
+                timeout.CancelAfter(TimeSpan.FromMinutes(10));
             }
             catch (OperationCanceledException) when (!token.IsCancellationRequested)
             {
@@ -188,6 +191,9 @@ public sealed class MiniNodeMesh : IAsyncDisposable
             case "ephemeral":
                 if (frame["packet"] is JsonObject packet)
                 {
+                    // Recorded like a LAN packet, so the same packet relayed over the LAN later is dropped.
+                    var id = packet["id"]?.ToString() ?? "";
+                    if (id.Length > 0 && !MarkSeenIfNew(id)) break;
                     Interlocked.Increment(ref _receivedFromCloud);
                     _onPacket(packet);
                 }

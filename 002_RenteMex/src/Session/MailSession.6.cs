@@ -310,8 +310,8 @@ public sealed partial class MailSession
         var account = SeltaniaCrypto.Str(Profile, "accountId");
         var addressedToAccount = recipient == account ||
             (mailboxIds is not null && mailboxIds.Any(n => n?.ToString() == account));
-        // Local network delivery is tried only for packets addressed to this same account;
-        // anything else goes through the mesh.
+        // Local network delivery is tried only for packets addressed to this same account; every
+        // packet goes through the mesh as well.
         if (!addressedToAccount) return false;
         try { return await le.TrySendViaLanAsync(account, packet); }
         catch { return false; }
@@ -348,8 +348,12 @@ public sealed partial class MailSession
                 var transport = item["transport"]?.ToString() ?? "native";
                 if (transport == "external")
                     await _mesh.SendExternalAsync(packet, ct);
-                else if (!await TryLanFirstSendAsync(packet, ct))
+                else
+                {
+                    // A LAN peer's claim to this account is not proven, so the mesh gets the packet too.
+                    await TryLanFirstSendAsync(packet, ct);
                     await _mesh.SendPacketAsync(packet, ct);
+                }
                 Store.RemoveOutbox(id);
                 // A scheduled message leaves Scheduled once its packet has gone out.
                 if (sendAt > 0 && Store.Messages.FirstOrDefault(m => m.Id == item["messageId"]?.ToString()) is { Status: "scheduled" } due) due.Status = "sent";
