@@ -271,6 +271,8 @@ public class LiveJobsTests
         Assert.DoesNotContain(a.Store.ChatThreads, t => t.IsGroup);
         Assert.Equal("nobody@seltania.com is not on SELTANIA. Messages only deliver on the SELTANIA network.",
             (await Assert.ThrowsAsync<SeltaniaException>(() => a.SendChatAsync("nobody@seltania.com", "Hello?"))).Message);
+        // A lookup that is cancelled is reported as such, not as an address off the network.
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => a.SendChatAsync("dora@seltania.com", "Hello?", null, new CancellationToken(true)));
 
         // A blocked sender's chat is dropped whole, also without "approved contacts only"; B's mail sent after it marks that A has taken it in.
         a.BlockSender(b.Address);
@@ -292,6 +294,9 @@ public class LiveJobsTests
         var aLog = StatusLog(a);
         var cLog = StatusLog(c);
         Assert.Equal("No live call.", (await Assert.ThrowsAsync<SeltaniaException>(() => b.SendCallAcceptAsync())).Message);
+        // A start that is cancelled leaves no call behind.
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => a.StartCallAsync(b.Address, "voice", new CancellationToken(true)));
+        Assert.Null(a.ActiveCall);
         var call = await a.StartCallAsync(b.Address, "voice");
         Assert.Equal("Finish the current call first.", (await Assert.ThrowsAsync<SeltaniaException>(() => a.StartCallAsync(c.Address, "voice"))).Message);
         await StubFixture.Until(() => b.ActiveCall?.Id == call.Id, "the ring at B");

@@ -62,8 +62,9 @@ public class MailJobsTests
         b.RenameFolder(folder.Id, "Travel");
         Assert.Equal("Travel", Assert.Single(b.Store.Folders).Name);
         var key = "custom:" + folder.Id;
+        b.MoveThreads([t], "junk");
         b.MoveThreads([t], key);
-        Counts(b, key + "=1 inbox=0");
+        Counts(b, key + "=1 inbox=0 junk=0");
         b.ToggleLabel(t, folder.Id);
         Counts(b, key + "=0 inbox=1");
         b.ToggleLabel(t, folder.Id);
@@ -228,8 +229,8 @@ public class MailJobsTests
                 }), []);
             return b.Store.Messages.Single(m => m.Id == messageId).Attachments.Single();
         }
-        foreach (var kept in new[] { Send("mail_half", data, 1), Send("mail_bad", data[1..], 0, 1) })
-            Assert.Equal(("receiving", ""), (kept.State, kept.DataB64));
+        foreach (var (kept, state) in new[] { (Send("mail_half", data, 1), "receiving"), (Send("mail_bad", data[1..], 0, 1), "failed") })
+            Assert.Equal((state, ""), (kept.State, kept.DataB64));
         var whole = Send("mail_good", data, 1, 0);
         Assert.Equal("received", whole.State);
         Assert.Equal(data, Convert.FromBase64String(whole.DataB64));

@@ -437,7 +437,7 @@ public sealed partial class MailSession
                     if (target.StartsWith("custom:", StringComparison.Ordinal))
                     {
                         var fid = target["custom:".Length..];
-                        m.Archived = false; m.Trash = false; m.CustomFolderId = fid;
+                        m.Archived = false; m.Trash = false; m.Junk = false; m.CustomFolderId = fid;
                         if (!m.CustomFolderIds.Contains(fid))
                             m.CustomFolderIds.Add(fid);
                         m.LabelAt[fid] = now;

@@ -126,12 +126,12 @@ public sealed partial class MailSession
     public void UndoSend()
     {
         _undo?.Cancel();
-        if (_pending is PendingSend p)
+        // Taken and cleared in one step, so the delivery task and this undo never both get it.
+        if (Interlocked.Exchange(ref _pending, null) is PendingSend p)
         {
             RestoreDraft(p);
             Status = "Send cancelled — draft restored";
         }
-        _pending = null;
         Raise();
     }
 
@@ -148,11 +148,9 @@ public sealed partial class MailSession
 
     private async Task DeliverPendingAsync()
     {
-        if (_pending == null) return;
-        PendingSend p = _pending;
-        // _pending is cleared before sending, so UndoSend cannot restore a message that is already
-        // on its way.
-        _pending = null;
+        // _pending is taken and cleared in one step before sending, so UndoSend cannot restore a
+        // message that is already on its way.
+        if (Interlocked.Exchange(ref _pending, null) is not PendingSend p) return;
         try
         {
             await SendAsync(p.From, p.To, p.Cc, p.Bcc, p.Subject, p.Body, p.ThreadId, p.ReplaceDraftId, p.SendAt, attachments: p.Attachments, askConfirm: p.AskConfirm);

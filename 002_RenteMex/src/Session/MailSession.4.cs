@@ -27,7 +27,7 @@ private void ImportPacket(JsonObject packet,HashSet<string> seen){
  if(kind=="mail-chat-file-chunk"){ImportChatFileChunk(payload,packet);return;}
  if(kind=="mail-recall"){ImportRecall(payload);return;}
  if(kind=="mail-delivered"||kind=="mail-read"){ImportReceipt(kind,payload,packet);return;}
- if(kind=="mail-chat-message"){ImportChat(payload,packet);return;}
+ if(kind=="mail-chat-message"){ImportChat(payload,packet,remote:true);return;}
  if(kind=="mail-chat-delivered"||kind=="mail-chat-read"){ImportChatReceipt(kind,payload);return;}
  if(kind.StartsWith("mail-call-",StringComparison.Ordinal)||kind.StartsWith("call-",StringComparison.Ordinal)){ImportCallSignal(kind,payload);return;}
  // Sync kinds need payload version 1. The kinds handled above return before this check, so they
@@ -80,7 +80,7 @@ private void ImportPacket(JsonObject packet,HashSet<string> seen){
  }
 }
 
-private void ImportChat(JsonObject payload,JsonObject packet){
+private void ImportChat(JsonObject payload,JsonObject packet,bool remote=false){
  var msg=payload["message"] as JsonObject??payload;
  var text=msg["text"]?.ToString()??"";
  var id=msg["id"]?.ToString()??"chatmsg_"+SeltaniaCrypto.RandomId(12);
@@ -91,7 +91,8 @@ private void ImportChat(JsonObject payload,JsonObject packet){
  if(threadJson!=null)MergeChatThread(threadJson);
  var sender=SeltaniaCrypto.AnyMailAddress(msg["senderAddress"]?.ToString()??"");
  if(string.IsNullOrEmpty(sender))sender=(msg["senderAddress"]?.ToString()??packet["senderName"]?.ToString()??"").Trim().ToLowerInvariant();
- var outgoing=SeltaniaCrypto.Flag(msg["outgoing"],false)||sender.Equals(Address,StringComparison.OrdinalIgnoreCase);
+ // Only this account's own synced copies are outgoing; a chat from another account never is.
+ var outgoing=!remote&&(SeltaniaCrypto.Flag(msg["outgoing"],false)||sender.Equals(Address,StringComparison.OrdinalIgnoreCase));
  // This comes after the thread merge above, so a thread carried in the payload is merged even when
  // the message itself is dropped.
  if(string.IsNullOrWhiteSpace(text)&&string.IsNullOrEmpty(msg["id"]?.ToString()))return;

@@ -277,7 +277,7 @@ public sealed partial class MailSession
             if (!string.IsNullOrEmpty(att.Hash))
             {
                 var sha = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(raw)).ToLowerInvariant();
-                if (!sha.Equals(att.Hash, StringComparison.OrdinalIgnoreCase)) return;
+                if (!sha.Equals(att.Hash, StringComparison.OrdinalIgnoreCase)) { att.State = "failed"; return; }
             }
             att.DataB64 = Convert.ToBase64String(raw);
             att.Size = raw.Length;
@@ -285,7 +285,7 @@ public sealed partial class MailSession
             att.State = "received";
             att.Chunks.Clear();
         }
-        catch { }
+        catch { att.State = "failed"; }
     }
 
     public async Task RecallAsync(string messageId, CancellationToken ct = default)

@@ -368,10 +368,12 @@ public sealed partial class MailSession
             var peer = await ResolvePeerAsync(address, refresh: true, ct);
             await SendCallSignalAsync(peer, address, "mail-call-invite", InvitePayload(call, now), ct);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex)
         {
             ActiveCall = null;
             ClearCallTimers();
+            // A cancelled start is passed on as it is, with the half-started call cleared too.
+            if (ex is OperationCanceledException) throw;
             // An unresolvable peer gets the standard unavailable message instead of the raw error
             // text.
             var unavailable = IsUnavailablePeer(ex);

@@ -405,7 +405,7 @@ public sealed partial class MailSession
         {
             JsonObject recipientPeer;
             try { recipientPeer = await ResolvePeerAsync(address, !SeltaniaCrypto.IsNativeAddress(address), ct); }
-            catch { throw new SeltaniaException(address + " is not on SELTANIA. Messages only deliver on the SELTANIA network."); }
+            catch (Exception ex) when (IsUnavailablePeer(ex)) { throw new SeltaniaException(address + " is not on SELTANIA. Messages only deliver on the SELTANIA network."); }
             var chatBody = new JsonObject
             {
                 ["v"] = 2,

@@ -431,10 +431,10 @@ public sealed partial class MailSession
         // The token goes to the secret store, never into the profile.
         CredentialStore.SaveToken(SeltaniaCrypto.Str(profile, "accountId"), token);
 
-        // Best-effort device publish. Hosted mail keeps opening offline without it.
+        // Best-effort device publish: any failure but a cancel is passed over (an existing link,
+        // a server error, no network). Hosted mail keeps opening offline without it.
         try { await hosted.EnrollMeshAsync(token, profile, ct); }
-        catch (SeltaniaException ex) when (ex.Message.Contains("already linked", StringComparison.OrdinalIgnoreCase)
-                                        || ex.Message.Contains("409", StringComparison.OrdinalIgnoreCase)) { }
+        catch (Exception ex) when (ex is not OperationCanceledException) { }
 
         var session = Activate(profile, AccountKind.Hosted, controlUrl ?? Endpoints.ControlUrl, host, hosted.ApiBase);
         // The inbox and sent folders are fetched once at open. Best-effort: a failed
