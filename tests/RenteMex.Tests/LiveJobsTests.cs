@@ -309,7 +309,7 @@ public class LiveJobsTests
     }
 
     [Fact]
-    public async Task InvitationRules_ALateOlderVersionDoesNotRollBack_AndOnlyTheOrganizerCancels()
+    public async Task InvitationRules_ALateOlderVersionDoesNotRollBack_AndOnlyTheOrganizerUpdatesOrCancels()
     {
         using var fx = new StubFixture();
         var b = await fx.CreateMeshAsync(fx.Hub(), "bruno");
@@ -322,8 +322,9 @@ public class LiveJobsTests
         Assert.True(b.ApplyInboundCalendarInvitation(Invite("ann@example.org", "REQUEST", 2, "Plan (moved)")));
         b.ApplyInboundCalendarInvitation(Invite("ann@example.org", "REQUEST", 1, "Plan"));
         Assert.Equal("Plan (moved)", Assert.Single(b.Store.CalendarEvents).Title);
+        Assert.False(b.ApplyInboundCalendarInvitation(Invite("mallory@example.org", "REQUEST", 3, "Plan (hijacked)")));
         Assert.False(b.ApplyInboundCalendarInvitation(Invite("mallory@example.org", "CANCEL", 3, "Plan")));
-        Assert.Single(b.Store.CalendarEvents);
+        Assert.Equal("Plan (moved)", Assert.Single(b.Store.CalendarEvents).Title);
         Assert.True(b.ApplyInboundCalendarInvitation(Invite("ann@example.org", "CANCEL", 3, "Plan")));
         Assert.Empty(b.Store.CalendarEvents);
     }

@@ -402,6 +402,9 @@ public sealed partial class MailSession
             if (index >= 0)
             {
                 var existing = Store.CalendarEvents[index];
+                // Only the event's organizer updates it, as only the organizer cancels it.
+                if (!IsOrganizedBy(existing, sender))
+                    continue;
                 // Ignore a stale (lower sequence) update so a late delivery
                 // doesn't roll a meeting back to an earlier version.
                 if (existing.Sequence > incoming.Sequence)
