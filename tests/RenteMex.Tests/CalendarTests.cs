@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using RenteMex.Calendar;
 using RenteMex.Vault;
@@ -63,6 +64,25 @@ public class CalendarTests
         var back = Assert.Single(Ics.Parse(file));
         Assert.Equal((day.Title, new DateTime(2030, 3, 10), new DateTime(2030, 3, 11)),
             (back.Title, CalendarMath.UtcToWall(back.StartMs, back.Timezone), CalendarMath.UtcToWall(back.EndMs, back.Timezone)));
+    }
+
+    [Fact]
+    public void JsonAndIcs_WriteTheSameInstants_UnderAThaiBuddhistCulture()
+    {
+        var ev = new CalendarEvent { Id = "t", Timezone = "UTC", StartMs = Ms("2030-01-07T09:00:00Z"), EndMs = Ms("2030-01-07T10:00:00Z"),
+            Recurrence = "weekly", RecurrenceUntil = "2030-02-04T09:00:00.000Z" };
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try
+        {
+            var back = CalendarJson.FromJson(CalendarJson.ToJson(ev));
+            Assert.Equal((ev.StartMs, ev.EndMs, ev.RecurrenceUntil), (back.StartMs, back.EndMs, back.RecurrenceUntil));
+            Assert.Contains("DTSTART:20300107T090000Z", Ics.Build([ev]));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]
