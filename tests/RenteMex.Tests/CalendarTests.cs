@@ -33,12 +33,14 @@ public class CalendarTests
         var text = "BEGIN:VCALENDAR\r\nMETHOD:REQUEST\r\nBEGIN:VEVENT\r\nUID:Abc@X\r\nDTSTART:20240102T090000Z\r\n" +
                    "DTEND:20240102T100000Z\r\nSUMMARY:Plan\\, review\r\nRRULE:FREQ=WEEKLY;UNTIL=20240130T090000Z\r\n" +
                    "ORGANIZER;CN=Bo:mailto:Bo@X.org\r\nATTENDEE;CN=Ann;PARTSTAT=ACCEPTED:mailto:ann@x.org\r\n" +
-                   "DESCRIPTION:first part\r\n second part\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n";
+                   "DESCRIPTION:first part\r\n second part\r\nBEGIN:VALARM\r\nTRIGGER:-PT15M\r\nDESCRIPTION:Reminder\r\n" +
+                   "ATTENDEE:mailto:me@x.org\r\nEND:VALARM\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n";
         var ev = Assert.Single(Ics.Parse(text));
         Assert.Equal("REQUEST", Ics.MethodOf(text));
         Assert.Equal((Ics.StableInviteEventId("Abc@X"), "Plan, review", "weekly", "2024-01-30T09:00:00.000Z", "bo@x.org", "first partsecond part"),
             (ev.Id, ev.Title, ev.Recurrence, ev.RecurrenceUntil, ev.Organizer, ev.Notes));
-        Assert.Equal(("ann@x.org", "Ann", "accepted"), (ev.Attendees[0].Email, ev.Attendees[0].Name, ev.Attendees[0].Status));
+        var ann = Assert.Single(ev.Attendees);
+        Assert.Equal(("ann@x.org", "Ann", "accepted"), (ann.Email, ann.Name, ann.Status));
 
         ev.Title = new string('x', 200) + "; done";
         var built = Ics.Build([ev]);
