@@ -43,5 +43,8 @@ public class VaultTests
         var rtf = @"{\rtf1\ansi\ansicpg1252\deff0{\fonttbl{\f0\fnil Segoe UI;}}{\colortbl ;\red0\green0\blue0;}{\*\generator Riched20 10.0.22621}\viewkind4\uc1\pard\f0\fs20 Caf\'e9 \u8220\'93quoted\u8221\'94 \u8364?5\par}";
         Assert.Equal("<p>Caf&#233; \u201Cquoted\u201D \u20AC5</p>", HtmlText.FromRtf(rtf));
         Assert.Equal("<p>\u041F\u0440\u0438 <strong>b</strong></p>", HtmlText.FromRtf(@"{\rtf1\ansi\ansicpg1251 \'cf\'f0\'e8 {\b b}\par}"));
+        Assert.Equal("<p><strong>b</strong><em>i</em><u>u</u>n</p>", HtmlText.FromRtf(@"{\rtf1 \b b\b0 \i i\i0 \ul u\ul0 n\par}"));
+        // Entities in mail markup stay text for the viewer.
+        Assert.Equal("<p>Write &lt;b&gt; for bold</p>", HtmlText.DisplayHtml(new MailMessage { Html = "<p>Write &lt;b&gt; for bold</p>" }));
     }
 }

@@ -32,7 +32,7 @@ public static class HtmlText
         html = Regex.Replace(html, @"<(script|style)[^>]*>[\s\S]*?</\1>", " ", RegexOptions.IgnoreCase);
         html = Regex.Replace(html, @"<br\s*/?>", "\n", RegexOptions.IgnoreCase);
         html = Regex.Replace(html, @"</p\s*>", "\n\n", RegexOptions.IgnoreCase);
-        html = Regex.Replace(html, @"<[^>]+>", " ");
+        html = Regex.Replace(html, @"<[a-zA-Z/!?][^>]*>", " "); // a tag opens with a name, '/', '!' or '?'; "a < b" is text
         html = Regex.Replace(html, @"[ \t]+\n", "\n");
         html = Regex.Replace(html, @"\n{3,}", "\n\n");
         html = Regex.Replace(html, @"[ \t]{2,}", " ");
@@ -87,6 +87,7 @@ public static class HtmlText
         var source = string.IsNullOrWhiteSpace(message.Html) ? message.Text ?? "" : message.Html;
         var value = source;
         value = ExtractBody(value);
+        var markup = value; // as sent: the viewer reads its entities as text
 
         for (var i = 0; i < 3; i++)
         {
@@ -100,9 +101,9 @@ public static class HtmlText
         }
 
         value = value.Trim();
-        if (value.Contains('<') && value.Contains('>'))
+        if (markup.Contains('<') && markup.Contains('>'))
         {
-            return value;
+            return markup;
         }
 
         var text = DecodeAndStrip(value);
@@ -214,6 +215,7 @@ public static class HtmlText
                 }
 
                 var number = int.TryParse(rtf.AsSpan(digits, i - digits), out var n) ? (negative ? -n : n) : 0;
+                var on = !negative && (i == digits || number != 0); // \b, \i, \ul on; \b0, \i0, \ul0 off
 
                 if (i < rtf.Length && rtf[i] == ' ')
                 {
@@ -223,13 +225,13 @@ public static class HtmlText
                 switch (word)
                 {
                     case "b":
-                        Tag(html, ref bold, !negative, "strong");
+                        Tag(html, ref bold, on, "strong");
                         break;
                     case "i":
-                        Tag(html, ref italic, !negative, "em");
+                        Tag(html, ref italic, on, "em");
                         break;
                     case "ul":
-                        Tag(html, ref underline, !negative, "u");
+                        Tag(html, ref underline, on, "u");
                         break;
                     case "ulnone":
                         Tag(html, ref underline, false, "u");
