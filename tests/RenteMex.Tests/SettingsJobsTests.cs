@@ -241,6 +241,21 @@ public class SettingsJobsTests
         // As the app builds it: no key passed and none embedded, so even a well-formed offer is refused.
         Assert.Equal(DesktopUpdateCheckResult.BadSignature, (await new DesktopReleaseChannel(new Serve(Release(key, "0.9.0"))).CheckAsync("linux", "0.8.1")).Result);
         Assert.Equal(DesktopUpdateCheckResult.Untrusted, (await channel.CheckAsync("linux", "0.8.1", "http://127.0.0.1:9/release")).Result);
+
+        // A Windows zip keeps the .zip name that Expand-Archive needs.
+        Assert.EndsWith(".zip", DesktopReleaseChannel.SuggestedDownloadPath(new DesktopReleaseOffer { Platform = "windows", VersionName = "0.9.0", InstallerUrl = "https://updates.seltania.example/RenteMex.zip" }));
+        // The Linux swap script is written where only this user writes: one another user left in the temp folder stays as it was.
+        var (tmp, oldTmp, oldHome) = (Directory.CreateTempSubdirectory().FullName, Environment.GetEnvironmentVariable("TMPDIR"), Environment.GetEnvironmentVariable("HOME"));
+        Environment.SetEnvironmentVariable("TMPDIR", tmp);
+        Environment.SetEnvironmentVariable("HOME", tmp);
+        File.WriteAllText(Path.Combine(tmp, "rentemex-apply-update.sh"), "exit 0\n");
+        File.WriteAllText(Path.Combine(tmp, "RenteMex-0.9.0.AppImage"), "");
+        Assert.True(DesktopReleaseChannel.LaunchInstaller(Path.Combine(tmp, "RenteMex-0.9.0.AppImage"), new DesktopReleaseOffer { Platform = "linux", VersionName = "0.9.0" }, out _));
+        Environment.SetEnvironmentVariable("TMPDIR", oldTmp);
+        Environment.SetEnvironmentVariable("HOME", oldHome);
+        await StubFixture.Until(() => File.Exists(Path.Combine(tmp, ".local/share/rentemex/applied-version")), "the staged update");
+        Assert.Equal("exit 0\n", File.ReadAllText(Path.Combine(tmp, "rentemex-apply-update.sh")));
+        Directory.Delete(tmp, true);
     }
 
     [Fact]

@@ -324,7 +324,8 @@ public sealed class DesktopReleaseChannel
 
     public static string SuggestedDownloadPath(DesktopReleaseOffer offer)
     {
-        var ext = offer.Platform == "linux" ? GuessLinuxExtension(offer.InstallerUrl) : ".exe";
+        var ext = offer.Platform == "linux" ? GuessLinuxExtension(offer.InstallerUrl)
+            : offer.InstallerUrl.EndsWith(".zip", StringComparison.OrdinalIgnoreCase) ? ".zip" : ".exe";
         // Only letters, digits, '-' and '.' survive, keeping the version name from adding path
         // separators to the temp file name.
         var safe = new string((offer.VersionName ?? "update").Where(c => char.IsLetterOrDigit(c) || c == '-' || c == '.').ToArray());
@@ -365,7 +366,7 @@ public sealed class DesktopReleaseChannel
                 {
                     // Real AppImage ($APPIMAGE) OR a dev/build exe next to a downloaded AppImage.
                     TryChmod(verifiedPath);
-                    var script = Path.Combine(Path.GetTempPath(), "rentemex-apply-update.sh");
+                    var script = Path.Combine(Directory.CreateTempSubdirectory("rentemex-").FullName, "rentemex-apply-update.sh");
                     // Arguments: $1 downloaded file, $2 swap target, $3 version name. The
                     // one-second sleep gives this process time to exit before the target is
                     // replaced.
@@ -416,7 +417,7 @@ public sealed class DesktopReleaseChannel
             {
                 var targetDir = Path.GetDirectoryName(exe);
                 if (string.IsNullOrWhiteSpace(targetDir)) { detail = "no-app-dir"; return false; }
-                var script = Path.Combine(Path.GetTempPath(), "rentemex-apply-update.ps1");
+                var script = Path.Combine(Directory.CreateTempSubdirectory("rentemex-").FullName, "rentemex-apply-update.ps1");
                 var ps =
                     "param($Zip, $AppDir, $ExePath, $WaitPid)\r\n" +
                     "$deadline = (Get-Date).AddMinutes(5)\r\n" +
