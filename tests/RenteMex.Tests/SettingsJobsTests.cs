@@ -285,5 +285,11 @@ public class SettingsJobsTests
         next.RestoreUnlocked();
         Assert.Equal([a.AccountId], next.Sessions.Keys);
         Assert.Equal([a.Address], next.Accounts.Select(r => r.Address));
+
+        // A registry cut short is kept beside the new one, so the next save does not erase the accounts it names.
+        var whole = File.ReadAllText(AccountRegistry.RegistryPath);
+        File.WriteAllText(AccountRegistry.RegistryPath, whole[..(whole.Length / 2)]);
+        AccountRegistry.Load().Remove("none");
+        Assert.Contains(a.AccountId, File.ReadAllText(AccountRegistry.RegistryPath + ".bad"));
     }
 }

@@ -32,6 +32,8 @@ public sealed class AccountRegistry
         }
         catch
         {
+            // An unreadable file is kept as registry.json.bad, so the next save does not erase it.
+            File.Copy(RegistryPath, RegistryPath + ".bad", true);
             registry.Accounts = new List<AccountRecord>();
         }
         return registry;
@@ -40,7 +42,9 @@ public sealed class AccountRegistry
     public void Save()
     {
         Directory.CreateDirectory(VaultStore.RootPath);
-        File.WriteAllText(RegistryPath, JsonSerializer.Serialize(Accounts, Json));
+        // A temp file moved into place, so a crash never leaves half a registry.
+        File.WriteAllText(RegistryPath + ".tmp", JsonSerializer.Serialize(Accounts, Json));
+        File.Move(RegistryPath + ".tmp", RegistryPath, true);
     }
 
     public AccountRecord Upsert(AccountRecord record)
