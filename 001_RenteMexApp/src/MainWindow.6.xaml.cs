@@ -175,9 +175,9 @@ public sealed partial class MainWindow : Window
             target = Session.Store.Folders.Last();
         }
 
-        // Rows that carry a draft are skipped, so only conversations get the label.
-        foreach (var row in SelectedRows().Where(r => r.Draft is null))
-            Session.ToggleLabel(row.ThreadId, target.Id);
+        // Rows that carry a draft are skipped, so only conversations get the label. A move, not a
+        // toggle: conversations that already carry the label keep it.
+        Session.MoveThreads(SelectedRows().Where(r => r.Draft is null).Select(r => r.ThreadId), "custom:" + target.Id);
         Refresh();
     }
 }
