@@ -552,8 +552,10 @@ public sealed partial class MainWindow : Window
 
     private void OnUnreadFilter(object? sender, RoutedEventArgs e)
     {
-        // This toggle does not clear the other chips or repaint them, unlike OnFilterUnread.
+        // Like OnFilterUnread: turning it on switches the other two chips off, and the chips repaint.
         _unreadOnly = !_unreadOnly;
+        if (_unreadOnly) { _flaggedOnly = false; _attachOnly = false; }
+        PaintFilterChips();
         RebuildThreads();
     }
 
