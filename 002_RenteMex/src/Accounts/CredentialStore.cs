@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
+using RenteMex.Vault;
 
 namespace RenteMex.Accounts;
 
@@ -48,8 +49,6 @@ public static class CredentialStore
     private static string PathFor(string accountId)
     {
         // The account id is used directly as a folder name.
-        return Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "SELTANIA", "Mail", "accounts", accountId, "session.dpapi");
+        return Path.Combine(VaultStore.RootPath, "accounts", accountId, "session.dpapi");
     }
 }

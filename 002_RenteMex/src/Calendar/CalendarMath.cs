@@ -204,8 +204,7 @@ public static class CalendarMath
         var utc = DateTimeOffset.FromUnixTimeMilliseconds(unixMs);
         try
         {
-            var local = TimeZoneInfo.ConvertTime(utc, ZoneOrLocal(timeZoneId));
-            return local.DateTime;
+            return TimeZoneInfo.ConvertTime(utc, ZoneOrLocal(timeZoneId)).DateTime;
         }
         catch
         {

@@ -190,7 +190,7 @@ public static partial class SeltaniaCrypto
         var sender = IdentityOf(profile);
         var recipientKey = Jwk((recipient["identity"] as JsonObject)?["agreementPublic"]);
         if (!HasPoint(recipientKey)) throw new SeltaniaException("The recipient's identity is missing.");
-        var boxes = Boxes(recipient);
+        var boxes = MailboxIds(recipient);
         var mailboxId = Str(recipient, "mailboxId");
         var packet = new JsonObject
         {
@@ -308,7 +308,7 @@ public static partial class SeltaniaCrypto
         ["address"] = Str(source, "address"),
         ["displayName"] = Str(source, "displayName"),
         ["mailboxId"] = Str(source, "mailboxId"),
-        ["mailboxIds"] = Boxes(source),
+        ["mailboxIds"] = MailboxIds(source),
         ["kind"] = kind,
         ["transport"] = transport,
         ["platform"] = platform,
@@ -316,7 +316,7 @@ public static partial class SeltaniaCrypto
     };
 
     /// <summary>The mailboxIds array, else [mailboxId, accountId]; blanks and repeats dropped.</summary>
-    static JsonArray Boxes(JsonObject o)
+    static JsonArray MailboxIds(JsonObject o)
     {
         var listed = (o["mailboxIds"] as JsonArray ?? []).Select(n => n?.ToString() ?? "").Where(s => s.Length > 0).ToList();
         if (listed.Count == 0) listed = [Str(o, "mailboxId"), Str(o, "accountId")];

@@ -261,7 +261,7 @@ public sealed class MiniNodeMesh : IAsyncDisposable
         private UdpClient? _beacon;
         private int _port;
         private string _deviceId = "";
-        private readonly Dictionary<string, int> _peers = new(StringComparer.Ordinal);
+        private readonly Dictionary<string, int> _peerPorts = new(StringComparer.Ordinal);
         private readonly Dictionary<string, IPAddress> _peerHosts = new(StringComparer.Ordinal);
 
         public LanRelayListener(MiniNodeMesh owner) => _owner = owner;
@@ -354,8 +354,8 @@ public sealed class MiniNodeMesh : IAsyncDisposable
             try
             {
                 _beacon = new UdpClient();
-                _beacon.Client.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket,
-                    System.Net.Sockets.SocketOptionName.ReuseAddress, true);
+                _beacon.Client.SetSocketOption(SocketOptionLevel.Socket,
+                    SocketOptionName.ReuseAddress, true);
                 _beacon.Client.Bind(new IPEndPoint(IPAddress.Any, LanBeaconPort));
                 _beacon.EnableBroadcast = true;
             }
@@ -396,7 +396,6 @@ public sealed class MiniNodeMesh : IAsyncDisposable
 
         private async Task BeaconReceiveAsync(CancellationToken token)
         {
-            var buffer = new byte[1024];
             while (!token.IsCancellationRequested && _beacon != null)
             {
                 try
@@ -439,7 +438,7 @@ public sealed class MiniNodeMesh : IAsyncDisposable
                     continue;
                 foreach (var addr in ni.GetIPProperties().UnicastAddresses)
                 {
-                    if (addr.Address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork || addr.IPv4Mask == null)
+                    if (addr.Address.AddressFamily != AddressFamily.InterNetwork || addr.IPv4Mask == null)
                         continue;
                     var ip = addr.Address.GetAddressBytes();
                     var mask = addr.IPv4Mask.GetAddressBytes();
@@ -453,7 +452,7 @@ public sealed class MiniNodeMesh : IAsyncDisposable
         public void RegisterPeer(string account, IPAddress host, int port)
         {
             if (string.IsNullOrEmpty(account)) return;
-            lock (_peers) { _peers[account] = port; _peerHosts[account] = host; }
+            lock (_peerPorts) { _peerPorts[account] = port; _peerHosts[account] = host; }
             _owner.Note($"lan peer {account[..Math.Min(10, account.Length)]}… at {host}:{port}");
         }
 
@@ -461,9 +460,9 @@ public sealed class MiniNodeMesh : IAsyncDisposable
         {
             int port;
             IPAddress host;
-            lock (_peers)
+            lock (_peerPorts)
             {
-                if (!_peers.TryGetValue(account, out port) || !_peerHosts.TryGetValue(account, out host!))
+                if (!_peerPorts.TryGetValue(account, out port) || !_peerHosts.TryGetValue(account, out host!))
                 {
                     return false;
                 }

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
+using RenteMex.Vault;
 
 namespace RenteMex.Platform;
 
@@ -61,14 +62,13 @@ public static class FileProtection
 
     private static byte[] AssociatedData(byte[] entropy)
     {
-        var aad = new byte[8 + entropy.Length];
-        Buffer.BlockCopy(Magic, 0, aad, 0, 8);
-        Buffer.BlockCopy(entropy, 0, aad, 8, entropy.Length);
+        var aad = new byte[Magic.Length + entropy.Length];
+        Buffer.BlockCopy(Magic, 0, aad, 0, Magic.Length);
+        Buffer.BlockCopy(entropy, 0, aad, Magic.Length, entropy.Length);
         return aad;
     }
 
-    private static string KeyPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SELTANIA", "Mail", "keyfile.bin");
+    private static string KeyPath => Path.Combine(VaultStore.RootPath, "keyfile.bin");
 
     /// <summary>
     /// The lock keeps concurrent first calls from each creating a different key.

@@ -35,7 +35,7 @@ public static class MailPurgeClient
             {
                 ["type"] = "client-hello",
                 ["protocol"] = 2,
-                ["mailboxes"] = mailboxes.DeepClone(),
+                ["mailboxes"] = mailboxes,
                 ["publish"] = new JsonArray(),
                 ["watch"] = new JsonArray()
             }, token);

@@ -86,7 +86,7 @@ public static class MailPurgeRequest
         var packetIds = ReadList(message["packetIds"], MaxPacketIds);
         var deviceSync = message["deviceSync"] is JsonValue dv && dv.TryGetValue<bool>(out var db) && db;
         var createdAt = SeltaniaCrypto.Long(message["createdAt"], 0);
-        var arr = new JsonArray
+        return new JsonArray
         {
             Purpose,
             v,
@@ -95,8 +95,7 @@ public static class MailPurgeRequest
             ToArray(packetIds),
             deviceSync,
             createdAt
-        };
-        return arr.ToJsonString();
+        }.ToJsonString();
     }
 
     /// <summary>

@@ -62,8 +62,7 @@ public sealed class MeshClient
 
     public Task<JsonObject> PacketsAsync(long since, string mailboxes, string? accountId = null, CancellationToken ct = default)
     {
-        var path = PacketsPath(since, mailboxes, accountId);
-        return HttpJson.GetAsync(ControlUrl, path, ct: ct, timeout: HttpJson.PacketsTimeout);
+        return HttpJson.GetAsync(ControlUrl, PacketsPath(since, mailboxes, accountId), ct: ct, timeout: HttpJson.PacketsTimeout);
     }
 
     /// <summary>

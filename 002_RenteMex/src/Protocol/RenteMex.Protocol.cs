@@ -14,9 +14,9 @@ public static class HttpJson {
     /// The client's own timeout is disabled so each request's deadline comes only from the per-call
     /// linked token in SendAsync.
     /// </summary>
-    public static readonly HttpClient Client = new() { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
+    public static readonly HttpClient Client = new() { Timeout = Timeout.InfiniteTimeSpan };
     static HttpJson() {
-        Client.DefaultRequestHeaders.UserAgent.ParseAdd("RenteMex-Desktop/0.8.1");
+        Client.DefaultRequestHeaders.UserAgent.ParseAdd(Endpoints.UserAgent);
         Client.DefaultRequestHeaders.CacheControl = new CacheControlHeaderValue { NoStore = true };
         Client.DefaultRequestHeaders.Accept.ParseAdd("application/json");
     }

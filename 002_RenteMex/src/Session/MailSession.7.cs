@@ -94,7 +94,7 @@ public sealed partial class MailSession
 
     private void QueueMailPurgeForThreads(IEnumerable<string> threadIds)
     {
-        var ids = MailPurgeRequest.Clean(threadIds, 64);
+        var ids = MailPurgeRequest.Clean(threadIds, MailPurgeRequest.MaxThreadIds);
         if (ids.Count == 0)
             return;
         System.Text.Json.Nodes.JsonObject? manifest;

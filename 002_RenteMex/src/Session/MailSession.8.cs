@@ -309,7 +309,7 @@ private void HarvestContact(string address, string name, ref ContactTally tally)
     // Add-if-missing only; the new contact is queued for sync as well.
     var contact = new MailContact { Address = key, Name = (name ?? "").Trim(), UpdatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() };
     Store.Contacts.Add(contact);
-    tally.added++;
+    tally.Added++;
     QueueSync("mail-sync-contact", new System.Text.Json.Nodes.JsonObject { ["contact"] = new System.Text.Json.Nodes.JsonObject
     {
         ["address"] = contact.Address, ["displayName"] = contact.Name, ["firstName"] = contact.FirstName,

@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using RenteMex.Crypto;
+using RenteMex.Vault;
 
 namespace RenteMex.Updates;
 
@@ -34,7 +35,7 @@ public sealed class DesktopReleaseChannel
     public async Task<DesktopUpdateCheck> CheckAsync(string platform, string currentVersionName, string? controlUrl = null, CancellationToken ct = default)
     {
         platform = (platform ?? "").Trim().ToLowerInvariant();
-        controlUrl ??= DesktopUpdateApply.ControlUrlFor(platform);
+        controlUrl ??= DesktopReleaseEndpoint.ControlUrlFor(platform);
         try
         {
             // Adversary model: the control-plane response comes from an entity
@@ -49,7 +50,7 @@ public sealed class DesktopReleaseChannel
             // The linked source lets the control deadline and the caller's token both cancel the
             // fetch, since the client timeout itself is infinite.
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            timeout.CancelAfter(DesktopUpdateApply.ControlTimeout);
+            timeout.CancelAfter(DesktopReleaseEndpoint.ControlTimeout);
             string text;
             try { text = await GetTextAsync(controlUrl, timeout.Token).ConfigureAwait(false); }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested)
@@ -65,18 +66,18 @@ public sealed class DesktopReleaseChannel
 
             // Detect Withdrawn even when the signature payload omits it: a signed
             // block plus an unsigned withdrawn sibling is still "no upgrade".
-            var fast = ParseAndVerify(text, platform);
+            var check = ParseAndVerify(text, platform);
             // Anything other than a verified Offer (bad signature, untrusted, withdrawn) is
             // returned unchanged; version comparison only runs on a fully verified payload.
-            if (fast.Result != DesktopUpdateCheckResult.Offer || fast.Offer == null) return fast;
+            if (check.Result != DesktopUpdateCheckResult.Offer || check.Offer == null) return check;
             // No current version code is passed, so IsNewer always falls back to comparing version
             // names here; the remote code alone is ignored.
-            if (!IsNewer(fast.Offer.VersionName, currentVersionName, fast.Offer.VersionCode))
+            if (!IsNewer(check.Offer.VersionName, currentVersionName, check.Offer.VersionCode))
             {
-                Log($"already current vs {fast.Offer.VersionName}");
-                return new DesktopUpdateCheck { Result = DesktopUpdateCheckResult.Current, Detail = fast.Offer.VersionName };
+                Log($"already current vs {check.Offer.VersionName}");
+                return new DesktopUpdateCheck { Result = DesktopUpdateCheckResult.Current, Detail = check.Offer.VersionName };
             }
-            return fast;
+            return check;
         }
         catch (Exception ex)
         {
@@ -180,7 +181,7 @@ public sealed class DesktopReleaseChannel
 
             using var client = CreateClient();
             using var req = new HttpRequestMessage(HttpMethod.Get, offer.InstallerUrl);
-            req.Headers.TryAddWithoutValidation("User-Agent", "RenteMex-Desktop/0.8.1");
+            req.Headers.TryAddWithoutValidation("User-Agent", Endpoints.UserAgent);
             using var res = await client.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
             if (!res.IsSuccessStatusCode)
             {
@@ -203,7 +204,7 @@ public sealed class DesktopReleaseChannel
                 long total = 0;
                 while (true)
                 {
-                    var read = await input.ReadAsync(buffer.AsMemory(0, buffer.Length), ct).ConfigureAwait(false);
+                    var read = await input.ReadAsync(buffer.AsMemory(), ct).ConfigureAwait(false);
                     if (read == 0) break;
                     total += read;
                     // The running total is enforced independently of any declared length, so a
@@ -319,7 +320,7 @@ public sealed class DesktopReleaseChannel
             if (!string.IsNullOrWhiteSpace(attr)) return attr.Split('+', StringSplitOptions.TrimEntries)[0];
         }
         catch { }
-        return "0.8.1";
+        return Endpoints.AppVersion;
     }
 
     public static string SuggestedDownloadPath(DesktopReleaseOffer offer)
@@ -507,7 +508,7 @@ public sealed class DesktopReleaseChannel
         using var req = new HttpRequestMessage(HttpMethod.Get, url);
         req.Headers.TryAddWithoutValidation("Accept", "application/json");
         req.Headers.TryAddWithoutValidation("Cache-Control", "no-cache");
-        req.Headers.TryAddWithoutValidation("User-Agent", "RenteMex-Desktop/0.8.1");
+        req.Headers.TryAddWithoutValidation("User-Agent", Endpoints.UserAgent);
         using var res = await client.SendAsync(req, ct).ConfigureAwait(false);
         if (!res.IsSuccessStatusCode) throw new HttpRequestException("Release service unavailable");
         var text = await res.Content.ReadAsStringAsync(ct).ConfigureAwait(false);

@@ -25,7 +25,7 @@ public sealed class DesktopUpdateCheck
 }
 
 /// <summary>Where and how long the update check asks for the signed release manifest.</summary>
-public static class DesktopUpdateApply
+public static class DesktopReleaseEndpoint
 {
     public static TimeSpan ControlTimeout { get; } = TimeSpan.FromSeconds(15);
 

@@ -85,8 +85,7 @@ public static class HtmlText
     public static string DisplayHtml(MailMessage message)
     {
         var source = string.IsNullOrWhiteSpace(message.Html) ? message.Text ?? "" : message.Html;
-        var value = source;
-        value = ExtractBody(value);
+        var value = ExtractBody(source);
         var markup = value; // as sent: the viewer reads its entities as text
 
         for (var i = 0; i < 3; i++)

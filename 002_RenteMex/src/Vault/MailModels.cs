@@ -192,7 +192,7 @@ public sealed class MailContact
 /// <summary>Counts what one contact harvest added.</summary>
 public struct ContactTally
 {
-    public int added;
+    public int Added;
 }
 
 public sealed class MailAlias
