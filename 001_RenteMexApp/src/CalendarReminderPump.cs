@@ -53,14 +53,14 @@ internal sealed class CalendarReminderPump
         var moment = now ?? DateTimeOffset.Now;
         IReadOnlyList<DueReminder> due = events is null
             ? DueFromLiveSessions(moment)
-            : CalendarReminders.Due(events, moment, _fired, 1800000L);
+            : CalendarReminders.Due(events, moment, _fired, CalendarReminders.DefaultCatchUpWindowMs);
         foreach (var d in due) _show(d.Occurrence.Event, CalendarMath.WallTimeToUtcMs(d.Occurrence.Start, d.Occurrence.Event.Timezone));
         return due.Count;
     }
 
     private List<DueReminder> DueFromLiveSessions(DateTimeOffset moment)
     {
-        var fired = new List<DueReminder>();
+        var due = new List<DueReminder>();
         // Every session shares the one fired set, so the mailboxes are checked against the same
         // record of shown reminders.
         foreach (var session in App.Hub.Sessions.Values)
@@ -68,14 +68,14 @@ internal sealed class CalendarReminderPump
             // A failing session is skipped so the remaining mailboxes are still checked this pass.
             try
             {
-                foreach (var d in CalendarReminders.Due(session.Store.CalendarEvents, moment, _fired, 1800000L))
-                    fired.Add(d);
+                foreach (var d in CalendarReminders.Due(session.Store.CalendarEvents, moment, _fired, CalendarReminders.DefaultCatchUpWindowMs))
+                    due.Add(d);
             }
             catch { /* a vault locked mid-pump is harmless; next tick retries */ }
         }
         // Results from several mailboxes are merged and ordered by reminder time, so the earliest
         // shows first.
-        return fired.OrderBy(d => d.RemindAtMs).ToList();
+        return due.OrderBy(d => d.RemindAtMs).ToList();
     }
 
     /// <summary>A Toast naming the event, time, and location.</summary>

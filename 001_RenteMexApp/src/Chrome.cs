@@ -34,7 +34,7 @@ internal static class Help
 }
 
 /// <summary>Shows content in a small window of its own.</summary>
-internal static class ContentPanel
+internal static class ContentWindow
 {
     /// <summary>Completes when the window is closed.</summary>
     public static Task ShowAsync(string title, UIElement content)

@@ -110,7 +110,7 @@ public sealed partial class ComposeWindow : Window
     private async Task ConfirmDiscardAsync()
     {
         // Nothing written yet: close quietly rather than asking for an empty draft.
-        string body; BodyBox.Document.GetText(Microsoft.UI.Text.TextGetOptions.None, out body);
+        BodyBox.Document.GetText(Microsoft.UI.Text.TextGetOptions.None, out var body);
         if (string.IsNullOrWhiteSpace(ToBox.Text) && string.IsNullOrWhiteSpace(CcBox.Text) && string.IsNullOrWhiteSpace(BccBox.Text)
             && string.IsNullOrWhiteSpace(SubjectBox.Text) && _attachments.Count == 0 && string.IsNullOrWhiteSpace(body)) { Close(); return; }
         var dialog = new ContentDialog
@@ -174,11 +174,11 @@ public sealed partial class ComposeWindow : Window
 
     private async void OnSaveTemplate(object sender, RoutedEventArgs e)
     {
-        var name = new TextBox { Header = "Template name", Text = string.IsNullOrWhiteSpace(SubjectBox.Text) ? "Untitled" : SubjectBox.Text };
-        var dialog = new ContentDialog { Title = "Save template", Content = name, PrimaryButtonText = "Save", CloseButtonText = "Cancel", XamlRoot = Content!.XamlRoot };
+        var nameBox = new TextBox { Header = "Template name", Text = string.IsNullOrWhiteSpace(SubjectBox.Text) ? "Untitled" : SubjectBox.Text };
+        var dialog = new ContentDialog { Title = "Save template", Content = nameBox, PrimaryButtonText = "Save", CloseButtonText = "Cancel", XamlRoot = Content!.XamlRoot };
         if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
         // A blank name is saved as "Untitled"; others are trimmed.
-        _session.SaveTemplate(new MailTemplate { Name = string.IsNullOrWhiteSpace(name.Text) ? "Untitled" : name.Text.Trim(), Subject = SubjectBox.Text, Html = RichHtml.From(BodyBox) });
+        _session.SaveTemplate(new MailTemplate { Name = string.IsNullOrWhiteSpace(nameBox.Text) ? "Untitled" : nameBox.Text.Trim(), Subject = SubjectBox.Text, Html = RichHtml.From(BodyBox) });
         Status.Text = "Template saved on this account.";
     }
 
@@ -186,12 +186,12 @@ public sealed partial class ComposeWindow : Window
     {
         var templates = _session.Store.Settings.Templates;
         if (templates.Count == 0) { Status.Text = "No templates yet."; return; }
-        var list = new ComboBox { ItemsSource = templates.Select(t => t.Name).ToList(), SelectedIndex = 0, HorizontalAlignment = HorizontalAlignment.Stretch };
-        var dialog = new ContentDialog { Title = "Insert template", Content = list, PrimaryButtonText = "Insert", CloseButtonText = "Cancel", XamlRoot = Content!.XamlRoot };
+        var templateBox = new ComboBox { ItemsSource = templates.Select(t => t.Name).ToList(), SelectedIndex = 0, HorizontalAlignment = HorizontalAlignment.Stretch };
+        var dialog = new ContentDialog { Title = "Insert template", Content = templateBox, PrimaryButtonText = "Insert", CloseButtonText = "Cancel", XamlRoot = Content!.XamlRoot };
         if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
         // SelectedIndex is -1 when nothing is chosen; ElementAtOrDefault then gives null instead
         // of throwing.
-        var template = templates.ElementAtOrDefault(list.SelectedIndex);
+        var template = templates.ElementAtOrDefault(templateBox.SelectedIndex);
         if (template is null) return;
         // An existing subject is kept, but the body is replaced entirely.
         if (string.IsNullOrWhiteSpace(SubjectBox.Text)) SubjectBox.Text = template.Subject;

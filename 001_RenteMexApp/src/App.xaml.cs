@@ -4,10 +4,10 @@ using Microsoft.UI.Xaml;
 
 namespace RenteMex.App;
 
-/// <summary>Application WinUI.</summary>
+/// <summary>The WinUI application.</summary>
 public partial class App : Application
 {
-    /// <summary>Hub partage singleton (comptes).</summary>
+    /// <summary>The one hub (accounts) that every window shares.</summary>
     public static RenteMex.Session.MailboxHub Hub { get; } = new RenteMex.Session.MailboxHub();
 
     private Window? _window;
@@ -18,7 +18,7 @@ public partial class App : Application
         // a failure does not stop startup.
         TryBootstrapRuntime();
         InitializeComponent();
-        // Identifiant AppUserModel explicite du processus.
+        // The process's explicit AppUserModel ID.
         NativeMethods.SetCurrentProcessExplicitAppUserModelID("SELTANIA.Mail");
     }
 
@@ -51,10 +51,10 @@ public partial class App : Application
             // Appends, so the log grows over successive launches; each line starts with the local
             // time.
             File.AppendAllText(
-                System.IO.Path.Combine(System.IO.Path.GetTempPath(), "seltania-bootstrap.log"),
+                Path.Combine(Path.GetTempPath(), "seltania-bootstrap.log"),
                 DateTime.Now.ToString() + " " + msg + Environment.NewLine);
         }
-        catch { /* logging optionnel */ }
+        catch { /* logging is optional */ }
     }
 
     /// <summary>
@@ -63,7 +63,7 @@ public partial class App : Application
     [System.Runtime.InteropServices.DllImport(
         "Microsoft.WindowsAppRuntime.Bootstrap.dll",
         SetLastError = true, EntryPoint = "mdd_bootstrap_initialize")]
-    private static extern int MddBootstrapInitialize(uint majorMinorVersion, string? versionTag, System.Guid packageMinVersion);
+    private static extern int MddBootstrapInitialize(uint majorMinorVersion, string? versionTag, Guid packageMinVersion);
 
     [System.Runtime.InteropServices.DllImport(
         "Microsoft.WindowsAppRuntime.Bootstrap.dll",
@@ -71,14 +71,14 @@ public partial class App : Application
     private static extern int MddBootstrapTestInitialize(string? packagePrefix, string? versionTag);
 
     /// <summary>
-    /// Crée et active la fenêtre principale, puis restaure les comptes.
+    /// Creates and activates the main window, then restores the accounts.
     /// </summary>
     protected override void OnLaunched(Microsoft.UI.Xaml.LaunchActivatedEventArgs args)
     {
         _window = new MainWindow();
         _window.Activate();
 
-        // Ouvrir les comptes après l'activation de la fenêtre, en priorité basse.
+        // The accounts open after the window is activated, at low priority.
         _window.DispatcherQueue.TryEnqueue(
             Microsoft.UI.Dispatching.DispatcherQueuePriority.Low,
             () =>

@@ -84,8 +84,7 @@ public sealed partial class MainWindow : Window
         {
             // Rough fill only: one message per percent, at least 1 and capped at 100, so 0
             // messages shows 1 and 250 shows 100.
-            var messages = Math.Max(1, Session.Store.Messages.Count);
-            MailboxBar.Value = Math.Min(100, messages);
+            MailboxBar.Value = Math.Min(100, Math.Max(1, Session.Store.Messages.Count));
             MailboxUsage.Text = $"{Session.Store.Messages.Count} messages in this vault · {Session.Store.Messages.Count(m => m.Trash)} in Deleted Items";
         }
         else
@@ -172,13 +171,13 @@ public sealed partial class MainWindow : Window
         var (title, body) = Help.Find(tag);
         var box = new TextBox { Text = body, IsReadOnly = true, AcceptsReturn = true,
             TextWrapping = TextWrapping.Wrap, MinHeight = 260 };
-        await ContentPanel.ShowAsync($"Help · {title}", box);
+        await ContentWindow.ShowAsync($"Help · {title}", box);
     }
 
     private async void OnAutomaticReplies(object? sender, RoutedEventArgs e)
     {
         if (Session == null) return;
-        var v = Session.Store.Settings.Vacation;
+        var vacation = Session.Store.Settings.Vacation;
         var dialog = new ContentDialog
         {
             Title = "Automatic Replies",
@@ -187,16 +186,16 @@ public sealed partial class MainWindow : Window
             XamlRoot = Content.XamlRoot
         };
         var panel = new StackPanel { Spacing = 10 };
-        var on = new CheckBox { Content = "Send automatic replies", IsChecked = v.Enabled };
+        var on = new CheckBox { Content = "Send automatic replies", IsChecked = vacation.Enabled };
         // The library treats a zero start and end as "no period".
-        var onlyDates = new CheckBox { Content = "Only send during this time period", IsChecked = v.StartAt > 0 || v.EndAt > 0 };
+        var onlyDates = new CheckBox { Content = "Only send during this time period", IsChecked = vacation.StartAt > 0 || vacation.EndAt > 0 };
         var start = new DatePicker { Header = "Start" };
         var end = new DatePicker { Header = "End" };
         // With no stored period the pickers stay on today, which is then saved on Apply.
-        if (v.StartAt > 0) start.Date = DateTimeOffset.FromUnixTimeMilliseconds(v.StartAt).ToLocalTime();
-        if (v.EndAt > 0) end.Date = DateTimeOffset.FromUnixTimeMilliseconds(v.EndAt).ToLocalTime().AddDays(-1);
-        var subject = new TextBox { Header = "Subject", Text = v.Subject };
-        var message = new TextBox { Header = "Reply", Text = HtmlText.Strip(v.Html), Height = 90, TextWrapping = TextWrapping.Wrap, AcceptsReturn = true };
+        if (vacation.StartAt > 0) start.Date = DateTimeOffset.FromUnixTimeMilliseconds(vacation.StartAt).ToLocalTime();
+        if (vacation.EndAt > 0) end.Date = DateTimeOffset.FromUnixTimeMilliseconds(vacation.EndAt).ToLocalTime().AddDays(-1);
+        var subject = new TextBox { Header = "Subject", Text = vacation.Subject };
+        var message = new TextBox { Header = "Reply", Text = HtmlText.Strip(vacation.Html), Height = 90, TextWrapping = TextWrapping.Wrap, AcceptsReturn = true };
         panel.Children.Add(on); panel.Children.Add(onlyDates);
         panel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Children = { start, end } });
         panel.Children.Add(subject); panel.Children.Add(message);
@@ -280,7 +279,7 @@ public sealed partial class MainWindow : Window
             ?? (sender as ListViewItem)?.Content as FolderItem;
         // A null target fails CanDropOn, so the null-forgiving uses below are only reached with a
         // folder.
-        if (!CanDropOn(target!)) { e.AcceptedOperation = DataPackageOperation.None; return; }
+        if (!CanDropOn(target)) { e.AcceptedOperation = DataPackageOperation.None; return; }
         e.AcceptedOperation = DataPackageOperation.Move;
         e.DragUIOverride.Caption = $"Move to {target!.Title.Trim()}";
         e.DragUIOverride.IsCaptionVisible = true;
@@ -335,7 +334,7 @@ public sealed partial class MainWindow : Window
         // mailbox the threads landed in.
         _hub.Select(session.AccountId);
         session.MoveThreads(ids, target.Folder);
-        _selected = null; _selectedThreadId = null;
+        _selected = null; _selectedThreadId = "";
         _checked.Clear();
         StatusFooter.Text = ids.Count == 1 ? $"Moved to {target.Title.Trim()}." : $"Moved {ids.Count} to {target.Title.Trim()}.";
         Refresh();
@@ -412,7 +411,7 @@ public sealed partial class MainWindow : Window
         _expandedAccounts.Add(item.AccountId);
         _hub.Select(item.AccountId);
         if (_hub.Active != null) _hub.Active.Folder = item.Folder;
-        _selected = null; _selectedDraft = null; _selectedThreadId = null;
+        _selected = null; _selectedDraft = null; _selectedThreadId = "";
         PersistPrefs(false);
         RequestRefresh();
     }
@@ -535,7 +534,7 @@ public sealed partial class MainWindow : Window
     }
 
     // Right-clicking a row selects it so context-menu commands apply predictably
-    private void OnThreadRightTap(object sender, Microsoft.UI.Xaml.Input.RightTappedRoutedEventArgs e)
+    private void OnThreadRightTap(object sender, RightTappedRoutedEventArgs e)
     {
         var row = (e.OriginalSource as FrameworkElement)?.DataContext as ConversationItem;
         if (row != null) ThreadList.SelectedItem = row;

@@ -14,17 +14,17 @@ public sealed partial class MainWindow : Window
 {
     private async void OnChatNew(object sender, RoutedEventArgs e)
     {
-        var s = ChatSession;
-        if (s is null) { await NeedAccount(); return; }
+        var session = ChatSession;
+        if (session is null) { await NeedAccount(); return; }
         // Contacts with no usable address are dropped, and the list is ordered by name, or by
         // address when the name is blank.
-        var contacts = s.Store.Contacts
+        var contacts = session.Store.Contacts
             .Where(c => SeltaniaCrypto.AnyMailAddress(c.Address).Length > 0)
             .OrderBy(c => string.IsNullOrWhiteSpace(c.Name) ? c.Address : c.Name)
             .Select(c => string.IsNullOrWhiteSpace(c.Name) ? c.Address : c.Name + "  <" + c.Address + ">")
             .ToList();
         var combo = new ComboBox { Header = "Chat with", IsEditable = true, HorizontalAlignment = HorizontalAlignment.Stretch, ItemsSource = contacts };
-        var dlg = new ContentDialog { Title = "New chat as " + s.Address, Content = combo, PrimaryButtonText = "Open", CloseButtonText = "Cancel", XamlRoot = Content.XamlRoot };
+        var dlg = new ContentDialog { Title = "New chat as " + session.Address, Content = combo, PrimaryButtonText = "Open", CloseButtonText = "Cancel", XamlRoot = Content.XamlRoot };
         if (await dlg.ShowAsync() != ContentDialogResult.Primary) return;
         // An editable ComboBox leaves SelectedItem null for typed text, so the typed Text is the
         // fallback; a picked "Name  <address>" entry still reaches AnyMailAddress whole.
@@ -33,7 +33,7 @@ public sealed partial class MainWindow : Window
         if (string.IsNullOrEmpty(addr)) { ChatError.Text = "Enter a SELTANIA address."; ChatError.Visibility = Visibility.Visible; return; }
         // The thread must exist before Refresh, or the lookup in _chats below finds nothing to
         // select.
-        s.EnsureChatThread(addr);
+        session.EnsureChatThread(addr);
         ChatPeer.Text = addr;
         Refresh();
         // If no row matches, the list keeps its current selection, and FillChat still opens the
@@ -45,19 +45,19 @@ public sealed partial class MainWindow : Window
 
     private async void OnChatNewGroup(object sender, RoutedEventArgs e)
     {
-        var s = ChatSession;
-        if (s is null) { await NeedAccount(); return; }
+        var session = ChatSession;
+        if (session is null) { await NeedAccount(); return; }
         var nameBox = new TextBox { Header = "Group name", PlaceholderText = "Team" };
         var membersBox = new TextBox { Header = "Members (comma-separated SELTANIA addresses)", AcceptsReturn = true, Height = 80 };
         var panel = new StackPanel { Spacing = 8 };
         panel.Children.Add(nameBox); panel.Children.Add(membersBox);
-        var dlg = new ContentDialog { Title = "New group as " + s.Address, Content = panel, PrimaryButtonText = "Create", CloseButtonText = "Cancel", XamlRoot = Content.XamlRoot };
+        var dlg = new ContentDialog { Title = "New group as " + session.Address, Content = panel, PrimaryButtonText = "Create", CloseButtonText = "Cancel", XamlRoot = Content.XamlRoot };
         if (await dlg.ShowAsync() != ContentDialogResult.Primary) return;
         try
         {
             // Invalid members or names surface as exceptions and land in ChatError and the toast;
             // the dialog is not reopened.
-            var thread = await s.CreateGroupAsync(nameBox.Text, SplitAddresses(membersBox.Text));
+            var thread = await session.CreateGroupAsync(nameBox.Text, SplitAddresses(membersBox.Text));
             Refresh();
             var first = _chats.FirstOrDefault(r => r.Key == thread.Id);
             if (first is not null) ChatThreads.SelectedItem = first;
@@ -105,7 +105,7 @@ public sealed partial class MainWindow : Window
         Exception? error = null;
         try
         {
-            Session!.CreateFolder(box.Text.Trim());
+            Session.CreateFolder(box.Text.Trim());
             StatusFooter.Text = "Label created. It will show on web and phones after sync.";
             Refresh();
         }
@@ -120,7 +120,7 @@ public sealed partial class MainWindow : Window
     private async void OnQrMobile(object sender, RoutedEventArgs e)
     {
         if (Session is null) { await NeedAccount(); return; }
-        var link = Session!.DeviceLinkUrl();
+        var link = Session.DeviceLinkUrl();
         try
         {
             // The second argument sets how large the rendered QR image is.

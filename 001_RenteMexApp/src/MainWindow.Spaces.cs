@@ -13,7 +13,8 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Data;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
-using Microsoft.UI.Xaml.Navigation;using System.Text.RegularExpressions;
+using Microsoft.UI.Xaml.Navigation;
+using System.Text.RegularExpressions;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -43,10 +44,10 @@ public sealed partial class MainWindow : Window
         CalendarTitle.Text = CalendarMath.PeriodTitle(_calendarAnchor, _calendarView);
         CalendarDayTitle.Text = _calendarSelected.ToString("dddd, MMM d");
         PaintSpace();
-        var listView = _calendarView is "week" or "day" or "workweek";
+        var hourView = _calendarView is "week" or "day" or "workweek";
         PaintHourHeaders();
         CalendarGrid.Visibility = _calendarView == "month" ? Visibility.Visible : Visibility.Collapsed;
-        HourGrid.Visibility = listView ? Visibility.Visible : Visibility.Collapsed;         // absolute-time grid
+        HourGrid.Visibility = hourView ? Visibility.Visible : Visibility.Collapsed;         // absolute-time grid
         MonthWeekdays.Visibility = _calendarView == "month" ? Visibility.Visible : Visibility.Collapsed;              // day-of-week header
         if (_calendarView == "month") SizeCalendarGrid();                              // equal-height weeks fill the space
         var events = session?.Store.CalendarEvents ?? new List<CalendarEvent>();
@@ -106,21 +107,21 @@ public sealed partial class MainWindow : Window
             a.EventBrush1 = b.EventBrush1; a.EventBrush2 = b.EventBrush2; a.EventBrush3 = b.EventBrush3;
             a.MoreText = b.MoreText;
         });
-        IReadOnlyList<CalendarOccurrence> dayEvents;
+        IReadOnlyList<CalendarOccurrence> listedOccurrences;
         // Week, day, work week and agenda list the whole period range; month lists only the
         // selected day.
         if (_calendarView is "week" or "day" or "workweek" or "agenda")
         {
             var (start, end) = CalendarMath.RangeForView(_calendarAnchor, _calendarView);
-            dayEvents = CalendarMath.OccurrencesBetween(events, start, end);
+            listedOccurrences = CalendarMath.OccurrencesBetween(events, start, end);
             // This replaces the selected-day title set at the top of the method for range views.
             CalendarDayTitle.Text = _calendarView == "agenda" ? "Agenda" : CalendarMath.PeriodTitle(_calendarAnchor, _calendarView);
         }
         else
         {
-            dayEvents = CalendarMath.EventsOnDay(events, _calendarSelected);
+            listedOccurrences = CalendarMath.EventsOnDay(events, _calendarSelected);
         }
-        var eventRows = dayEvents.Select(ev => new SimpleRow { Title = ev.Event.Title, Subtitle = ev.Event.AllDay ? "All day" : ev.Start.ToString("t") + (string.IsNullOrWhiteSpace(ev.Event.MeetingUrl) ? "" : "  ·  " + ev.Event.MeetingUrl), Id = ev.Event.Id, Tag = ev }).ToList();
+        var eventRows = listedOccurrences.Select(ev => new SimpleRow { Title = ev.Event.Title, Subtitle = ev.Event.AllDay ? "All day" : ev.Start.ToString("t") + (string.IsNullOrWhiteSpace(ev.Event.MeetingUrl) ? "" : "  ·  " + ev.Event.MeetingUrl), Id = ev.Event.Id, Tag = ev }).ToList();
         // The search filter applies to the built rows, so it also matches the time and meeting
         // link shown in the subtitle.
         if (!string.IsNullOrWhiteSpace(_calendarQuery))

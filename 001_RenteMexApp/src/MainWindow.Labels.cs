@@ -71,13 +71,13 @@ public sealed partial class MainWindow : Window
         var file = await picker.PickSingleFileAsync();
         if (file is null) return;
         var text = await FileIO.ReadTextAsync(file);
-        int n = 0;
-        // Every parsed event goes into the "personal" calendar through an upsert, and `n` counts
+        int imported = 0;
+        // Every parsed event goes into the "personal" calendar through an upsert, and `imported` counts
         // each event handed over.
-        foreach (var ev in Ics.Parse(text, "personal")) { session.UpsertCalendar(ev); n++; }
+        foreach (var ev in Ics.Parse(text, "personal")) { session.UpsertCalendar(ev); imported++; }
         // The count sets the wording: 1 gives "Imported 1 event.", 3 gives "Imported 3 events.",
         // and 0 gives the no-events message.
-        StatusFooter.Text = n > 0 ? $"Imported {n} event{(n == 1 ? "" : "s")}." : "No events in that file.";
+        StatusFooter.Text = imported > 0 ? $"Imported {imported} event{(imported == 1 ? "" : "s")}." : "No events in that file.";
         Refresh();
     }
 

@@ -341,7 +341,7 @@ public sealed partial class MainWindow : Window
         UndoToastText.Text = Session?.Status ?? "";
         UndoToast.Visibility = Session?.CanUndoSend == true
             ? Visibility.Visible
-            : (UndoToast.Visibility == Visibility.Visible && Session?.CanUndoSend != true ? Visibility.Collapsed : UndoToast.Visibility);
+            : Visibility.Collapsed;
         EmptyTrashButton.Visibility = Session?.Folder == "trash" ? Visibility.Visible : Visibility.Collapsed;
         CountFooter.Text = Session is null ? "" : $"Items: {Session.Store.Messages.Count}";
         UnreadFooter.Text = Session is null ? "" : $"Unread: {Session.UnreadCount}";
@@ -492,7 +492,7 @@ public sealed partial class MainWindow : Window
         // actually open; prefer its folder row, fall back to its mailbox row.
         if (!string.IsNullOrEmpty(keepAccount) && _expandedAccounts.Contains(keepAccount))
         {
-            selected = _folders.FirstOrDefault(i => i.IsAccount == false && i.IsHeader == false && i.AccountId == keepAccount && i.Folder == keepFolder);
+            selected = _folders.FirstOrDefault(i => !i.IsAccount && !i.IsHeader && i.AccountId == keepAccount && i.Folder == keepFolder);
         }
         selected ??= _folders.FirstOrDefault(i => i.IsAccount && i.AccountId == keepAccount);
         if (selected is not null)

@@ -14,6 +14,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Windows.Storage;
 using RenteMex.Crypto;
+using RenteMex.Calendar;
 using RenteMex.Session;
 using QRCoder;
 using Windows.ApplicationModel.DataTransfer;
@@ -44,8 +45,7 @@ public sealed partial class MainWindow
                 XamlRoot = Content.XamlRoot,
                 DefaultButton = ContentDialogButton.Primary
             };
-            var r2 = await choice.ShowAsync();
-            seriesScope = r2 switch
+            seriesScope = await choice.ShowAsync() switch
             {
                 ContentDialogResult.Primary => "this",
                 ContentDialogResult.Secondary => "following",
@@ -63,21 +63,21 @@ public sealed partial class MainWindow
         long endMs = existing is not null && existing.EndMs > startMs ? existing.EndMs : startMs + 3_600_000L;
         // The times show in the event's own zone (the machine's when it has none), the zone that
         // save reads them in.
-        DateTime startD = RenteMex.Calendar.CalendarMath.UtcToWall(startMs, existing?.Timezone);
-        DateTime endD = RenteMex.Calendar.CalendarMath.UtcToWall(endMs, existing?.Timezone);
+        DateTime startD = CalendarMath.UtcToWall(startMs, existing?.Timezone);
+        DateTime endD = CalendarMath.UtcToWall(endMs, existing?.Timezone);
         if (seriesScope is "this" or "following") (startD, endD) = (startLocal, startLocal + (endD - startD));
         // An all-day end is stored as the midnight after its last day; the End picker shows that day.
         DateTime endDay = (existing?.AllDay == true ? endD.AddMinutes(-1) : endD).Date;
         var meeting = existing?.Meeting;
         var meetSetting = meeting?.Settings ?? new CalendarMeetingSettings();
         var title = new TextBox { Header = "Title", Text = existing?.Title ?? "", PlaceholderText = "Event title", MaxLength = 180 };
-        var dPicker = new CalendarDatePicker { Header = "Start date", Date = new DateTimeOffset(startD.Date) };
+        var startDatePicker = new CalendarDatePicker { Header = "Start date", Date = new DateTimeOffset(startD.Date) };
         var startTime = new TimePicker { Header = "Start time", ClockIdentifier = "24HourClock", Time = startD.TimeOfDay };
-        var edPicker = new CalendarDatePicker { Header = "End date", Date = new DateTimeOffset(endDay) };
+        var endDatePicker = new CalendarDatePicker { Header = "End date", Date = new DateTimeOffset(endDay) };
         var endTime = new TimePicker { Header = "End time", ClockIdentifier = "24HourClock", Time = endD.TimeOfDay };
         var allDay = new CheckBox { Content = "All day", IsChecked = existing?.AllDay == true };
-        var rec = new CheckBox { Content = "Make recurring", IsChecked = (existing?.Recurrence is { Length: > 0 } recRaw) && recRaw != "none" };
-        var recOnce = new ComboBox { Header = "Repeats", IsEnabled = false };
+        var recurringBox = new CheckBox { Content = "Make recurring", IsChecked = (existing?.Recurrence is { Length: > 0 } recRaw) && recRaw != "none" };
+        var repeatBox = new ComboBox { Header = "Repeats", IsEnabled = false };
         foreach (var (val, label) in new[] {
             ("none", "Does not repeat"),
             ("daily", "Daily"),
@@ -86,9 +86,9 @@ public sealed partial class MainWindow
             ("yearly", "Yearly")
         })
         {
-            recOnce.Items.Add(new ComboBoxItem { Content = label, Tag = val });
+            repeatBox.Items.Add(new ComboBoxItem { Content = label, Tag = val });
         }
-        recOnce.SelectedIndex = existing?.Recurrence switch
+        repeatBox.SelectedIndex = existing?.Recurrence switch
         {
             "daily" => 1,
             "weekly" => 2,
@@ -100,7 +100,7 @@ public sealed partial class MainWindow
         // It shows the last day the series has an occurrence on: UNTIL in the event's zone, less
         // the occurrences' time of day.
         if (existing?.RecurrenceUntil is { } rUntil && DateTimeOffset.TryParse(rUntil, out var rUntilOffset))
-            recUntil.Date = new DateTimeOffset((RenteMex.Calendar.CalendarMath.UtcToWall(rUntilOffset.ToUnixTimeMilliseconds(), existing.Timezone) - startD.TimeOfDay).Date);
+            recUntil.Date = new DateTimeOffset((CalendarMath.UtcToWall(rUntilOffset.ToUnixTimeMilliseconds(), existing.Timezone) - startD.TimeOfDay).Date);
         var timezoneCombo = new ComboBox { Header = "Time zone", IsEnabled = true };
         string localTzId = TimeZoneInfo.Local.Id;
         // The event's own zone is selected, and listed when the system list lacks it; an event with
@@ -136,7 +136,7 @@ public sealed partial class MainWindow
         provisionMeeting.Unchecked += (_, _) => meetingExtra.Visibility = Visibility.Collapsed;
         // A hosted meeting owns its own join link, so this field stays empty then and only carries
         // a link for events without one.
-        var meet = new TextBox { Header = "Other meeting link", Text = meeting is not null ? "" : existing?.MeetingUrl ?? "", PlaceholderText = "Optional Zoom, Teams, or other link", MaxLength = 2048 };
+        var meetingLinkBox = new TextBox { Header = "Other meeting link", Text = meeting is not null ? "" : existing?.MeetingUrl ?? "", PlaceholderText = "Optional Zoom, Teams, or other link", MaxLength = 2048 };
         var reminder = new ComboBox { Header = "Reminder" };
         foreach (var (minutes, label) in new[] { (0, "None"), (5, "5 minutes"), (15, "15 minutes"), (30, "30 minutes"), (60, "1 hour"), (1440, "1 day") })
         {
@@ -155,11 +155,10 @@ public sealed partial class MainWindow
         var colorRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, VerticalAlignment = VerticalAlignment.Center };
         string[] palette = ["#087a55", "#1a73e8", "#ea4335", "#f9ab00", "#9334e6", "#d93025", "#188038", "#202124"];
         string chosenColor = existing?.Color ?? "#087a55";
-        foreach (var c in palette)
+        foreach (var color in palette)
         {
-            var color = c;
             var btn = new Button { Width = 24, Height = 24, Padding = new Thickness(0), Background = new SolidColorBrush(ColorFromHex(color)), CornerRadius = new CornerRadius(12), Tag = color };
-            btn.Click += (_, _) => { chosenColor = (string)btn.Tag; };
+            btn.Click += (_, _) => { chosenColor = color; };
             colorRow.Children.Add(btn);
         }
         // A working copy: the add and remove handlers change this list, and it replaces the
@@ -207,19 +206,19 @@ public sealed partial class MainWindow
         var panel = new StackPanel { Spacing = 10, Padding = new Thickness(4) };
         panel.Children.Add(title);
         var timeBox = new StackPanel { Spacing = 6 };
-        timeBox.Children.Add(MainWindow.RowOf(dPicker, startTime, allDay));
-        timeBox.Children.Add(MainWindow.RowOf(edPicker, endTime, rec));
+        timeBox.Children.Add(RowOf(startDatePicker, startTime, allDay));
+        timeBox.Children.Add(RowOf(endDatePicker, endTime, recurringBox));
         var recurPanel = new StackPanel { Spacing = 6 };
-        recurPanel.Children.Add(recOnce);
+        recurPanel.Children.Add(repeatBox);
         recurPanel.Children.Add(recUntil);
-        recurPanel.Visibility = rec.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
+        recurPanel.Visibility = recurringBox.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
         timeBox.Children.Add(recurPanel);
         timeBox.Children.Add(timezoneCombo);
         panel.Children.Add(timeBox);
         panel.Children.Add(loc);
         panel.Children.Add(provisionMeeting);
         panel.Children.Add(meetingExtra);
-        panel.Children.Add(meet);
+        panel.Children.Add(meetingLinkBox);
         panel.Children.Add(new TextBlock { Text = "Attendees", FontWeight = Microsoft.UI.Text.FontWeights.SemiBold });
         panel.Children.Add(attendeeStack);
         if (rsvpPanel is not null)
@@ -239,9 +238,9 @@ public sealed partial class MainWindow
 
         panelScroll.Content = panel;
 
-        rec.Checked += (_, _) => { recurPanel.Visibility = Visibility.Visible; recOnce.IsEnabled = true; };
-        rec.Unchecked += (_, _) => { recurPanel.Visibility = Visibility.Collapsed; recOnce.IsEnabled = false; };
-        recOnce.IsEnabled = rec.IsChecked == true;
+        recurringBox.Checked += (_, _) => { recurPanel.Visibility = Visibility.Visible; repeatBox.IsEnabled = true; };
+        recurringBox.Unchecked += (_, _) => { recurPanel.Visibility = Visibility.Collapsed; repeatBox.IsEnabled = false; };
+        repeatBox.IsEnabled = recurringBox.IsChecked == true;
         allDay.Checked += (_, _) => { startTime.IsEnabled = false; endTime.IsEnabled = false; };
         allDay.Unchecked += (_, _) => { startTime.IsEnabled = true; endTime.IsEnabled = true; };
         startTime.IsEnabled = allDay.IsChecked != true;
@@ -283,32 +282,32 @@ public sealed partial class MainWindow
             bool isAllDay = allDay.IsChecked == true;
             string eventTzId = (timezoneCombo.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? localTzId;
             // A cleared date picker falls back to the date the dialog opened with, not to today.
-            DateTimeOffset evDate = dPicker.Date ?? (DateTimeOffset)startD.Date;
-            DateTimeOffset edDate = edPicker.Date ?? (DateTimeOffset)endDay;
+            DateTimeOffset startDate = startDatePicker.Date ?? startD.Date;
+            DateTimeOffset endDate = endDatePicker.Date ?? endDay;
             // Dates and times are wall-clock values in the chosen time zone, not in the machine's
             // zone; they are turned into UTC only below.
             DateTime startWallInEvent = !isAllDay
-                ? evDate.Date.Add(startTime.Time)
-                : evDate.Date;
+                ? startDate.Date.Add(startTime.Time)
+                : startDate.Date;
             DateTime endWallEvent = !isAllDay
-                ? edDate.Date.Add(endTime.Time)
-                : edDate.Date.AddDays(1);
-            long sMs = RenteMex.Calendar.CalendarMath.WallTimeToUtcMs(startWallInEvent, eventTzId);
-            long eMs = RenteMex.Calendar.CalendarMath.WallTimeToUtcMs(endWallEvent, eventTzId);
+                ? endDate.Date.Add(endTime.Time)
+                : endDate.Date.AddDays(1);
+            long sMs = CalendarMath.WallTimeToUtcMs(startWallInEvent, eventTzId);
+            long eMs = CalendarMath.WallTimeToUtcMs(endWallEvent, eventTzId);
             // Guards an end before the start, or a span that collapses across a DST change; the
             // event then gets one hour from its start.
             if (eMs <= sMs)
                 eMs = sMs + 3_600_000L;
             bool provisionOn = provisionMeeting.IsChecked == true;
-            bool recurringOn = rec.IsChecked == true;
+            bool recurringOn = recurringBox.IsChecked == true;
             // Unchecking "Make recurring" clears the repeat even when a pattern is still selected
             // in the list.
-            string recTag = recurringOn && recOnce.SelectedItem is ComboBoxItem recCb && recCb.Tag?.ToString() is { Length: > 0 } rt && rt != "none"
+            string recTag = recurringOn && repeatBox.SelectedItem is ComboBoxItem recCb && recCb.Tag?.ToString() is { Length: > 0 } rt && rt != "none"
                 ? rt
                 : "";
             // The Until day is included: the series ends at the last moment of that day in the
             // chosen zone.
-            long recUntilMs = recUntil.Date is { } ru ? RenteMex.Calendar.CalendarMath.WallTimeToUtcMs(ru.Date.AddDays(1), eventTzId) - 1 : 0;
+            long recUntilMs = recUntil.Date is { } ru ? CalendarMath.WallTimeToUtcMs(ru.Date.AddDays(1), eventTzId) - 1 : 0;
 
             // An edit writes over the existing object, which is why the series branches below
             // restore fields from seriesOriginal.
@@ -319,7 +318,7 @@ public sealed partial class MainWindow
             ev.EndMs = eMs;
             ev.AllDay = isAllDay;
             ev.Recurrence = recTag.Length > 0 ? recTag : "none";
-            ev.RecurrenceUntil = recUntilMs > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(recUntilMs).ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'") : "";
+            ev.RecurrenceUntil = recUntilMs > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(recUntilMs).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'") : "";
             ev.Location = loc.Text.Trim();
             ev.Notes = notes.Text.Trim();
             ev.ReminderMinutes = reminder.SelectedItem is ComboBoxItem rs && rs.Tag is int m ? m : 0;
@@ -355,19 +354,19 @@ public sealed partial class MainWindow
                 {
                     bool hadMeeting = ev.Meeting is not null;
                     if (!hadMeeting) await session.ProvisionCalendarMeetingAsync(ev, false);
-                    var ms = ev.Meeting!.Settings;
-                    bool changed = ms.Lobby != (meetLobby.IsChecked == true) || ms.AutoAdmitVerified != (meetAutoAdmit.IsChecked == true)
-                        || ms.AllowGuestScreenShare != (meetScreen.IsChecked == true);
-                    ms.Lobby = meetLobby.IsChecked == true;
-                    ms.AutoAdmitVerified = meetAutoAdmit.IsChecked == true;
-                    ms.AllowGuestScreenShare = meetScreen.IsChecked == true;
+                    var roomSettings = ev.Meeting!.Settings;
+                    bool changed = roomSettings.Lobby != (meetLobby.IsChecked == true) || roomSettings.AutoAdmitVerified != (meetAutoAdmit.IsChecked == true)
+                        || roomSettings.AllowGuestScreenShare != (meetScreen.IsChecked == true);
+                    roomSettings.Lobby = meetLobby.IsChecked == true;
+                    roomSettings.AutoAdmitVerified = meetAutoAdmit.IsChecked == true;
+                    roomSettings.AllowGuestScreenShare = meetScreen.IsChecked == true;
                     if (hadMeeting || changed) await session.ProvisionCalendarMeetingAsync(ev, true);
                 }
                 else
                 {
                     if (ev.Meeting is not null) await session.CancelCalendarMeetingAsync(ev);
                     // Without a SELTANIA meeting the other meeting link is the event's link.
-                    ev.MeetingUrl = meet.Text.Trim();
+                    ev.MeetingUrl = meetingLinkBox.Text.Trim();
                     session.UpsertCalendar(ev);
                 }
             }
@@ -413,7 +412,7 @@ public sealed partial class MainWindow
 
             // Jumps the calendar view to the saved start date as seen in the event's own time
             // zone.
-            _calendarAnchor = _calendarSelected = RenteMex.Calendar.CalendarMath.UtcToWall(sMs, eventTzId).Date;
+            _calendarAnchor = _calendarSelected = CalendarMath.UtcToWall(sMs, eventTzId).Date;
             RebuildCalendar();
         }
 
@@ -486,19 +485,19 @@ public sealed partial class MainWindow
     /// </summary>
     private static async Task DeleteSeriesScopeAsync(MailSession session, CalendarEvent ev, DateTime occurrenceStartLocal, string scope, bool cancelMeeting)
     {
-        long occMs = RenteMex.Calendar.CalendarMath.WallTimeToUtcMs(occurrenceStartLocal, ev.Timezone);
+        long occMs = CalendarMath.WallTimeToUtcMs(occurrenceStartLocal, ev.Timezone);
         CalendarEvent? tail = null;
         if (scope == "this")
         {
-            var after = RenteMex.Calendar.CalendarMath.UtcToWall(occMs, ev.Timezone).AddMinutes(1);
-            var next = RenteMex.Calendar.CalendarMath.OccurrencesBetween([ev], after, after.AddYears(2)).FirstOrDefault(o => o.Start >= after);
+            var after = CalendarMath.UtcToWall(occMs, ev.Timezone).AddMinutes(1);
+            var next = CalendarMath.OccurrencesBetween([ev], after, after.AddYears(2)).FirstOrDefault(o => o.Start >= after);
             if (next.Event is not null)
             {
                 tail = CloneCalendarEvent(ev);
                 tail.Id = "evt_" + Guid.NewGuid().ToString("N")[..16];
                 tail.SourceEventId = ev.SourceEventId + "-tail";
-                tail.StartMs = RenteMex.Calendar.CalendarMath.WallTimeToUtcMs(next.Start, ev.Timezone);
-                tail.EndMs = RenteMex.Calendar.CalendarMath.WallTimeToUtcMs(next.End, ev.Timezone);
+                tail.StartMs = CalendarMath.WallTimeToUtcMs(next.Start, ev.Timezone);
+                tail.EndMs = CalendarMath.WallTimeToUtcMs(next.End, ev.Timezone);
                 tail.CreatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             }
         }
@@ -509,7 +508,7 @@ public sealed partial class MainWindow
         }
         else
         {
-            ev.RecurrenceUntil = DateTimeOffset.FromUnixTimeMilliseconds(occMs - 60_000).ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
+            ev.RecurrenceUntil = DateTimeOffset.FromUnixTimeMilliseconds(occMs - 60_000).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
             ev.Sequence++;
             ev.UpdatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             session.UpsertCalendar(ev);

@@ -33,7 +33,7 @@ public sealed partial class MainWindow : Window
         };
         Session.SnoozeThread(_selected.ThreadId, span);
         // The snoozed thread leaves the list, so the selection is cleared before refreshing.
-        _selected = null; _selectedThreadId = null; Refresh();
+        _selected = null; _selectedThreadId = ""; Refresh();
     }
 
     // ---- Unsubscribe -------------------------------------------------------
@@ -48,13 +48,11 @@ public sealed partial class MainWindow : Window
         // With no list header, the link is searched for in the message body.
         if (string.IsNullOrEmpty(url) && incoming is not null)
         {
-            var obj = new JsonObject { ["html"] = incoming.Html, ["text"] = incoming.Text };
-            url = MailSession.ExtractUnsubscribe(obj);
+            url = MailSession.ExtractUnsubscribe(new JsonObject { ["html"] = incoming.Html, ["text"] = incoming.Text });
         }
         if (string.IsNullOrEmpty(url))
         {
-            var none = new ContentDialog { Title = "Unsubscribe", Content = "No unsubscribe link on this conversation.", CloseButtonText = "OK", XamlRoot = Content.XamlRoot };
-            await none.ShowAsync();
+            await new ContentDialog { Title = "Unsubscribe", Content = "No unsubscribe link on this conversation.", CloseButtonText = "OK", XamlRoot = Content.XamlRoot }.ShowAsync();
             return;
         }
         // A mail link opens a new message instead of the browser, with the link's subject and body
@@ -74,8 +72,7 @@ public sealed partial class MainWindow : Window
         catch { failed = true; }
         if (failed)
         {
-            var show = new ContentDialog { Title = "Unsubscribe", Content = url, CloseButtonText = "OK", XamlRoot = Content.XamlRoot };
-            await show.ShowAsync();
+            await new ContentDialog { Title = "Unsubscribe", Content = url, CloseButtonText = "OK", XamlRoot = Content.XamlRoot }.ShowAsync();
         }
     }
 }

@@ -41,7 +41,7 @@ public sealed partial class MainWindow
         {
             Background = new SolidColorBrush(Color.FromArgb(255, 238, 242, 241)),
         };
-        grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Auto) });
+        grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(CalGutter) });
         for (int i = 0; i < days.Count; i++)
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -64,7 +64,7 @@ public sealed partial class MainWindow
             var number = new TextBlock
             {
                 Text = day.Day.ToString(),
-                FontSize = today ? (double)14 : 13,
+                FontSize = today ? 14 : 13,
                 FontWeight = FontWeights.SemiBold,
                 Foreground = new SolidColorBrush(Microsoft.UI.Colors.White),
                 HorizontalAlignment = HorizontalAlignment.Center,
@@ -142,13 +142,13 @@ public sealed partial class MainWindow
             };
             // The gutter is left out, so rule d sits at the left edge of day d and the first day
             // has no divider.
-            canvas.Children.Add(TimedGridLayout.At(rule, CalGutter + d * colW, 0, 1, 2016));
+            canvas.Children.Add(TimedGridLayout.At(rule, CalGutter + d * colW, 0, 1, CalHours * CalHour));
         }
 
         var first = days[0];
         // The query range is half-open: it ends at midnight after the last visible day.
-        var past = days[^1].AddDays(1);
-        var hits = CalendarMath.OccurrencesBetween(events, first, past);
+        var end = days[^1].AddDays(1);
+        var hits = CalendarMath.OccurrencesBetween(events, first, end);
         var allDay = hits.Where(h => h.Event.AllDay).OrderBy(h => h.Start).ToList();
         if (_timedHeaderGrid is not null)
         {
@@ -197,7 +197,7 @@ public sealed partial class MainWindow
 
         // Timed events are grouped by their start date only; one running past midnight is drawn in
         // its start column and clipped at the canvas bottom.
-        foreach (var group in timedHits(hits).GroupBy(h => h.Start.Date))
+        foreach (var group in TimedHits(hits).GroupBy(h => h.Start.Date))
         {
             int colIndex = days.FindIndex(d => d.Date == group.Key);
             if (colIndex < 0) continue;
@@ -208,10 +208,10 @@ public sealed partial class MainWindow
             foreach (var occ in dayEvents)
             {
                 var (lane, laneCount) = lanes[occ];
-                // Minutes from midnight scale to pixels, e.g. 09:30 with CalHour 48 gives 570 * 48
-                // / 60 = 456.
+                // Minutes from midnight scale to pixels, e.g. 09:30 with CalHour 84 gives 570 * 84
+                // / 60 = 798.
                 double top = (occ.Start - group.Key).TotalMinutes * CalHour / 60d;
-                double bottom = Math.Min((occ.End - group.Key).TotalMinutes * CalHour / 60d, 2016);
+                double bottom = Math.Min((occ.End - group.Key).TotalMinutes * CalHour / 60d, CalHours * CalHour);
                 // Zero-length or negative events still get an 18-pixel chip.
                 if (bottom <= top) bottom = top + 18;
                 double w = colW / laneCount;
@@ -274,7 +274,7 @@ public sealed partial class MainWindow
         return hit < 0 ? (0, -1, 1) : (0, hit, Math.Max(1, last - hit + 1));
     }
 
-    private static IEnumerable<CalendarOccurrence> timedHits(IEnumerable<CalendarOccurrence> hits)
+    private static IEnumerable<CalendarOccurrence> TimedHits(IEnumerable<CalendarOccurrence> hits)
     {
         foreach (var h in hits) if (!h.Event.AllDay) yield return h;
     }
@@ -306,7 +306,7 @@ public sealed partial class MainWindow
         // last.
         int col = p.X <= CalGutter ? 0 : Math.Clamp((int)((p.X - CalGutter) / colW), 0, days.Count - 1);
         // Rounds down to 15 minutes and clamps to 23:45, e.g. 9:37 becomes 9:30.
-        var t = TimeSpan.FromMinutes(Math.Floor(Math.Clamp(p.Y / CalHour * 60, 0, 24 * 60 - 15) / 15) * 15);
+        var t = TimeSpan.FromMinutes(Math.Floor(Math.Clamp(p.Y / CalHour * 60, 0, CalHours * 60 - 15) / 15) * 15);
         await QuickAddEvent(days[col].Add(t));
     }
 
@@ -323,7 +323,7 @@ public sealed partial class MainWindow
         void Flush()
         {
             foreach (var o in cluster)
-                result[o] = (lanes.FindIndex(s => s.Contains(o)), Math.Max(1, lanes.Count));
+                result[o] = (lanes.FindIndex(lane => lane.Contains(o)), Math.Max(1, lanes.Count));
             cluster.Clear(); clusterEnd = DateTime.MinValue; lanes.Clear();
         }
         foreach (var cur in occs.OrderBy(o => o.Start))
