@@ -20,7 +20,7 @@ public sealed partial class MailSession
             AutoPurgeTrash();
             var accountId = Profile.Str("accountId");
             var mailboxId = Profile.Str("mailboxId");
-            var windowSince = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - CatchUpMs;
+            var windowSince = LiveFloor();
             // The stored cursor wins only when it is newer than the catch-up window. Otherwise the
             // window start is used, so at most `CatchUpMs` of history is requested.
             var since = PacketsSince(Store.Cursor, windowSince, catchUp);
@@ -40,8 +40,8 @@ public sealed partial class MailSession
             var imported = 0;
             foreach (var packet in packets.OfType<JsonObject>())
             {
-                var pr = PacketRelayReceivedAt(packet);
-                if (pr > max) max = pr;
+                var relayAt = PacketRelayReceivedAt(packet);
+                if (relayAt > max) max = relayAt;
                 // A packet the /mesh socket already pushed is not imported a second time.
                 if (packet.Str("id") is { Length: > 0 } packetId && !TryMarkPushSeen(packetId)) continue;
                 // The counts and the flag signature are taken before the import. They are compared
@@ -56,7 +56,7 @@ public sealed partial class MailSession
                     var kind = packet.Str("kind");
                     // Kinds are recorded even when the import later throws, so a failed packet
                     // still shows up in `_receivedKinds`.
-                    if (kind.Length > 0) _receivedKinds.Add($"{kind}@{pr}");
+                    if (kind.Length > 0) _receivedKinds.Add($"{kind}@{relayAt}");
                     // Locked as a pushed import is, so the two never import into the store at once.
                     lock (Store) ImportPacket(packet, seen);
                 }
@@ -78,9 +78,6 @@ public sealed partial class MailSession
             // can only move the cursor forward. If a batch of packets carries no relay time, `max`
             // stays at `since`, so the window floor is kept.
             Store.Cursor = Math.Max(max, maxRelay);
-            // The seen-operation set is written back only after the whole batch. It is the same
-            // instance `ImportPacket` mutated, so the assignment persists it through `Store`.
-            Store.SeenOperations = seen;
             MaybeAnnounceJoin();
             // The outbox runs before `Save`, so anything it changes in `Store` is saved in the
             // same write. Its failures don't abort the sync.
@@ -166,14 +163,14 @@ public sealed partial class MailSession
     {
         // 0 is returned for an empty or null array, which leaves the cursor computation to `since`
         // and the per-packet maximum.
-        long m = 0;
+        long max = 0;
         if (packets == null) return 0;
         foreach (var packet in packets.OfType<JsonObject>())
         {
-            var pr = PacketRelayReceivedAt(packet);
-            if (pr > m) m = pr;
+            var relayAt = PacketRelayReceivedAt(packet);
+            if (relayAt > max) max = relayAt;
         }
-        return m;
+        return max;
     }
 
     public static long PacketsSince(long storedCursor, long windowSince, bool catchUp = false)
@@ -189,20 +186,20 @@ public sealed partial class MailSession
 
     public async Task RefreshAliasesAsync(CancellationToken ct = default)
     {
-        var list = (await _aliases.ListAsync(Profile, ct)).Aliases;
+        var aliases = (await _aliases.ListAsync(Profile, ct)).Aliases;
         // Locally stored display names override whatever the alias service returns, for every
         // alias that has a profile.
-        foreach (var a in list)
+        foreach (var a in aliases)
             if (Store.Settings.AliasProfiles.TryGetValue(a.Address, out var profile))
                 a.DisplayName = profile.DisplayName;
         // The comparison is positional, so a reordered but otherwise identical alias list still
         // counts as a change and raises.
-        var changed = Store.Aliases.Count != list.Count ||
-                      Store.Aliases.Zip(list).Any(pair =>
+        var changed = Store.Aliases.Count != aliases.Count ||
+                      Store.Aliases.Zip(aliases).Any(pair =>
                           pair.First.Address != pair.Second.Address ||
                           pair.First.Status != pair.Second.Status ||
                           pair.First.DisplayName != pair.Second.DisplayName);
-        Store.Aliases = list;
+        Store.Aliases = aliases;
         Store.Save();
         if (changed) Raise();
     }
@@ -301,11 +298,11 @@ public sealed partial class MailSession
         RaiseStatus();
     }
 
-    public void SnoozeThread(string threadId, TimeSpan until)
+    public void SnoozeThread(string threadId, TimeSpan duration)
     {
-        // `until` is an offset from now, not an absolute time. For example,
+        // `duration` is an offset from now, not an absolute time. For example,
         // `TimeSpan.FromHours(2)` at 1,000,000 ms gives 1,000,000 + 7,200,000 = 8,200,000 ms.
-        var at = DateTimeOffset.UtcNow.Add(until).ToUnixTimeMilliseconds();
+        var at = DateTimeOffset.UtcNow.Add(duration).ToUnixTimeMilliseconds();
         foreach (var m in Store.Messages.Where(m => m.ThreadKey == threadId))
         {
             // Snoozing pulls the thread out of Archive and Trash so it can come back later. Junk
@@ -361,7 +358,7 @@ public sealed partial class MailSession
         // Unknown ids are ignored, so deleting twice queues only one delete sync.
         if (Store.Messages.FirstOrDefault(m => m.Id == id) == null) return;
         Store.DeleteMessage(id);
-        QueueSync("mail-sync-message-delete", new System.Text.Json.Nodes.JsonObject { ["messageId"] = id });
+        QueueSync("mail-sync-message-delete", new JsonObject { ["messageId"] = id });
         if (Record.Kind == AccountKind.Hosted)
         {
             var token = CredentialStore.LoadToken(AccountId);
@@ -468,8 +465,7 @@ public sealed partial class MailSession
 
     public static bool IsReservedFolderName(string name)
     {
-        var trimmed = (name ?? "").Trim();
-        return ReservedFolderNames.Contains(trimmed);
+        return ReservedFolderNames.Contains((name ?? "").Trim());
     }
 
     /// <summary>Creates a local mail folder/label that can be assigned from Organize.</summary>
@@ -490,9 +486,9 @@ public sealed partial class MailSession
         };
         Store.SaveFolder(folder);
         // `sortOrder` mirrors `createdAt`, so folders list in creation order on every device.
-        QueueSync("mail-sync-folder", new System.Text.Json.Nodes.JsonObject
+        QueueSync("mail-sync-folder", new JsonObject
         {
-            ["folder"] = new System.Text.Json.Nodes.JsonObject
+            ["folder"] = new JsonObject
             {
                 ["id"] = folder.Id, ["name"] = folder.Name,
                 ["createdAt"] = folder.CreatedAt, ["updatedAt"] = folder.UpdatedAt,
@@ -545,9 +541,9 @@ public sealed partial class MailSession
         folder.Name = clean;
         folder.UpdatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         Store.SaveFolder(folder);
-        QueueSync("mail-sync-folder", new System.Text.Json.Nodes.JsonObject
+        QueueSync("mail-sync-folder", new JsonObject
         {
-            ["folder"] = new System.Text.Json.Nodes.JsonObject
+            ["folder"] = new JsonObject
             {
                 ["id"] = folder.Id, ["name"] = folder.Name,
                 ["createdAt"] = folder.CreatedAt, ["updatedAt"] = folder.UpdatedAt,
@@ -574,7 +570,7 @@ public sealed partial class MailSession
             }
         }
         Store.DeleteFolder(folderId);
-        QueueSync("mail-sync-folder-delete", new System.Text.Json.Nodes.JsonObject { ["folderId"] = folderId });
+        QueueSync("mail-sync-folder-delete", new JsonObject { ["folderId"] = folderId });
         _ = ProcessOutboxAsync();
         Raise();
     }

@@ -85,7 +85,7 @@ public sealed partial class MailSession
         long updatedAt = SeltaniaCrypto.Long(flags["updatedAt"]);
         long place = SeltaniaCrypto.Long(flags["placementAt"]);
         bool inboxRestore = flags.ContainsKey("archive") && !arch && !trash;
-        if ((arch || trash || custom.Length > 0) && updatedAt > place + CallUnavailableMs) place = updatedAt;
+        if ((arch || trash || custom.Length > 0) && updatedAt > place + PlacementSlopMs) place = updatedAt;
         if (inboxRestore) place = Math.Max(place, updatedAt);
         if (place == 0) place = updatedAt;
         bool changed = false;
@@ -137,7 +137,7 @@ public sealed partial class MailSession
     {
         if (localPlace <= 0) return true;
         if (remotePlace <= 0) return inboxRestore;
-        int slop = inboxRestore ? 15_000 : CallUnavailableMs;
+        int slop = inboxRestore ? 15_000 : PlacementSlopMs;
         return remotePlace + slop >= localPlace;
     }
 

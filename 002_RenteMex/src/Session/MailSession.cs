@@ -61,10 +61,10 @@ public sealed partial class MailSession
     private long _packetsServerTime;
 
     /// <summary>
-    /// 30000 ms is 30 seconds, and CallUnavailableMs below is 3 seconds.
+    /// 30000 ms is 30 seconds, and PlacementSlopMs below is 3 seconds.
     /// </summary>
     internal const int CallRingMs = 30000;
-    internal const int CallUnavailableMs = 3000;
+    internal const int PlacementSlopMs = 3000;
 
     private JsonObject? _lastPurgeManifest;
 
@@ -134,7 +134,7 @@ public sealed partial class MailSession
     /// message id, and finally any flag entry that belongs to the same thread.</summary>
     private JsonObject? FlagsFor(MailMessage message)
     {
-        if (Store.ThreadFlags.TryGetValue(message.ThreadKey, out var one)) return one;
+        if (Store.ThreadFlags.TryGetValue(message.ThreadKey, out var byKey)) return byKey;
 
         if (!string.IsNullOrEmpty(message.ThreadId) && Store.ThreadFlags.TryGetValue(message.ThreadId, out var byId)) return byId;
         if (Store.ThreadFlags.TryGetValue(message.Id, out var byMessage)) return byMessage;
@@ -164,15 +164,15 @@ public sealed partial class MailSession
         if (!hasAny)
             return false;
 
-        var archive = SeltaniaCrypto.Flag(flags["archive"], false);
-        var trashed = SeltaniaCrypto.Flag(flags["trash"], false);
+        var archiveFlag = SeltaniaCrypto.Flag(flags["archive"], false);
+        var trashFlag = SeltaniaCrypto.Flag(flags["trash"], false);
         var placementAt = SeltaniaCrypto.Long(flags["placementAt"], 0L);
         var updatedAt = SeltaniaCrypto.Long(flags["updatedAt"], 0L);
 
         // An explicit archive=false with no trash marks a move back to the inbox. Its time is the
         // later of placementAt and updatedAt, so placementAt 1000 with updatedAt 1500 competes as
         // 1500.
-        var defaultPlacement = flags.ContainsKey("archive") && !archive && !trashed;
+        var defaultPlacement = flags.ContainsKey("archive") && !archiveFlag && !trashFlag;
         if (defaultPlacement) placementAt = Math.Max(placementAt, updatedAt);
 
         // When this is false, the message's own archived, trash and custom values come back
@@ -184,21 +184,21 @@ public sealed partial class MailSession
             && !flags.ContainsKey("placementAt") && !flags.ContainsKey("customFolderId"))
             return false;             // message-local data owns these fields
 
-        archived = archive;
-        trash = trashed;
+        archived = archiveFlag;
+        trash = trashFlag;
         if (defaultPlacement)
         {
             // A "back to inbox" move sheds the custom label unless a label was set
             // at about the same time as the move.
-            var newer = false;
+            var keepLabel = false;
             // A label set at about the same time as the move survives it. With updatedAt 10000, a
             // newest labelAt of 9600 keeps the label and 9400 sheds it. labelAt must be a
             // non-empty object for the label to be kept at all.
             if (flags.ContainsKey("customFolderId")
-                && flags["labelAt"] is JsonObject k && k.Count > 0
-                && k.Max(p => SeltaniaCrypto.Long(p.Value, 0L)) >= updatedAt - 500L)
-                newer = true;
-            if (!newer) custom = "";
+                && flags["labelAt"] is JsonObject labelAt && labelAt.Count > 0
+                && labelAt.Max(p => SeltaniaCrypto.Long(p.Value, 0L)) >= updatedAt - 500L)
+                keepLabel = true;
+            if (!keepLabel) custom = "";
         }
         else if (flags.ContainsKey("customFolderId"))
             custom = flags["customFolderId"]?.ToString() ?? custom;
@@ -392,7 +392,7 @@ public sealed partial class MailSession
         JsonObject profile;
         VaultStore store;
         var haveVault = existingRecord is not null
-                        && System.IO.File.Exists(Path.Combine(VaultStore.RootPath, "accounts", existingRecord.AccountId, "vault.bin"));
+                        && File.Exists(Path.Combine(VaultStore.RootPath, "accounts", existingRecord.AccountId, "vault.bin"));
         if (haveVault)
         {
             store = VaultStore.OpenOrCreate(existingRecord!.AccountId);
@@ -542,27 +542,27 @@ public sealed partial class MailSession
         if (_miniNode is not null) return;
         // The check is repeated inside the lock so that two callers racing past the first check
         // start only one node.
-        lock (_meshLock)
+        lock (_miniNodeLock)
         {
             if (_miniNode is not null) return;
             StartMiniNode(_pump?.Token ?? CancellationToken.None);
         }
     }
 
-    private readonly object _meshLock = new();
+    private readonly object _miniNodeLock = new();
 
     private void StartMiniNode(CancellationToken token)
     {
         try
         {
-            var box = SeltaniaCrypto.Str(Profile, "accountId");
-            var mailbox = SeltaniaCrypto.Str(Profile, "mailboxId");
+            var accountId = SeltaniaCrypto.Str(Profile, "accountId");
+            var mailboxId = SeltaniaCrypto.Str(Profile, "mailboxId");
             // The surfaces this account's mail lands on, deduplicated. Computed at connect time.
-            var boxes = new[] { box, mailbox, Store.DeviceMailboxId }
+            var mailboxIds = new[] { accountId, mailboxId, Store.DeviceMailboxId }
                 .Where(s => !string.IsNullOrEmpty(s)).Distinct().ToList();
-            var mesh = new Mesh.MiniNodeMesh(
+            var miniNode = new Mesh.MiniNodeMesh(
                 Record.ControlUrl,
-                () => boxes,
+                () => mailboxIds,
                 () => Store.Cursor,
                 packet =>
                 {
@@ -574,8 +574,8 @@ public sealed partial class MailSession
                     try { ImportPushedPacket(packet); }
                     catch { /* a malformed push must not kill the socket */ }
                 });
-            mesh.Start();
-            _miniNode = mesh;
+            miniNode.Start();
+            _miniNode = miniNode;
         }
         catch { /* unsupported platform or resource limit */ }
     }
