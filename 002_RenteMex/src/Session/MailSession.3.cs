@@ -1,5 +1,6 @@
 using System.Net.Sockets;
 using System.Net.WebSockets;
+using System.IO.Compression;
 using System.Text;
 using System.Text.Json.Nodes;
 using RenteMex.Accounts;
@@ -14,13 +15,13 @@ public sealed partial class MailSession
     public void DeleteDraft(string id)
     {
         if (string.IsNullOrEmpty(id)) return;
-        long t = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        long deletedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         // A tombstone with a timestamp is recorded so other devices delete the draft instead of
         // resyncing it back.
         Store.Drafts.RemoveAll(d => d.Id == id);
-        Store.DraftTombstones[id] = t;
+        Store.DraftTombstones[id] = deletedAt;
         Store.Save();
-        QueueSync("mail-sync-draft-delete", new JsonObject { ["draftId"] = id, ["deletedAt"] = t }, "live");
+        QueueSync("mail-sync-draft-delete", new JsonObject { ["draftId"] = id, ["deletedAt"] = deletedAt }, "live");
         Raise();
     }
 
@@ -56,11 +57,11 @@ public sealed partial class MailSession
     {
         // Addresses are stored trimmed and lowercase, so Contains matches case-insensitively. A
         // null address throws.
-        string a = address.Trim().ToLowerInvariant();
-        if (string.IsNullOrEmpty(a)) return;
-        if (!Store.Settings.BlockedSenders.Contains(a)) Store.Settings.BlockedSenders.Add(a);
+        string sender = address.Trim().ToLowerInvariant();
+        if (string.IsNullOrEmpty(sender)) return;
+        if (!Store.Settings.BlockedSenders.Contains(sender)) Store.Settings.BlockedSenders.Add(sender);
         // move existing messages from this sender to junk
-        foreach (MailMessage m in Store.Messages.Where(m => m.FromAddress.Equals(a, StringComparison.OrdinalIgnoreCase)))
+        foreach (MailMessage m in Store.Messages.Where(m => m.FromAddress.Equals(sender, StringComparison.OrdinalIgnoreCase)))
         {
             // Existing mail from the sender is flagged as both junk and trash, placed now.
             m.Junk = true; m.Trash = true; m.PlacementAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
@@ -157,7 +158,7 @@ public sealed partial class MailSession
             Status = "Sent"; Error = null;
         }
         // A send that fails is kept as its draft, as UndoSend puts a message back.
-        catch (Exception x) { Error = x.Message; Status = ""; RestoreDraft(p); }
+        catch (Exception ex) { Error = ex.Message; Status = ""; RestoreDraft(p); }
         Raise();
     }
 
@@ -201,7 +202,7 @@ public sealed partial class MailSession
          string messageId = "mail_" + SeltaniaCrypto.RandomId(24);
          string sentFromName = SendAsDisplayName(senderAddress);
 
-         bool mailboxAlias =
+         bool sentAsAlias =
            !senderAddress.Equals(Address, StringComparison.OrdinalIgnoreCase);
         MailMessage message = new MailMessage
         {
@@ -216,7 +217,7 @@ public sealed partial class MailSession
         // approve all recipients as known correspondents
         ApproveAddresses(toAddresses.Concat(ccAddresses).Concat(bccAddresses));
 
-        JsonObject payload = MessageJson(message, mailboxAlias);
+        JsonObject payload = MessageJson(message, sentAsAlias);
         if (Record.Kind == AccountKind.Hosted)
         {
             string token = CredentialStore.LoadToken(AccountId) ?? throw new SeltaniaException("Hosted session expired. Add the account again.");
@@ -249,7 +250,7 @@ public sealed partial class MailSession
 
         foreach ((string Address, JsonObject Device) recipient in meshRecipients)
         {
-             JsonObject packet = SeltaniaCrypto.CreateMailPacket(Profile, recipient.Device, actualThread, "mail-message", new JsonObject { ["message"] = outboundCopy(payload, recipient.Address) });
+             JsonObject packet = SeltaniaCrypto.CreateMailPacket(Profile, recipient.Device, actualThread, "mail-message", new JsonObject { ["message"] = OutboundCopy(payload, recipient.Address) });
             Store.EnqueueOutbox(new JsonObject
             {
                 ["id"] = packet["id"]!.DeepClone(), ["packet"] = packet, ["messageId"] = messageId,
@@ -271,10 +272,10 @@ public sealed partial class MailSession
              string gatewayAddress = string.IsNullOrWhiteSpace(policy["gatewayAddress"]?.ToString()) ? "gateway@relay.example" : policy["gatewayAddress"].ToString();
             JsonObject gateway = await ResolvePeerAsync(gatewayAddress, true, ct);
              if (askConfirm) await AttachGotConfirmAsync(payload, message, external[0], ct);
-             JsonObject external_packet = SeltaniaCrypto.CreateMailPacket(Profile, gateway, actualThread, "mail-external-submit", new JsonObject { ["message"] = ExternalMessage(payload, external) });
+             JsonObject externalPacket = SeltaniaCrypto.CreateMailPacket(Profile, gateway, actualThread, "mail-external-submit", new JsonObject { ["message"] = ExternalMessage(payload, external) });
             Store.EnqueueOutbox(new JsonObject
             {
-                ["id"] = external_packet["id"]!.DeepClone(), ["packet"] = external_packet, ["messageId"] = messageId,
+                ["id"] = externalPacket["id"]!.DeepClone(), ["packet"] = externalPacket, ["messageId"] = messageId,
                 ["transport"] = "external", ["sendAt"] = scheduled ? sendAt : 0, ["attempts"] = 0
             });
         }
@@ -383,13 +384,13 @@ public sealed partial class MailSession
 
     private static byte[] Inflate(byte[] bytes, bool raw)
     {
-        using (var input = new System.IO.MemoryStream(bytes))
-        using (System.IO.Stream z = raw
-                   ? (System.IO.Stream)new System.IO.Compression.DeflateStream(input, System.IO.Compression.CompressionMode.Decompress)
-                   : new System.IO.Compression.GZipStream(input, System.IO.Compression.CompressionMode.Decompress))
-        using (var output = new System.IO.MemoryStream())
+        using (var input = new MemoryStream(bytes))
+        using (Stream decompressor = raw
+                   ? new DeflateStream(input, CompressionMode.Decompress)
+                   : new GZipStream(input, CompressionMode.Decompress))
+        using (var output = new MemoryStream())
         {
-            z.CopyTo(output);
+            decompressor.CopyTo(output);
             return output.ToArray();
         }
     }
@@ -426,7 +427,7 @@ public sealed partial class MailSession
             foreach (string r in m.To) Add(r, "");
             foreach (string r in m.Cc) Add(r, "");
         }
-        foreach (Vault.ChatThread t in Store.ChatThreads) Add(t.PeerAddress, t.PeerName);
+        foreach (ChatThread t in Store.ChatThreads) Add(t.PeerAddress, t.PeerName);
         if (added > 0) Store.Save();
         return added;
     }
@@ -493,7 +494,7 @@ public sealed partial class MailSession
         {
             ["blobId"] = blobId, ["totalChunks"] = parts.Count, ["encoding"] = encoding,
             ["rawBytes"] = raw.Length, ["packedBytes"] = packed.Length, ["counts"] = counts,
-            ["sourceDevice"] = PortableDevice(), ["protocol"] = 2, ["createdAt"] = now
+            ["sourceDevice"] = SourceDeviceJson(), ["protocol"] = 2, ["createdAt"] = now
         }, "live", recipients);
         for (int index = 0; index < parts.Count; index++)
             QueueSync("mail-sync-blob-chunk", new JsonObject
@@ -502,7 +503,7 @@ public sealed partial class MailSession
             }, "bulk", recipients);
         QueueSync("mail-sync-complete", new JsonObject
         {
-            ["snapshotAt"] = now, ["sourceDevice"] = PortableDevice(), ["protocol"] = 2,
+            ["snapshotAt"] = now, ["sourceDevice"] = SourceDeviceJson(), ["protocol"] = 2,
             ["counts"] = counts?.DeepClone(), ["blobId"] = blobId, ["transfer"] = "pairing-blob"
         }, "bulk", recipients);
         // Example: 3 parts of 5000 packed bytes shows "3 parts (4 KB)". Sizes under 1 KB are shown
@@ -512,7 +513,7 @@ public sealed partial class MailSession
         _ = ProcessOutboxAsync();
     }
 
-    private JsonObject PortableDevice() => new()
+    private JsonObject SourceDeviceJson() => new()
     {
         ["id"] = Store.DeviceId, ["mailboxId"] = Store.DeviceMailboxId, ["label"] = "SELTANIA Windows",
         ["createdAt"] = Store.DeviceCreatedAt, ["lastSeenAt"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()

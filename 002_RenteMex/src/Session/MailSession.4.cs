@@ -68,10 +68,10 @@ private void ImportPacket(JsonObject packet,HashSet<string> seen){
   case "mail-sync-chat-message":ImportChat(payload,packet);return;
   case "mail-sync-chat-message-delete":Store.ChatMessages.RemoveAll(m=>m.Id==(payload["messageId"]?.ToString()??""));return;
   case "mail-sync-chat-thread-delete":{
-   var tid=payload["threadId"]?.ToString()??"";
-   Store.ChatMessages.RemoveAll(m=>m.ThreadId==tid);
+   var threadId=payload["threadId"]?.ToString()??"";
+   Store.ChatMessages.RemoveAll(m=>m.ThreadId==threadId);
    // A thread is removed whether the id matches its own id or its group id.
-   Store.ChatThreads.RemoveAll(t=>t.Id==tid||t.GroupId==tid);
+   Store.ChatThreads.RemoveAll(t=>t.Id==threadId||t.GroupId==threadId);
    return;}
   case "mail-sync-draft":
    if(payload["draft"] is JsonObject draft)MergeDraft(draft);
@@ -96,22 +96,22 @@ private void ImportChat(JsonObject payload,JsonObject packet,bool remote=false){
  // This comes after the thread merge above, so a thread carried in the payload is merged even when
  // the message itself is dropped.
  if(string.IsNullOrWhiteSpace(text)&&string.IsNullOrEmpty(msg["id"]?.ToString()))return;
- var incomingId=msg["threadId"]?.ToString()??threadJson?["id"]?.ToString()??"";
+ var incomingThreadId=msg["threadId"]?.ToString()??threadJson?["id"]?.ToString()??"";
  var groupId=msg["groupId"]?.ToString()??threadJson?["groupId"]?.ToString()??"";
  // A self note is recognised by the selfNote flag, the "chat_self" id, or a peer address of "self"
  // in any case.
- var selfNote=SeltaniaCrypto.Flag(threadJson?["selfNote"],false)||incomingId=="chat_self"||string.Equals(threadJson?["peerAddress"]?.ToString(),"self",StringComparison.OrdinalIgnoreCase);
+ var selfNote=SeltaniaCrypto.Flag(threadJson?["selfNote"],false)||incomingThreadId=="chat_self"||string.Equals(threadJson?["peerAddress"]?.ToString(),"self",StringComparison.OrdinalIgnoreCase);
  var peerAddress=threadJson?["peerAddress"]?.ToString()??msg["peerAddress"]?.ToString()??"";
  // For outgoing messages the peer is the thread's other party, not the sender, who is this
  // account. A group message has no peer, so it never lands in the sender's direct thread.
  var peer=!string.IsNullOrEmpty(groupId)?"":outgoing?peerAddress:sender;
- var canonical=selfNote?"chat_self":string.IsNullOrEmpty(peer)?incomingId:SeltaniaCrypto.ChatThreadIdForPeer(peer);
+ var canonical=selfNote?"chat_self":string.IsNullOrEmpty(peer)?incomingThreadId:SeltaniaCrypto.ChatThreadIdForPeer(peer);
  // A direct chat from a denied sender is dropped before any thread or message is stored.
  var auth=outgoing||selfNote||!string.IsNullOrEmpty(groupId)?"allow":InboundAuthorization(sender);
  if(auth=="deny")return;
  // Threads are looked up in this order: exact incoming id, then group id (as id or GroupId), then
  // the canonical per-peer id, then the peer address ignoring case.
- var thread=Store.ChatThreads.FirstOrDefault(t=>!string.IsNullOrEmpty(incomingId)&&t.Id==incomingId)
+ var thread=Store.ChatThreads.FirstOrDefault(t=>!string.IsNullOrEmpty(incomingThreadId)&&t.Id==incomingThreadId)
   ??Store.ChatThreads.FirstOrDefault(t=>!string.IsNullOrEmpty(groupId)&&(t.Id==groupId||t.GroupId==groupId))
   ??Store.ChatThreads.FirstOrDefault(t=>!string.IsNullOrEmpty(canonical)&&t.Id==canonical)
   ??Store.ChatThreads.FirstOrDefault(t=>!string.IsNullOrEmpty(peer)&&t.PeerAddress.Equals(peer,StringComparison.OrdinalIgnoreCase));
@@ -119,7 +119,7 @@ private void ImportChat(JsonObject payload,JsonObject packet,bool remote=false){
  if(thread==null){
   // A new thread takes the group id first, then the incoming id, then the canonical id. If all
   // three are empty, the message is dropped.
-  var newId=!string.IsNullOrEmpty(groupId)?groupId:!string.IsNullOrEmpty(incomingId)?incomingId:canonical;
+  var newId=!string.IsNullOrEmpty(groupId)?groupId:!string.IsNullOrEmpty(incomingThreadId)?incomingThreadId:canonical;
   if(string.IsNullOrEmpty(newId))return;
   thread=new ChatThread{Id=newId,Kind=selfNote?"self":string.IsNullOrEmpty(groupId)?"direct":"group",GroupId=groupId,PeerAddress=selfNote?"self":string.IsNullOrEmpty(groupId)?peer:"",PeerName=selfNote?"Notes to self":msg["senderName"]?.ToString()??peer,SelfNote=selfNote,UpdatedAt=SeltaniaCrypto.Long(msg["createdAt"],DateTimeOffset.UtcNow.ToUnixTimeMilliseconds())};
   Store.ChatThreads.Add(thread);

@@ -17,14 +17,14 @@ public sealed partial class MailSession
         var remoteStamp = SeltaniaCrypto.Long(remote["settingsUpdatedAt"], 0L);
         var localStamp = Store.Settings.UpdatedAt;
         if (remoteStamp > 0 && remoteStamp <= localStamp) return;
-        if (remote["blockedSenders"] is JsonArray bs)
-            Store.Settings.BlockedSenders = bs.Select(x => (x?.ToString() ?? "").ToLowerInvariant()).Where(s => s.Length > 0).Distinct().ToList();
+        if (remote["blockedSenders"] is JsonArray blocked)
+            Store.Settings.BlockedSenders = blocked.Select(x => (x?.ToString() ?? "").ToLowerInvariant()).Where(s => s.Length > 0).Distinct().ToList();
         if (remote.ContainsKey("approvedContactsOnly"))
             Store.Settings.ApprovedContactsOnly = SeltaniaCrypto.Flag(remote["approvedContactsOnly"]);
-        if (remote["approvedAddresses"] is JsonArray ap)
-            Store.Settings.ApprovedAddresses = ap.Select(x => (x?.ToString() ?? "").ToLowerInvariant()).Where(s => s.Contains('@')).Distinct().ToList();
-        if (remote["declinedAddresses"] is JsonArray dec)
-            Store.Settings.DeclinedAddresses = dec.Select(x => (x?.ToString() ?? "").ToLowerInvariant()).Where(s => s.Contains('@')).Distinct().ToList();
+        if (remote["approvedAddresses"] is JsonArray approved)
+            Store.Settings.ApprovedAddresses = approved.Select(x => (x?.ToString() ?? "").ToLowerInvariant()).Where(s => s.Contains('@')).Distinct().ToList();
+        if (remote["declinedAddresses"] is JsonArray declined)
+            Store.Settings.DeclinedAddresses = declined.Select(x => (x?.ToString() ?? "").ToLowerInvariant()).Where(s => s.Contains('@')).Distinct().ToList();
         if (remote["aliasProfiles"] is JsonObject aliases)
         {
             foreach (var kv in aliases)
@@ -102,12 +102,11 @@ public sealed partial class MailSession
                     local.Trash = trash;
                     if (local.Archived) { local.Trash = false; local.Junk = false; }
                     if (local.Trash) { local.Archived = false; local.Junk = false; }
-                    var ids = customIds;
                     string pick = custom;
-                    if (!ids.Contains(pick)) pick = ids.FirstOrDefault() ?? "";
-                    if (local.CustomFolderId != pick || !ids.SequenceEqual(local.CustomFolderIds)) changed = true;
+                    if (!customIds.Contains(pick)) pick = customIds.FirstOrDefault() ?? "";
+                    if (local.CustomFolderId != pick || !customIds.SequenceEqual(local.CustomFolderIds)) changed = true;
                     local.CustomFolderId = pick;
-                    local.CustomFolderIds = ids;
+                    local.CustomFolderIds = customIds;
                     ApplyLabelClocks(local, flags);
                     if (place > 0) local.PlacementAt = place;
                 }
@@ -270,7 +269,7 @@ public sealed partial class MailSession
             if (!att.Chunks.ContainsKey(i)) return;
         try
         {
-            using var ms = new System.IO.MemoryStream();
+            using var ms = new MemoryStream();
             for (int i = 0; i < total; i++)
                 ms.Write(Convert.FromBase64String(att.Chunks[i]));
             var raw = ms.ToArray();

@@ -303,8 +303,8 @@ public sealed partial class MailSession
 
     async Task<bool> TryLanFirstSendAsync(JsonObject packet, CancellationToken ct)
     {
-        var le = _miniNode;
-        if (le is null || !le.LanReady) return false;
+        var node = _miniNode;
+        if (node is null || !node.LanReady) return false;
         var recipient = SeltaniaCrypto.Str(packet, "recipientId");
         var mailboxIds = packet["mailboxIds"] as JsonArray;
         var account = SeltaniaCrypto.Str(Profile, "accountId");
@@ -313,7 +313,7 @@ public sealed partial class MailSession
         // Local network delivery is tried only for packets addressed to this same account; every
         // packet goes through the mesh as well.
         if (!addressedToAccount) return false;
-        try { return await le.TrySendViaLanAsync(account, packet); }
+        try { return await node.TrySendViaLanAsync(account, packet); }
         catch { return false; }
     }
 
@@ -427,16 +427,16 @@ public sealed partial class MailSession
         return peer;
     }
 
-    static bool IsMeshPeer(string address, JsonObject? account)
+    static bool IsMeshPeer(string address, JsonObject? peer)
     {
-        if (account is null) return false;
-        var agreementPublic = (account["identity"] as JsonObject)?["agreementPublic"] as JsonObject;
-        // An account whose joined x and y key parts are 20 characters or shorter counts as having
+        if (peer is null) return false;
+        var agreementPublic = (peer["identity"] as JsonObject)?["agreementPublic"] as JsonObject;
+        // A peer whose joined x and y key parts are 20 characters or shorter counts as having
         // no usable key, so it is not a mesh peer.
         if (((agreementPublic?["x"]?.ToString() ?? "") + (agreementPublic?["y"]?.ToString() ?? "")).Length <= 20) return false;
-        var kind = account["kind"]?.ToString() ?? "";
-        var transport = account["transport"]?.ToString() ?? "";
-        var platformMesh = SeltaniaCrypto.Flag(account["platform"], false);
+        var kind = peer["kind"]?.ToString() ?? "";
+        var transport = peer["transport"]?.ToString() ?? "";
+        var platformMesh = SeltaniaCrypto.Flag(peer["platform"], false);
         return SeltaniaCrypto.IsNativeAddress(address) || platformMesh || kind == "hosted" || transport == "mesh";
     }
 

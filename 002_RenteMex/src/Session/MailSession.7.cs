@@ -10,10 +10,10 @@ public sealed partial class MailSession
 {
     private void QueueProfileSync()
     {
-        var profiles = new System.Text.Json.Nodes.JsonObject();
+        var profiles = new JsonObject();
         foreach (var kv in Store.Settings.AliasProfiles)
         {
-            profiles[kv.Key] = new System.Text.Json.Nodes.JsonObject
+            profiles[kv.Key] = new JsonObject
             {
                 ["displayName"] = kv.Value.DisplayName,
                 ["signatureHtml"] = kv.Value.SignatureHtml,
@@ -22,15 +22,15 @@ public sealed partial class MailSession
                 ["updatedAt"] = kv.Value.UpdatedAt,
             };
         }
-        var blocked = new System.Text.Json.Nodes.JsonArray();
+        var blocked = new JsonArray();
         foreach (var s in Store.Settings.BlockedSenders) blocked.Add(s);
-        var approved = new System.Text.Json.Nodes.JsonArray();
+        var approved = new JsonArray();
         foreach (var s in Store.Settings.ApprovedAddresses) approved.Add(s);
-        var declined = new System.Text.Json.Nodes.JsonArray();
+        var declined = new JsonArray();
         foreach (var s in Store.Settings.DeclinedAddresses) declined.Add(s);
-        QueueSync("mail-sync-profile", new System.Text.Json.Nodes.JsonObject
+        QueueSync("mail-sync-profile", new JsonObject
         {
-            ["profile"] = new System.Text.Json.Nodes.JsonObject
+            ["profile"] = new JsonObject
             {
                 ["displayName"] = DisplayName,
                 ["updatedAt"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
@@ -40,7 +40,7 @@ public sealed partial class MailSession
                 ["approvedAddresses"] = approved,
                 ["declinedAddresses"] = declined,
                 ["autoPurgeTrashAfterDays"] = Store.Settings.AutoPurgeTrashAfterDays,
-                ["vacation"] = new System.Text.Json.Nodes.JsonObject
+                ["vacation"] = new JsonObject
                 {
                     ["enabled"] = Store.Settings.Vacation.Enabled,
                     ["startAt"] = Store.Settings.Vacation.StartAt,
@@ -55,11 +55,11 @@ public sealed partial class MailSession
         }, "live");
     }
 
-    private void QueueSync(string kind, System.Text.Json.Nodes.JsonObject content, string lane = "live",
+    private void QueueSync(string kind, JsonObject content, string lane = "live",
         IEnumerable<string>? extraMailboxes = null)
     {
         var route = SeltaniaCrypto.PublicMailProfile(Profile);
-        var mailboxes = new System.Text.Json.Nodes.JsonArray();
+        var mailboxes = new JsonArray();
         foreach (var mailbox in new[] { SeltaniaCrypto.Str(Profile, "accountId"), SeltaniaCrypto.Str(Profile, "mailboxId"), Store.DeviceMailboxId }
                      .Concat(extraMailboxes ?? Array.Empty<string>()).Where(s => !string.IsNullOrEmpty(s)).Distinct())
             mailboxes.Add(mailbox);
@@ -69,7 +69,7 @@ public sealed partial class MailSession
         // operation is marked seen at once, and the echo cannot replace newer local state.
         var operationId = "mailsync_" + SeltaniaCrypto.RandomId(18);
         lock (Store) Store.SeenOperations.Add(operationId);
-        var body = new System.Text.Json.Nodes.JsonObject
+        var body = new JsonObject
         {
             ["v"] = 1,
             ["protocol"] = 2,
@@ -80,7 +80,7 @@ public sealed partial class MailSession
         };
         foreach (var kv in content) body[kv.Key] = kv.Value?.DeepClone();
         var packet = SeltaniaCrypto.CreateMailPacket(Profile, route, "device-sync", kind, body);
-        Store.EnqueueOutbox(new System.Text.Json.Nodes.JsonObject
+        Store.EnqueueOutbox(new JsonObject
         {
             ["id"] = packet["id"]!.DeepClone(),
             ["packet"] = packet,
@@ -97,7 +97,7 @@ public sealed partial class MailSession
         var ids = MailPurgeRequest.Clean(threadIds, MailPurgeRequest.MaxThreadIds);
         if (ids.Count == 0)
             return;
-        System.Text.Json.Nodes.JsonObject? manifest;
+        JsonObject? manifest;
         try
         {
             manifest = MailPurgeRequest.Build(Profile, ids);
@@ -262,13 +262,12 @@ public sealed partial class MailSession
         var filename = string.IsNullOrWhiteSpace(invitation.Filename) ? "invite.ics" : invitation.Filename!.Trim();
         if (filename.Length > 120)
             filename = filename[..120];
-        var json = new JsonObject
+        return new JsonObject
         {
             ["ics"] = ics,
             ["method"] = method,
             ["filename"] = filename,
         };
-        return json;
     }
 
     private static CalendarInvitation? InvitationFromRemote(JsonObject remote)
@@ -313,13 +312,12 @@ public sealed partial class MailSession
         var method = raw?["method"]?.ToString();
         if (string.IsNullOrWhiteSpace(method))
             method = Ics.MethodOf(ics);
-        var invitation = new CalendarInvitation
+        return new CalendarInvitation
         {
             Ics = ics,
             Method = method!.Trim().ToUpperInvariant(),
             Filename = string.IsNullOrWhiteSpace(raw?["filename"]?.ToString()) ? "invite.ics" : raw!["filename"]!.ToString(),
         };
-        return invitation;
     }
 
     private static bool LooksLikeCalendarAttachment(MailAttachment att)
@@ -469,10 +467,10 @@ public sealed partial class MailSession
             }).ToList();
             foreach (var responder in responders)
             {
-                var index2 = attendees.FindIndex(a => a.Email.Equals(responder.Email, StringComparison.OrdinalIgnoreCase));
-                if (index2 >= 0)
+                var attendeeIndex = attendees.FindIndex(a => a.Email.Equals(responder.Email, StringComparison.OrdinalIgnoreCase));
+                if (attendeeIndex >= 0)
                 {
-                    attendees[index2].Status = responder.Status;
+                    attendees[attendeeIndex].Status = responder.Status;
                 }
                 else
                 {
@@ -504,10 +502,10 @@ public sealed partial class MailSession
         return sender.Length > 0 && organizer.Equals(sender, StringComparison.OrdinalIgnoreCase);
     }
 
-    private static JsonObject outboundCopy(JsonObject message, string recipient)
+    private static JsonObject OutboundCopy(JsonObject message, string recipient)
     {
         var copy = message.DeepClone().AsObject();
-        copy["bcc"] = new System.Text.Json.Nodes.JsonArray();
+        copy["bcc"] = new JsonArray();
         copy["visibleTo"] = recipient;
         return copy;
     }
@@ -517,7 +515,7 @@ public sealed partial class MailSession
     private static JsonObject ExternalMessage(JsonObject message, List<string> external)
     {
         var copy = message.DeepClone().AsObject();
-        copy["bcc"] = new System.Text.Json.Nodes.JsonArray();
+        copy["bcc"] = new JsonArray();
         copy["recipients"] = ToArray(external);
         return copy;
     }

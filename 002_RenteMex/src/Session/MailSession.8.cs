@@ -60,10 +60,10 @@ private async Task AttachGotConfirmAsync(JsonObject payload, MailMessage message
     {
         // A message counts as outgoing if either the "outgoing" flag or the "direction" field says
         // so. Outgoing mail is never marked unread below.
-        var outgoing = Crypto.SeltaniaCrypto.Flag(remote["outgoing"]) || (remote["direction"]?.ToString() ?? "") == "outgoing";
+        var outgoing = SeltaniaCrypto.Flag(remote["outgoing"]) || (remote["direction"]?.ToString() ?? "") == "outgoing";
         return new MailMessage
         {
-            Id = remote["id"]?.ToString() ?? $"mail_{Crypto.SeltaniaCrypto.RandomId(12)}",
+            Id = remote["id"]?.ToString() ?? $"mail_{SeltaniaCrypto.RandomId(12)}",
             ThreadId = remote["threadId"]?.ToString() ?? remote["thread"]?.ToString() ?? remote["conversationId"]?.ToString() ?? remote["thread_id"]?.ToString() ?? "",
             FromAddress = remote["senderAddress"]?.ToString() ?? remote["from"]?.ToString() ?? remote["fromAddress"]?.ToString() ?? "",
             FromName = remote["senderName"]?.ToString() ?? remote["fromName"]?.ToString() ?? "",
@@ -74,16 +74,16 @@ private async Task AttachGotConfirmAsync(JsonObject payload, MailMessage message
             Text = remote["text"]?.ToString() ?? remote["plain"]?.ToString() ?? remote["bodyText"]?.ToString() ?? "",
             Html = remote["html"]?.ToString() ?? remote["bodyHtml"]?.ToString() ?? remote["body"]?.ToString() ?? remote["text"]?.ToString() ?? "",
             Outgoing = outgoing,
-            Unread = !outgoing && (remote.ContainsKey("unread") ? (Crypto.SeltaniaCrypto.Flag(remote["unread"])) : (Crypto.SeltaniaCrypto.Long(remote["readAt"]) == 0L)),
-            Starred = Crypto.SeltaniaCrypto.Flag(remote["starred"]),
-            Archived = Crypto.SeltaniaCrypto.Flag(remote["archive"]) || folder == "archive",
-            Trash = Crypto.SeltaniaCrypto.Flag(remote["trash"]) || folder == "trash",
-            Junk = Crypto.SeltaniaCrypto.Flag(remote["junk"]) || folder == "junk",
-            Request = Crypto.SeltaniaCrypto.Flag(remote["request"]),
-            SnoozedUntil = Crypto.SeltaniaCrypto.Long(remote["snoozedUntil"]),
+            Unread = !outgoing && (remote.ContainsKey("unread") ? (SeltaniaCrypto.Flag(remote["unread"])) : (SeltaniaCrypto.Long(remote["readAt"]) == 0L)),
+            Starred = SeltaniaCrypto.Flag(remote["starred"]),
+            Archived = SeltaniaCrypto.Flag(remote["archive"]) || folder == "archive",
+            Trash = SeltaniaCrypto.Flag(remote["trash"]) || folder == "trash",
+            Junk = SeltaniaCrypto.Flag(remote["junk"]) || folder == "junk",
+            Request = SeltaniaCrypto.Flag(remote["request"]),
+            SnoozedUntil = SeltaniaCrypto.Long(remote["snoozedUntil"]),
             Folder = folder,
-            CreatedAt = Crypto.SeltaniaCrypto.Long(remote["createdAt"], DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()),
-            PlacementAt = Crypto.SeltaniaCrypto.Long(remote["placementAt"]),
+            CreatedAt = SeltaniaCrypto.Long(remote["createdAt"], DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()),
+            PlacementAt = SeltaniaCrypto.Long(remote["placementAt"]),
             ReceivedAs = remote["receivedAs"]?.ToString() is { Length: > 0 } receivedAs ? receivedAs : remote["visibleTo"]?.ToString() ?? "",
             Status = remote["status"]?.ToString() ?? "sent",
             Attachments = ParseAttachments(remote["attachments"]),
@@ -121,7 +121,7 @@ public void SaveTemplate(MailTemplate template)
 {
     // A template without an id is treated as new and given one before the lookup, so it is always
     // appended.
-    if (string.IsNullOrEmpty(template.Id)) template.Id = "tpl_" + Crypto.SeltaniaCrypto.RandomId(12);
+    if (string.IsNullOrEmpty(template.Id)) template.Id = "tpl_" + SeltaniaCrypto.RandomId(12);
     template.UpdatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
     var list = Store.Settings.Templates;
     var idx = list.FindIndex(t => t.Id == template.Id);
@@ -147,8 +147,8 @@ public static MailAttachment AttachmentFromFile(string path)
     var inline = data.Length <= 1024 * 36;
     return new MailAttachment
     {
-        Id = $"att_{Crypto.SeltaniaCrypto.RandomId(12)}",
-        TransferId = $"xfer_{Crypto.SeltaniaCrypto.RandomId(12)}",
+        Id = $"att_{SeltaniaCrypto.RandomId(12)}",
+        TransferId = $"xfer_{SeltaniaCrypto.RandomId(12)}",
         Name = file.Name,
         Type = GuessType(file.Name),
         Size = data.Length,
@@ -175,7 +175,7 @@ private static List<MailAttachment> PrepareAttachments(IEnumerable<MailAttachmen
         .ToList();
     foreach (var att in prepared)
     {
-        if (string.IsNullOrEmpty(att.Id)) att.Id = $"att_{Crypto.SeltaniaCrypto.RandomId(12)}";
+        if (string.IsNullOrEmpty(att.Id)) att.Id = $"att_{SeltaniaCrypto.RandomId(12)}";
         if (att.Size <= 0L && att.HasInline)
         {
             // The size stays unknown when the inline data is not valid base64.
@@ -222,15 +222,15 @@ private static List<MailAttachment> ParseAttachments(JsonNode? node)
     {
         list.Add(new MailAttachment
         {
-            Id = item["id"]?.ToString() ?? $"att_{Crypto.SeltaniaCrypto.RandomId(8)}",
+            Id = item["id"]?.ToString() ?? $"att_{SeltaniaCrypto.RandomId(8)}",
             Name = item["name"]?.ToString() ?? "file",
             Type = item["type"]?.ToString() ?? "application/octet-stream",
-            Size = Crypto.SeltaniaCrypto.Long(item["size"]),
+            Size = SeltaniaCrypto.Long(item["size"]),
             Hash = item["hash"]?.ToString() ?? "",
             Mode = item["mode"]?.ToString() ?? (string.IsNullOrEmpty(item["dataB64"]?.ToString()) ? "chunked" : "inline"),
             DataB64 = item["dataB64"]?.ToString() ?? "",
-            ChunkSize = (int)Crypto.SeltaniaCrypto.Long(item["chunkSize"], 1024 * 32),
-            TotalChunks = (int)Crypto.SeltaniaCrypto.Long(item["totalChunks"]),
+            ChunkSize = (int)SeltaniaCrypto.Long(item["chunkSize"], 1024 * 32),
+            TotalChunks = (int)SeltaniaCrypto.Long(item["totalChunks"]),
             OpenUrl = item["openUrl"]?.ToString() ?? item["url"]?.ToString() ?? "",
         });
     }
@@ -310,7 +310,7 @@ private void HarvestContact(string address, string name, ref ContactTally tally)
     var contact = new MailContact { Address = key, Name = (name ?? "").Trim(), UpdatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() };
     Store.Contacts.Add(contact);
     tally.Added++;
-    QueueSync("mail-sync-contact", new System.Text.Json.Nodes.JsonObject { ["contact"] = new System.Text.Json.Nodes.JsonObject
+    QueueSync("mail-sync-contact", new JsonObject { ["contact"] = new JsonObject
     {
         ["address"] = contact.Address, ["displayName"] = contact.Name, ["firstName"] = contact.FirstName,
         ["lastName"] = contact.LastName, ["nickname"] = contact.Nickname, ["company"] = contact.Company,
@@ -363,7 +363,7 @@ private void HarvestContact(string address, string name, ref ContactTally tally)
     {
         var map = new Dictionary<string, long>(StringComparer.Ordinal);
         // A key that appears twice in the JSON object keeps the later value.
-        if (node is JsonObject obj) { foreach (var kv in obj) map[kv.Key] = Crypto.SeltaniaCrypto.Long(kv.Value); }
+        if (node is JsonObject obj) { foreach (var kv in obj) map[kv.Key] = SeltaniaCrypto.Long(kv.Value); }
         return map;
     }
     private static long IsoMs(JsonNode? node)
@@ -382,5 +382,5 @@ private sealed class PairingBlob
     public Dictionary<int, string> Chunks { get; } = new();
 }
 
-private sealed partial record PendingSend(string From, List<string> To, List<string> Cc, List<string> Bcc, string Subject, string Body, string ThreadId, string ReplaceDraftId, long SendAt, List<MailAttachment> Attachments, bool AskConfirm = false);
+private sealed record PendingSend(string From, List<string> To, List<string> Cc, List<string> Bcc, string Subject, string Body, string ThreadId, string ReplaceDraftId, long SendAt, List<MailAttachment> Attachments, bool AskConfirm = false);
 }

@@ -59,9 +59,9 @@ public sealed partial class MailSession
     {
         // Events without an id get a random one before they are stored or synced.
         if (string.IsNullOrEmpty(ev.Id)) ev.Id = "evt_" + SeltaniaCrypto.RandomId(16);
-        var existing = Store.CalendarEvents.FindIndex(e => e.Id == ev.Id);
+        var existingIndex = Store.CalendarEvents.FindIndex(e => e.Id == ev.Id);
         // An existing event is replaced in place, keeping its position in the list.
-        if (existing >= 0) Store.CalendarEvents[existing] = ev;
+        if (existingIndex >= 0) Store.CalendarEvents[existingIndex] = ev;
         else Store.CalendarEvents.Add(ev);
         Store.Save();
         QueueSync("mail-sync-calendar-event", new JsonObject
@@ -84,8 +84,7 @@ public sealed partial class MailSession
     /// <summary>Create or update the meeting room for an event and return the event with meeting links filled in.</summary>
     public async Task<CalendarEvent> ProvisionCalendarMeetingAsync(CalendarEvent ev, bool updateExisting, CancellationToken ct = default)
     {
-        var identity = Profile["crypto"]!.AsObject();
-        _ = SeltaniaCrypto.IdentityFromCrypto(identity);
+        _ = SeltaniaCrypto.IdentityFromCrypto(Profile["crypto"]!.AsObject());
         var ownerName = SendAsDisplayName(ev.IdentityAddress) ?? DisplayName ?? Address;
         var body = new JsonObject
         {
@@ -136,8 +135,8 @@ public sealed partial class MailSession
             // The server returns invites keyed by this hash rather than by address, so each
             // attendee is matched by hashing their email the same way.
             var emailHash = await HashMeetingEmailAsync(attendee.Email);
-            var invite = room["invites"] is JsonArray invites0
-                ? invites0.OfType<JsonObject>().FirstOrDefault(x => SeltaniaCrypto.Str(x, "emailHash") == emailHash)
+            var invite = room["invites"] is JsonArray roomInvites
+                ? roomInvites.OfType<JsonObject>().FirstOrDefault(x => SeltaniaCrypto.Str(x, "emailHash") == emailHash)
                 : null;
             // Attendees with no matching invite in the response are left out of the stored invite
             // list.
@@ -436,8 +435,7 @@ public sealed partial class MailSession
     private void StartOutgoingRingTimer(LiveCall call)
     {
         // Outgoing calls ring for 30 seconds before ending as missed.
-        const int ms = 30000;
-        var timer = new System.Timers.Timer(ms) { AutoReset = false };
+        var timer = new System.Timers.Timer(CallRingMs) { AutoReset = false };
         timer.Elapsed += (_, _) =>
         {
             timer.Dispose();
@@ -508,7 +506,7 @@ public sealed partial class MailSession
             .Select(m => SeltaniaCrypto.AnyMailAddress(m.Address))
             .Where(a => !string.IsNullOrEmpty(a) && !a.Equals(Address, StringComparison.OrdinalIgnoreCase))
             .Distinct(StringComparer.OrdinalIgnoreCase)
-            .Take(7)
+            .Take(CallHub.MaxParticipants - 1)
             .ToList();
         if (members.Count == 0) throw new SeltaniaException("No one to call in that group.");
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();

@@ -23,31 +23,31 @@ public sealed partial class MailSession
             ["callerAddress"] = Address,
             ["from"] = Address,
             ["createdAt"] = now,
-            ["expiresAt"] = now + 30000,
+            ["expiresAt"] = now + CallRingMs,
             ["conference"] = call.IsConference,
             ["hubAddress"] = string.IsNullOrEmpty(call.HubAddress) ? Address : call.HubAddress,
             ["platform"] = "windows",
-            ["maxParticipants"] = 8
+            ["maxParticipants"] = CallHub.MaxParticipants
         };
     }
 
     /// <summary>Tell peers the call is over and clear local state.</summary>
     public async Task EndCallAsync(CancellationToken ct = default)
     {
-        var c = ActiveCall;
-        if (c == null) return;
-        var signalPeers = c.Legs.Select(l => l.Address)
-            .Concat(c.Participants)
+        var call = ActiveCall;
+        if (call == null) return;
+        var signalPeers = call.Legs.Select(l => l.Address)
+            .Concat(call.Participants)
             .Where(a => !string.IsNullOrWhiteSpace(a) && !a.Equals(Address, StringComparison.OrdinalIgnoreCase) && !a.StartsWith("grp_", StringComparison.Ordinal))
             .Distinct(StringComparer.OrdinalIgnoreCase)
-            .DefaultIfEmpty(c.Peer.StartsWith("grp_", StringComparison.Ordinal) ? "" : c.Peer)
+            .DefaultIfEmpty(call.Peer.StartsWith("grp_", StringComparison.Ordinal) ? "" : call.Peer)
             .Where(a => !string.IsNullOrWhiteSpace(a))
             .ToList();
         var payload = new JsonObject
         {
             ["v"] = 1,
-            ["callId"] = c.Id,
-            ["kind"] = c.Kind,
+            ["callId"] = call.Id,
+            ["kind"] = call.Kind,
             ["from"] = Address,
             ["endedAt"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
             ["reason"] = "hangup"
@@ -112,8 +112,8 @@ public sealed partial class MailSession
             ActiveCall.Leg(from);
             Status = CallAnnounce.IncomingStatus(ActiveCall!.Kind, from);
             var ringMs = expires <= 0
-                ? 30000L
-                : Math.Clamp(expires - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), 1000L, 30000L);
+                ? CallRingMs
+                : Math.Clamp(expires - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), 1000L, CallRingMs);
             StartIncomingRingTimer(ActiveCall!, (int)Math.Min(ringMs, int.MaxValue));
             RaiseStatus();
             CallSignal?.Invoke(this, new CallSignalEventArgs(kind, payload));

@@ -9,9 +9,6 @@ using System.Text.Json.Nodes;
 using RenteMex.Crypto;
 using RenteMex.Vault;
 
-#pragma warning disable CS0162
-#pragma warning disable CS4014
-
 namespace RenteMex.Session;
 
 public sealed partial class MailSession
@@ -87,7 +84,7 @@ public sealed partial class MailSession
             ["v"] = 1,
             ["type"] = "rentemex-pairing-archive",
             ["createdAt"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-            ["sourceDevice"] = PortableDevice(),
+            ["sourceDevice"] = SourceDeviceJson(),
             ["appVersion"] = "0.8.0",
             ["messages"] = new JsonArray(messages.Select(m => (JsonNode)m.DeepClone()).ToArray()),
             ["drafts"] = drafts,
@@ -119,7 +116,7 @@ public sealed partial class MailSession
         return output.ToArray();
     }
 
-    // MARK: - Blob assembly
+    // Blob assembly
 
     private void ImportBlobManifest(JsonObject payload)
     {
@@ -206,11 +203,11 @@ public sealed partial class MailSession
         if (archive["events"] is JsonArray events)
             foreach (var ev in events.OfType<JsonObject>())
                 ImportCalendarEvent(ev);
-        if (archive["chatThreads"] is JsonArray cThreads)
-            foreach (var t in cThreads.OfType<JsonObject>())
+        if (archive["chatThreads"] is JsonArray chatThreads)
+            foreach (var t in chatThreads.OfType<JsonObject>())
                 MergeChatThread(t);
-        if (archive["chatMessages"] is JsonArray cMsgs)
-            foreach (var c in cMsgs.OfType<JsonObject>())
+        if (archive["chatMessages"] is JsonArray chatMessages)
+            foreach (var c in chatMessages.OfType<JsonObject>())
                 ImportChat(new JsonObject { ["message"] = c.DeepClone(), ["archived"] = true }, new JsonObject());
         Store.Save();
         Raise();
